@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 using Telvoro.Pos.Core.App;
 using Telvoro.Pos.Core.Common;
 using Telvoro.Pos.Core.Http;
-using static Telvoro.Pos.App.Forms.UiKit;
+using static Telvoro.Pos.App.UiKit;
 
 namespace Telvoro.Pos.App.Forms
 {

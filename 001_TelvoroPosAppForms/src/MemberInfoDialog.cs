@@ -220,7 +220,7 @@ namespace Telvoro.Pos.App.Forms
 
         private void Recharge()
         {
-            using (var dlg = new MemberMoneyDialog(_api, _phone, charge: true))
+            using (var dlg = new MemberMoneyDialog(_api, _phone, recharge: true))
             {
                 // Balance is reloaded and the owner notified only on OK; a cancelled top-up
                 // changes nothing.

@@ -272,6 +272,14 @@ namespace Telvoro.Pos.Core.App
                 // 本机打印代理据此判断本机是否副机。
                 LocalPrint.SelfProvider = () => host.IsSlave;
 
+                // 授权守护的刷新钩子（GET /api/license/refresh）：后台向注册机同步一次本机授权。
+                ApiServer.LicenseRefreshTrigger = () => System.Threading.Tasks.Task.Run(() =>
+                {
+                    License.HttpLicenseRepository repo = new License.HttpLicenseRepository(
+                        new ApiClient(host.BaseUrl, host.MachineCode) { Token = host.ServiceToken });
+                    try { License.LicenseSync.SyncOnce(repo, repo.Status()); } catch (Exception) { }
+                });
+
                 // 主机自动发现响应：让副机能找到它。
                 if (runCfg.ServerEnabled() && "MASTER".Equals(runCfg.AppMode()))
                 {

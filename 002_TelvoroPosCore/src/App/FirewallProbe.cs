@@ -10,10 +10,10 @@ namespace Telvoro.Pos.Core.App
     public static class FirewallProbe
     {
         /// <summary>入站 TCP API 规则名。</summary>
-        public const string ApiTcpRuleName = "TelvoroPOS-ApiTcp";
+        public const string ApiTcpRuleName = "WelreVel-ApiTcp";
 
         /// <summary>
-        /// 进程外调 <c>netsh advfirewall firewall show rule name=TelvoroPOS-ApiTcp</c>;返回 true =
+        /// 进程外调 <c>netsh advfirewall firewall show rule name=WelreVel-ApiTcp</c>;返回 true =
         /// 规则缺失（api 入站未放行）。netsh 不可用 / 出错一律返回 false。
         /// </summary>
         public static bool RulesMissing()

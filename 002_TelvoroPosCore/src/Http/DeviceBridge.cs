@@ -21,10 +21,10 @@ namespace Telvoro.Pos.Core.Http
         /// <summary>自定义标签格式打印。</summary>
         public static System.Func<JObject, JObject, string, int> PrintLabelTplSink;
 
-        /// <summary>批量标签打印（逐张，返回 {attempted, printed, failed, failures}）。</summary>
+        /// <summary>批量标签打印（逐张，返回 {size, attempted, printed, failed, failures}）。</summary>
         public static System.Func<JArray, JObject, string, JObject> PrintLabelBatchSink;
 
-        /// <summary>打印层自检杯贴（返回当前模式描述，如"蒸汽"）。</summary>
+        /// <summary>打印层自检杯贴（成功返回 null，否则返回错误说明）。</summary>
         public static System.Func<JObject, string> TestCupStickerSink;
 
         /// <summary>弹钱箱。</summary>
@@ -105,7 +105,7 @@ namespace Telvoro.Pos.Core.Http
         /// <summary>打印层自检杯贴（POST /print/test-cup-sticker）。未注册时抛 InvalidOperationException。</summary>
         internal static string TestCupSticker(JObject receipt)
         {
-            // The cup-sticker self-test needs the mode string back, so there is no silent default
+            // The cup-sticker self-test needs its result back (null or an error text), so there is no silent default
             // and a missing sink throws.
             System.Func<JObject, string> sink = TestCupStickerSink;
             if (sink == null)

@@ -1028,7 +1028,7 @@ namespace Telvoro.Pos.Core.Http
             else
             {
                 string pattern = "%" + q + "%";
-                List<Row> rows = ctx.Db.Db().Query(
+                var rows = ctx.Db.Db().Query(
                     "SELECT * FROM goods WHERE disabled = 0 AND (barcode LIKE ? OR name LIKE ? OR short_name LIKE ?) "
                     + "ORDER BY barcode LIMIT " + limit,
                     pattern, pattern, pattern);

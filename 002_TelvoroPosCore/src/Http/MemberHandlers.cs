@@ -91,7 +91,7 @@ namespace Telvoro.Pos.Core.Http
 
         private static double MatchRechargeBonus(ApiContext ctx, double amount)
         {
-            List<Row> rules = ctx.Db.Db().Query("SELECT param1, param2 FROM rules WHERE rule_type = 'recharge_bonus' AND enabled = 1 ORDER BY id");
+            var rules = ctx.Db.Db().Query("SELECT param1, param2 FROM rules WHERE rule_type = 'recharge_bonus' AND enabled = 1 ORDER BY id");
             foreach (Row rule in rules)
             {
                 double? ruleAmount = ParseDoubleOrNull(rule.GetString("param1"));

@@ -113,7 +113,7 @@ namespace Telvoro.Pos.Core.Http {
         internal static ApiResponse Categories(ApiRequest req, ApiContext ctx) {
             ApiServer.RequirePerm(req, ctx, "BACK_REPORT");
             JArray rows = new JArray();
-            List<Row> rs = ctx.Db.Db().Query(
+            var rs = ctx.Db.Db().Query(
                 "SELECT DISTINCT category FROM goods WHERE category IS NOT NULL AND TRIM(category) <> '' ORDER BY category");
             // Blank or whitespace-only categories are excluded in SQL, so the list never contains
             // an empty option.
@@ -983,7 +983,7 @@ namespace Telvoro.Pos.Core.Http {
             goodsSql += " ORDER BY barcode";
             JArray rows = new JArray();
             foreach (Row g in db.Query(goodsSql, gp.ToArray())) {
-                List<Row> flows = db.Query(
+                var flows = db.Query(
                     "SELECT * FROM stock_flow WHERE barcode = ? ORDER BY id", g.GetString("barcode"));
                 double[] p = PartitionFlows(flows, range[0], range[1]);
                 rows.Add(CostDetailJson(g.GetString("barcode"), g.GetString("name"),
@@ -1056,7 +1056,7 @@ namespace Telvoro.Pos.Core.Http {
             goodsSql += " ORDER BY barcode";
             JArray rows = new JArray();
             foreach (Row g in db.Query(goodsSql, gp.ToArray())) {
-                List<Row> flows = db.Query(
+                var flows = db.Query(
                     "SELECT * FROM stock_flow WHERE barcode = ? ORDER BY id", g.GetString("barcode"));
                 double[] p = PartitionFlows(flows, range[0], range[1]);
                 JObject item = new JObject();
@@ -1601,7 +1601,7 @@ namespace Telvoro.Pos.Core.Http {
             JArray rows = new JArray();
             JArray payCols = new JArray();
             HashSet<string> seen = new HashSet<string>();
-            List<Row> closes = db.Query(
+            var closes = db.Query(
                 "SELECT create_time t, operator op FROM operation_log " +
                 "WHERE action = 'shift.close' AND create_time >= ? AND create_time <= ? ORDER BY create_time DESC",
                 from, to);

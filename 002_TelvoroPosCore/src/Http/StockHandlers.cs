@@ -159,9 +159,9 @@ internal static class StockHandlers
         if (goods != null)
         {
             ExpiryHandlers.AddBatchNoTx(ctx, barcode!.Trim(), goods.GetString("name"),
-                bizRef: "单入-" + DateTime.Now.ToString("yyyyMMddHHmmssfff", System.Globalization.CultureInfo.InvariantCulture),
+                batchNo: "单入-" + DateTime.Now.ToString("yyyyMMddHHmmssfff", System.Globalization.CultureInfo.InvariantCulture),
                 productionDate: productionDate, shelfLifeDays: goods.GetLong("shelf_life_days"),
-                qty: baseQty, supplierNo: null, unitName: req.BodyString("unitName"), unitFactor: factor,
+                qty: baseQty, purchaseNo: null, unitName: req.BodyString("unitName"), unitFactor: factor,
                 operatorName: session.Username, now: Seeder.Now());
         }
         ApiServer.Audit(ctx, ApiServer.OperatorOf(req, ctx), "stock.in", barcode!.Trim(),
@@ -549,9 +549,9 @@ internal static class StockHandlers
                 RestockNoTx(ctx, b, qty, price, "采购入库", no, operatorName, now);   // 采购入库
 
                 // 每条入库明细建一条有效期批次
-                ExpiryHandlers.AddBatchNoTx(ctx, b, name, bizRef: no + "-" + (i + 1),
+                ExpiryHandlers.AddBatchNoTx(ctx, b, name, batchNo: no + "-" + (i + 1),
                     productionDate: pDates[i], shelfLifeDays: goods.GetLong("shelf_life_days"),
-                    qty: qty, supplierNo: no, unitName: unitNames[i], unitFactor: factors[i],
+                    qty: qty, purchaseNo: no, unitName: unitNames[i], unitFactor: factors[i],
                     operatorName: operatorName, now: now);
 
                 // Example: 36 units at 2.0 gives 72.00. The totals are summed from these rounded

@@ -1,0 +1,296 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using Telvoro.Pos.App.Forms;
+using Telvoro.Pos.Core.App;
+using Xunit;
+
+namespace TelvoroPos.Tests
+{
+    /// <summary>
+    /// The window program as Program.Main joins it: AppHost on a temp data dir, LoginForm, MainForm.
+    /// Needs an X display (Xvfb, DISPLAY=:99). Modal dialogs are answered by <see cref="DialogBot"/>.
+    /// </summary>
+    [Collection("UI")]
+    public class MainFormTests
+    {
+        private const string Barcode = "6901234567892";
+        private const string GoodsName = "测试矿泉水";
+
+        [Fact]
+        public void LoginOpenEveryPageAndSellForCash_ReceiptReachesPrinter()
+        {
+            using (var printer = new PrinterStandIn())
+            {
+                RunUi(dir =>
+                {
+                    AppHost host = StartHost(dir);
+                    try
+                    {
+                        var bot = new DialogBot();
+                        LoginForm login = new LoginForm(host);
+                        bot.OnLogin = f => { Field<TextBox>(f, "_pwd").Text = "123456"; Field<Button>(f, "_loginBtn").PerformClick(); };
+                        Assert.Equal(DialogResult.OK, login.ShowDialog());
+                        ApiClient api = login.Api;
+                        Assert.True(api.Post("/api/device/print-config", new JObject { ["printer_name"] = "127.0.0.1:" + printer.Port }).Ok);
+                        Assert.True(api.Post("/api/goods", new JObject
+                        {
+                            ["barcode"] = Barcode, ["name"] = GoodsName, ["salePrice"] = 2.5, ["costPrice"] = 1, ["stockQty"] = 10, ["unit"] = "瓶"
+                        }).Ok);
+
+                        // First start: no industry in ui.json yet, so MainForm asks; the bot picks retail.
+                        var main = new MainForm(host, api, login.SessionRef);
+                        main.Show();
+                        Pump(() => main.Industry != null, 20000);
+                        Assert.Equal("retail", main.Industry);
+
+                        var pages = Field<List<PageBase>>(main, "_pages");
+                        var buttons = Field<List<Button>>(main, "_navButtons");
+                        Assert.True(pages.Count >= 8, "admin sees every page");
+                        for (int i = 0; i < pages.Count; i++)
+                        {
+                            buttons[i].PerformClick();
+                            Pump(() => false, 300);
+                            Assert.True(pages[i].Visible, pages[i].Text);
+                        }
+
+                        PosPage pos = Field<PosPage>(main, "_pos");
+                        buttons[pages.IndexOf(pos)].PerformClick();
+                        Pump(() => false, 500);
+                        Field<TextBox>(pos, "_search").Text = Barcode;
+                        Field<Button>(pos, "_addBtn").PerformClick();
+                        Assert.Equal(1, Field<IList>(pos, "_cart").Count);
+                        Control cash = null;
+                        foreach (Control c in Field<Panel>(pos, "_payRow").Controls) if (c.Text == "现金") cash = c;
+                        Assert.NotNull(cash);
+                        // PayCard is a plain Control, so the click is raised as the user's click would be.
+                        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cash, new object[] { EventArgs.Empty });
+                        Assert.Contains(bot.Texts, t => t.Contains("结算成功"));
+                        Assert.Equal(0, Field<IList>(pos, "_cart").Count);
+
+                        Pump(() => printer.Received.Length > 0 && Gbk(printer.Received).Contains(GoodsName), 15000);
+                        Assert.Contains(GoodsName, Gbk(printer.Received));
+                        main.Close();
+                        Assert.Empty(bot.Errors);
+                    }
+                    finally { host.Dispose(); }
+                });
+            }
+        }
+
+        [Fact]
+        public void WrongPassword_ShowsServerMessage()
+        {
+            RunUi(dir =>
+            {
+                AppHost host = StartHost(dir);
+                try
+                {
+                    var bot = new DialogBot();
+                    string shown = null;
+                    bot.OnLogin = f =>
+                    {
+                        Field<TextBox>(f, "_pwd").Text = "wrong-password";
+                        Field<Button>(f, "_loginBtn").PerformClick();
+                        shown = Field<Label>(f, "_err").Text;
+                        f.DialogResult = DialogResult.Cancel;
+                    };
+                    Assert.Equal(DialogResult.Cancel, new LoginForm(host).ShowDialog());
+                    Assert.Equal("用户名或密码错误", shown);
+                }
+                finally { host.Dispose(); }
+            });
+        }
+
+        [Fact]
+        public void SetPrintReceipt_RefusedForCashier()
+        {
+            RunUi(dir =>
+            {
+                AppHost host = StartHost(dir);
+                try
+                {
+                    var bot = new DialogBot();
+                    File.WriteAllText(Path.Combine(dir, "ui.json"), "{\"industry\":\"retail\"}");
+                    var api = new ApiClient(host.BaseUrl, host.MachineCode) { Token = host.ServiceToken };
+                    ApiResult r = api.Post("/api/auth/login", new JObject { ["username"] = "cashier", ["password"] = "123456" });
+                    Assert.True(r.Ok, r.Message);
+                    var session = new Session();
+                    session.ApplyLogin((JObject)r.Data);
+                    api.Token = session.Token;
+
+                    using (var main = new MainForm(host, api, session))
+                    {
+                        Assert.True(main.PrintReceiptOn());
+                        Assert.False(main.SetPrintReceipt(false));
+                        Assert.True(main.PrintReceiptOn());
+                        Assert.NotEmpty(bot.Texts);
+                    }
+                }
+                finally { host.Dispose(); }
+            });
+        }
+
+        // ---------- plumbing ----------
+
+        /// <summary>As Program.Main starts the core; the licence/upgrade server is pointed at a closed loopback port.</summary>
+        private static AppHost StartHost(string dir)
+        {
+            AppHost host = AppHost.Start(new AppHostOptions { DataDir = dir, AutoBackupEnabled = true, CloudEnabled = false });
+            host.SaveLocalConfig("license_server", "http://127.0.0.1:" + FreePort());
+            return host;
+        }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int p = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return p;
+        }
+
+        /// <summary>Runs the body on its own STA thread with a temp data dir, bounded in time.</summary>
+        private static void RunUi(Action<string> body)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tp-main-" + Guid.NewGuid().ToString("N"));
+            Exception error = null;
+            var t = new Thread(() =>
+            {
+                try { body(dir); }
+                catch (Exception e) { error = e; }
+            });
+            t.SetApartmentState(ApartmentState.STA);
+            t.IsBackground = true;
+            t.Start();
+            bool done = t.Join(180000);
+            try { Directory.Delete(dir, true); } catch (Exception) { }
+            Assert.True(done, "UI flow timed out");
+            if (error != null) throw new Exception(error.GetType().Name + ": " + error.Message, error);
+        }
+
+        private static void Pump(Func<bool> until, int ms)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (DateTime.Now < end && !until())
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        private static T Field<T>(object o, string name)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (f != null) return (T)f.GetValue(o);
+            }
+            throw new MissingFieldException(o.GetType().Name, name);
+        }
+
+        private static string Gbk(byte[] b)
+        {
+            return Encoding.GetEncoding(936).GetString(b);
+        }
+
+        /// <summary>
+        /// Answers modal dialogs on the UI thread: logs in, picks retail, takes cash at the amount due,
+        /// and closes message boxes with OK after recording their text. Unhandled UI exceptions are kept.
+        /// </summary>
+        private sealed class DialogBot
+        {
+            public readonly List<string> Texts = new List<string>();
+            public readonly List<string> Errors = new List<string>();
+            public Action<Form> OnLogin;
+            private readonly HashSet<Form> _seen = new HashSet<Form>();
+            private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 150 };
+
+            public DialogBot()
+            {
+                Application.ThreadException += (s, e) => Errors.Add(e.Exception.ToString());
+                _timer.Tick += (s, e) => Tick();
+                _timer.Start();
+            }
+
+            private void Tick()
+            {
+                var forms = new List<Form>();
+                foreach (Form f in Application.OpenForms) forms.Add(f);
+                foreach (Form f in forms)
+                {
+                    if (!f.Visible || !f.Modal || _seen.Contains(f)) continue;
+                    _seen.Add(f);
+                    if (f is LoginForm) { OnLogin(f); continue; }
+                    if (f is IndustryDialog) { Click(f, "零售"); continue; }
+                    var sb = new StringBuilder(f.Text);
+                    Collect(f, sb);
+                    Texts.Add(sb.ToString());
+                    if (f.GetType().Name == "CashPayDialog") { Click(f, "按应收"); Click(f, "确认收款"); continue; }
+                    f.DialogResult = DialogResult.OK;
+                }
+            }
+
+            private static void Collect(Control c, StringBuilder sb)
+            {
+                foreach (Control k in c.Controls) { sb.Append('|').Append(k.Text); Collect(k, sb); }
+            }
+
+            private static void Click(Control root, string textStart)
+            {
+                foreach (Control c in root.Controls)
+                {
+                    if (c is Button b && b.Text.StartsWith(textStart)) { b.PerformClick(); return; }
+                }
+            }
+        }
+
+        /// <summary>A loopback TCP listener standing in for a network receipt printer; keeps every byte it gets.</summary>
+        private sealed class PrinterStandIn : IDisposable
+        {
+            private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+            private readonly MemoryStream _bytes = new MemoryStream();
+            private readonly Thread _thread;
+
+            public PrinterStandIn()
+            {
+                _listener.Start();
+                Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+                _thread = new Thread(Serve) { IsBackground = true };
+                _thread.Start();
+            }
+
+            public int Port { get; }
+
+            public byte[] Received { get { lock (_bytes) return _bytes.ToArray(); } }
+
+            private void Serve()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient c = _listener.AcceptTcpClient())
+                        using (NetworkStream s = c.GetStream())
+                        {
+                            var buf = new byte[4096];
+                            int n;
+                            while ((n = s.Read(buf, 0, buf.Length)) > 0) lock (_bytes) _bytes.Write(buf, 0, n);
+                        }
+                    }
+                }
+                catch (Exception) { /* listener stopped */ }
+            }
+
+            public void Dispose() { _listener.Stop(); }
+        }
+    }
+}
