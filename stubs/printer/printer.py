@@ -25,15 +25,15 @@ def main():
 
     class Job(socketserver.BaseRequestHandler):
         def handle(self):
+            with _lock:
+                _count[0] += 1
+                name = os.path.join(args.out, "job-%04d-%d.bin" % (_count[0], args.port))
             chunks = []
             while True:
                 data = self.request.recv(65536)
                 if not data:
                     break
                 chunks.append(data)
-            with _lock:
-                _count[0] += 1
-                name = os.path.join(args.out, "job-%04d-%d.bin" % (_count[0], args.port))
             payload = b"".join(chunks)
             with open(name, "wb") as f:
                 f.write(payload)

@@ -67,14 +67,14 @@ namespace TelvoroPos.Tests
                         Pump(() => false, 500);
                         Field<TextBox>(pos, "_search").Text = Barcode;
                         Field<Button>(pos, "_addBtn").PerformClick();
-                        Assert.Equal(1, Field<IList>(pos, "_cart").Count);
+                        Assert.Single(Field<IList>(pos, "_cart"));
                         Control cash = null;
                         foreach (Control c in Field<Panel>(pos, "_payRow").Controls) if (c.Text == "现金") cash = c;
                         Assert.NotNull(cash);
                         // PayCard is a plain Control, so the click is raised as the user's click would be.
                         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cash, new object[] { EventArgs.Empty });
                         Assert.Contains(bot.Texts, t => t.Contains("结算成功"));
-                        Assert.Equal(0, Field<IList>(pos, "_cart").Count);
+                        Assert.Empty(Field<IList>(pos, "_cart"));
 
                         Pump(() => printer.Received.Length > 0 && Gbk(printer.Received).Contains(GoodsName), 15000);
                         Assert.Contains(GoodsName, Gbk(printer.Received));

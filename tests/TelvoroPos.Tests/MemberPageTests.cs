@@ -19,7 +19,7 @@ namespace TelvoroPos.Tests
     /// The member page as MainForm hosts it, on a core started in a temp folder and an API client
     /// logged in as admin. Needs a display (Xvfb). Modal dialogs are driven by a UI timer.
     /// </summary>
-    [Collection("WinForms")]
+    [Collection("UI")]
     public class MemberPageTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "tvpos-member-" + Guid.NewGuid().ToString("N"));

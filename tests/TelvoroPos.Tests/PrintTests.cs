@@ -132,6 +132,26 @@ namespace TelvoroPos.Tests
         }
 
         [Fact]
+        public void CupStickersOnePerCupForItemsInScope()
+        {
+            var config = new Dictionary<string, string>
+            {
+                ["printer_label"] = "LABEL",
+                ["cup_sticker"] = "{\"enabled\":\"1\",\"mode\":\"item\",\"out\":\"label\",\"categories\":[\"饮品\"]}",
+            };
+            var sent = new BlockingCollection<KeyValuePair<string, byte[]>>();
+            PrintBootstrap.Assemble(new List<string>(), k => config.TryGetValue(k, out var v) ? v : null,
+                b => b == "D1" ? "饮品" : "主食", name => new Capture(name, sent), null, () => "food");
+
+            JObject receipt = Sale();
+            receipt["items"][0]["qty"] = 2;
+            CupStickerPrint.Dispatch(receipt);
+            Assert.Equal(2, sent.Count);
+            foreach (var s in sent)
+                Assert.Contains("奶茶", LabelPreview.ParseTspl(Gbk.GetString(s.Value)).Texts.Select(t => t.Text));
+        }
+
+        [Fact]
         public void KitchenSlipRoutedByCategoryOverTcp()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -24,6 +24,7 @@ namespace Telvoro.Pos.Core.App
         private readonly object _recoverLock = new object();
         private readonly string _machineCode;
         private volatile string _baseUrl;
+        private volatile int _recoveries;
 
         public ApiClient(string baseUrl, string machineCode)
         {
@@ -57,14 +58,14 @@ namespace Telvoro.Pos.Core.App
 
         private ApiResult Send(string method, string path, JObject body)
         {
-            string used = _baseUrl;
+            int seen = _recoveries;
             try
             {
-                return SendOnce(used, method, path, body);
+                return SendOnce(_baseUrl, method, path, body);
             }
             catch (WebException we) when (IsConnectFailure(we) && Recovery != null)
             {
-                string next = Recover(used);
+                string next = Recover(seen);
                 if (next == null)
                 {
                     throw Fail(we);
@@ -92,12 +93,12 @@ namespace Telvoro.Pos.Core.App
             }
         }
 
-        // 并发调用方只恢复一次：别的线程已换过地址就直接用新地址。
-        private string Recover(string used)
+        // 并发调用方只恢复一次：失败后别的线程已恢复过，就直接用恢复后的地址。
+        private string Recover(int seen)
         {
             lock (_recoverLock)
             {
-                if (_baseUrl != used)
+                if (_recoveries != seen)
                 {
                     return _baseUrl;
                 }
@@ -115,6 +116,7 @@ namespace Telvoro.Pos.Core.App
                     return null;
                 }
                 _baseUrl = url.TrimEnd('/');
+                _recoveries++;
                 return _baseUrl;
             }
         }

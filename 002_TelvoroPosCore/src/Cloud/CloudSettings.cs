@@ -9,16 +9,16 @@ namespace Telvoro.Pos.Core.Cloud
     public sealed class CloudSettings
     {
         /// <summary>SAAS 地址（cloud_saas_url）。</summary>
-        public string SaasBaseUrl { get; set; }
+        public string SaasBaseUrl { get; private set; }
 
         /// <summary>中转服务器地址（cloud_relay_host）。</summary>
-        public string RelayHost { get; set; }
+        public string RelayHost { get; private set; }
 
         /// <summary>中转服务器端口（cloud_relay_port；缺省或非法为 0）。</summary>
-        public int RelayPort { get; set; }
+        public int RelayPort { get; private set; }
 
         /// <summary>云中继开关（cloud_enabled 为 "1" 才开）。</summary>
-        public bool Enabled { get; set; }
+        public bool Enabled { get; private set; }
 
         /// <summary>从键值表读取；缺的键回落空串 / 0 / 关。</summary>
         public static CloudSettings Load(IKvStore kv)

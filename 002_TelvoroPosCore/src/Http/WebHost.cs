@@ -12,7 +12,7 @@ namespace Telvoro.Pos.Core.Http
     public static class WebHost
     {
         /// <summary>前端文件夹（程序目录下 web）。</summary>
-        public static string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web");
+        private static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web");
 
         private static readonly Dictionary<string, string> Types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {

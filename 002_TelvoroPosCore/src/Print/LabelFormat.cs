@@ -49,7 +49,6 @@ namespace Telvoro.Pos.Core.Print
             return new List<LabelFormat>
             {
                 Preset("40×30 标准价签", "price", 40, 30, 10, false),
-                Preset("60×40 大价签", "price", 60, 40, 12, false),
                 Preset("50×40 杯贴", "cup", 50, 40, 8, true),
             };
         }

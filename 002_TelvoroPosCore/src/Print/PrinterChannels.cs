@@ -101,7 +101,10 @@ namespace Telvoro.Pos.Core.Print
                 {
                     UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true
                 };
-                using (Process p = Process.Start(psi))
+                Process started;
+                try { started = Process.Start(psi); }
+                catch (Exception e) { throw new IOException("打印队列 " + _queue + " 出票失败：" + e.Message); }
+                using (Process p = started)
                 {
                     p.StandardInput.BaseStream.Write(data, 0, data.Length);
                     p.StandardInput.Close();

@@ -144,13 +144,13 @@ namespace Telvoro.Pos.Core.Print
         internal void DispatchCup(JObject receipt)
         {
             JObject cfg = CupConfig();
-            if ("1".Equals(EscPos.Str(cfg, "enabled"))) PrintCups(receipt, cfg);
+            if ("1".Equals(EscPos.Str(cfg, "enabled"))) PrintCups(receipt, cfg, false);
         }
 
-        /// <summary>杯贴自检：不看 enabled，按当前设置出示例杯贴；null = 成功，否则为错误说明。</summary>
+        /// <summary>杯贴自检：不看 enabled 与适用商品，按当前设置出示例杯贴；null = 成功，否则为错误说明。</summary>
         internal string TestCup(JObject order)
         {
-            return PrintCups(order, CupConfig());
+            return PrintCups(order, CupConfig(), true);
         }
 
         private JObject CupConfig()
@@ -159,9 +159,9 @@ namespace Telvoro.Pos.Core.Print
             catch (Exception) { return new JObject(); }
         }
 
-        private string PrintCups(JObject receipt, JObject cfg)
+        private string PrintCups(JObject receipt, JObject cfg, bool allItems)
         {
-            List<JObject> stickers = Stickers(receipt, cfg);
+            List<JObject> stickers = Stickers(receipt, cfg, allItems);
             if (stickers.Count == 0) return null;
             if ("receipt".Equals(EscPos.Str(cfg, "out"), StringComparison.OrdinalIgnoreCase))
             {
@@ -191,7 +191,7 @@ namespace Telvoro.Pos.Core.Print
         /// 适用商品（分类名或条码，都不选 = 全部）内的行 → 杯贴：
         /// mode=item 每杯一张（按数量拆，称重按一张），否则整单一张。
         /// </summary>
-        private List<JObject> Stickers(JObject receipt, JObject cfg)
+        private List<JObject> Stickers(JObject receipt, JObject cfg, bool allItems)
         {
             List<string> cats = Strings(cfg["categories"] as JArray), items = Strings(cfg["items"] as JArray);
             List<JObject> rows = new List<JObject>();
@@ -202,8 +202,9 @@ namespace Telvoro.Pos.Core.Print
                     JObject it = t as JObject;
                     if (it == null) continue;
                     string barcode = EscPos.Str(it, "barcode");
-                    if ((cats.Count == 0 && items.Count == 0) || items.Contains(barcode)
-                        || (cats.Count > 0 && cats.Exists(c => c.Equals(_categoryOf(barcode) ?? "", StringComparison.OrdinalIgnoreCase))))
+                    string cat = cats.Count > 0 ? _categoryOf(barcode) ?? "" : "";
+                    if (allItems || (cats.Count == 0 && items.Count == 0) || items.Contains(barcode)
+                        || cats.Exists(c => c.Equals(cat, StringComparison.OrdinalIgnoreCase)))
                         rows.Add(it);
                 }
             List<JObject> stickers = new List<JObject>();
