@@ -15,6 +15,9 @@ using Xunit;
 
 namespace TelvoroPos.Tests
 {
+    // The print hooks are static: these tests share the collection of the other tests that start
+    // an AppHost (and so rewire the hooks), so that they never run at the same time.
+    [Collection("UI")]
     public class PrintTests
     {
         private static readonly Encoding Gbk = Encoding.GetEncoding("GBK");
