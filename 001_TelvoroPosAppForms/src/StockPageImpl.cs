@@ -87,7 +87,7 @@ namespace Telvoro.Pos.App.Forms
             if (stockIn || stockCheck) { BuildWarning(); BuildFlow(); }
             if (stockIn) { BuildRefund(); BuildRefunds(); BuildSuppliers(); BuildExpiry(); }
             // 切到哪个页签就查哪个（已查过的保留结果，点「查询」刷新）
-            _tabs.SelectedIndexChanged += (s, e) => LoadCurrent(false);
+            _tabs.SelectedIndexChanged += (s, e) => LoadCurrent();
             Controls.Add(_tabs);
         }
 
@@ -97,12 +97,12 @@ namespace Telvoro.Pos.App.Forms
             bool food = Food();
             if (_specBtn != null) _specBtn.Visible = food;
             if (_fastfoodBtn != null) _fastfoodBtn.Visible = food;
-            LoadCurrent(false);
+            LoadCurrent();
         }
 
         public override void OnPrewarm()
         {
-            LoadCurrent(false);
+            LoadCurrent();
         }
 
         /// <summary>业态取主窗口的当前值；与收银台一致，只有 retail 为零售，其余按快餐。</summary>
@@ -112,10 +112,10 @@ namespace Telvoro.Pos.App.Forms
             return !"retail".Equals(main == null ? null : main.Industry);
         }
 
-        private void LoadCurrent(bool force)
+        private void LoadCurrent()
         {
             Sheet s = _sheets.Find(x => x.Page == _tabs.SelectedTab);
-            if (s == null || (s.Loaded && !force)) return;
+            if (s == null || s.Loaded) return;
             s.Loaded = true;
             s.Load();
         }
@@ -1012,6 +1012,7 @@ namespace Telvoro.Pos.App.Forms
             Btn(_expiry, "已售完", ClearExpiry);
             Btn(_expiry, "报损", ScrapExpiry);
             _expirySummary = Caption(_expiry, "");
+            _expirySummary.Margin = new Padding(16, _expirySummary.Margin.Top, 0, 0);
             _expiry.Grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) EditExpiry(); };
         }
 
@@ -1101,7 +1102,7 @@ namespace Telvoro.Pos.App.Forms
             string qty = NumPadDialog.Show(this, "报损数量（扣减库存）", Fmt(Num(b["remainQty"])));
             if (qty == null) return;
             double v;
-            if (!SaleFlowPageImpl.TryNum(qty, out v)) return;
+            SaleFlowPageImpl.TryNum(qty, out v);
             if (Run(() => _api.Post("/api/expiry/scrap", new JObject { ["id"] = b["id"], ["qty"] = v })) == null) return;
             StockChanged();
             LoadExpiry();
