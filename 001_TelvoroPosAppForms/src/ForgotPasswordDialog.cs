@@ -43,7 +43,7 @@ namespace Telvoro.Pos.App.Forms
 
             var title = UiKit.Label("忘记密码", UiKit.FontTitle);
             title.Location = new Point(24, 22);
-            var tip = UiKit.Label("先提交重置申请，服务商核准后本窗口自动收到重置码；也可填入服务商告知的重置码，再设置新密码。", UiKit.FontSmall, UiKit.TextSub);
+            var tip = UiKit.Label("提交申请，服务商核准后自动填入重置码，再设置新密码。", UiKit.FontSmall, UiKit.TextSub);
             tip.Location = new Point(26, 54);
             tip.MaximumSize = new Size(420, 0);
 

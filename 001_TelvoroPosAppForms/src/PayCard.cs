@@ -17,6 +17,7 @@ namespace Telvoro.Pos.App.Forms
         private Color _accent = Color.Empty;
         private bool _hover;
         private bool _down;
+        private bool _lookEnabled = true;
 
         public PayCard()
         {
@@ -46,6 +47,16 @@ namespace Telvoro.Pos.App.Forms
         protected override void OnMouseDown(MouseEventArgs e) { _down = true; Invalidate(); base.OnMouseDown(e); }
         protected override void OnMouseUp(MouseEventArgs e) { _down = false; Invalidate(); base.OnMouseUp(e); }
 
+        /// <summary>
+        /// 按禁用样式画否。Mono 弹模态框时把整个主窗体 Enabled 置 false，此时沿用上次外观，免得满屏变灰。
+        /// </summary>
+        private bool LooksEnabled()
+        {
+            Form f = FindForm();
+            if (f == null || f.Enabled) _lookEnabled = Enabled;
+            return _lookEnabled;
+        }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
@@ -57,11 +68,12 @@ namespace Telvoro.Pos.App.Forms
             Color fill = filled ? _fill : UiKit.CardBg;
             Color accent = _accent.IsEmpty ? UiKit.Primary : _accent;
             // 悬停：实底加深，白底染一层强调色
-            if (Enabled && (_hover || _down))
+            bool on = LooksEnabled();
+            if (on && (_hover || _down))
                 fill = filled ? Blend(fill, Color.Black, _down ? 0.16f : 0.08f) : Blend(fill, accent, _down ? 0.18f : 0.09f);
             Color line = filled ? fill : (!_accent.IsEmpty || _hover ? accent : UiKit.Divider);
             Color fore = !_text.IsEmpty ? _text : !_accent.IsEmpty ? _accent : ForeColor;
-            if (!Enabled) { fill = UiKit.BtnDisabledBg; line = UiKit.BtnDisabledBg; fore = UiKit.BtnDisabledFg; }
+            if (!on) { fill = UiKit.BtnDisabledBg; line = UiKit.BtnDisabledBg; fore = UiKit.BtnDisabledFg; }
 
             using (GraphicsPath path = UiKit.RoundedRect(new Rectangle(0, 0, Width - 1, Height - 1), UiKit.Dpi(_radius)))
             {

@@ -704,8 +704,10 @@ namespace Telvoro.Pos.App.Forms
             var sb = new StringBuilder();
             if (!def.NoRange)
             {
-                sb.Append("from=").Append(Uri.EscapeDataString(FormatDate(_from.Value)))
-                  .Append("&to=").Append(Uri.EscapeDataString(FormatDate(_to.Value)));
+                // The /api/reports/* routes read the range as startDate/endDate.
+                bool retail = def.Url.StartsWith("/api/reports/", StringComparison.Ordinal);
+                sb.Append(retail ? "startDate=" : "from=").Append(Uri.EscapeDataString(FormatDate(_from.Value)))
+                  .Append(retail ? "&endDate=" : "&to=").Append(Uri.EscapeDataString(FormatDate(_to.Value)));
             }
             if (def.Cat && _catBox.SelectedIndex > 0 && _catBox.SelectedItem != null)
                 AppendParam(sb, "category", (string)_catBox.SelectedItem);

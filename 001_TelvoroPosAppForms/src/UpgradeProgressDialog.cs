@@ -1,9 +1,9 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Telvoro.Pos.Core.App;
 
@@ -17,7 +17,8 @@ namespace Telvoro.Pos.App.Forms
         private readonly ProgressBar _bar;
         private readonly Label _state;
         private readonly Button _cancel;
-        private WebClient _client;
+        private bool _downloading = true;
+        private volatile bool _cancelled;
 
         public UpgradeProgressDialog(string downloadUrl, string latestName)
         {
@@ -45,7 +46,7 @@ namespace Telvoro.Pos.App.Forms
             _cancel.Location = new Point(320, 136);
             _cancel.Click += (s, e) =>
             {
-                if (_client != null && _client.IsBusy) _client.CancelAsync();
+                if (_downloading) _cancelled = true;
                 else DialogResult = DialogResult.Cancel;
             };
 
@@ -54,28 +55,49 @@ namespace Telvoro.Pos.App.Forms
             UiKit.FitDialog(this);
         }
 
+        /// <summary>后台下载，进度经 BeginInvoke 回到界面线程；取消只置标志，下载循环自行停下。</summary>
         private void StartDownload()
         {
-            _client = new WebClient { Proxy = null };
-            _client.DownloadProgressChanged += (s, e) =>
+            Task.Run(() =>
             {
-                _bar.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage));
-                _state.Text = "已下载 " + (e.BytesReceived / 1024) + " KB" + (e.TotalBytesToReceive > 0 ? " / " + (e.TotalBytesToReceive / 1024) + " KB" : "");
-            };
-            _client.DownloadFileCompleted += (s, e) => AfterDownload(e);
-            try { _client.DownloadFileAsync(new Uri(_url), _setup); }
-            catch (Exception ex) { _state.Text = "下载失败：" + ex.Message; _cancel.Text = "关闭"; }
+                try
+                {
+                    var req = (HttpWebRequest)WebRequest.Create(_url);
+                    req.Proxy = null;
+                    using (var resp = (HttpWebResponse)req.GetResponse())
+                    using (Stream src = resp.GetResponseStream())
+                    using (var dst = new FileStream(_setup, FileMode.Create, FileAccess.Write))
+                    {
+                        long total = resp.ContentLength, got = 0;
+                        var buf = new byte[81920];
+                        int n;
+                        while ((n = src.Read(buf, 0, buf.Length)) > 0)
+                        {
+                            if (_cancelled) break;
+                            dst.Write(buf, 0, n);
+                            got += n;
+                            long g = got;
+                            Ui(() =>
+                            {
+                                if (total > 0) _bar.Value = (int)Math.Min(100, g * 100 / total);
+                                _state.Text = "已下载 " + (g / 1024) + " KB" + (total > 0 ? " / " + (total / 1024) + " KB" : "");
+                            });
+                        }
+                    }
+                    Ui(() => AfterDownload(null));
+                }
+                catch (Exception ex) { Ui(() => AfterDownload(ex)); }
+            });
         }
 
-        private void AfterDownload(AsyncCompletedEventArgs e)
+        private void AfterDownload(Exception error)
         {
-            _client.Dispose();
-            _client = null;
-            if (e.Cancelled) { TryDelete(); DialogResult = DialogResult.Cancel; return; }
-            if (e.Error != null)
+            _downloading = false;
+            if (_cancelled) { TryDelete(); DialogResult = DialogResult.Cancel; return; }
+            if (error != null)
             {
                 TryDelete();
-                _state.Text = "下载失败：" + e.Error.Message;
+                _state.Text = "下载失败：" + error.Message;
                 _cancel.Text = "关闭";
                 return;
             }
@@ -102,6 +124,12 @@ namespace Telvoro.Pos.App.Forms
             }
             DialogResult = DialogResult.OK;
             Application.Exit();
+        }
+
+        /// <summary>窗口关闭后的回调直接丢弃。</summary>
+        private void Ui(Action action)
+        {
+            try { BeginInvoke(action); } catch { }
         }
 
         private void TryDelete()

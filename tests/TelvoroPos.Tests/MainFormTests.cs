@@ -61,6 +61,7 @@ namespace TelvoroPos.Tests
                             Pump(() => false, 300);
                             Assert.True(pages[i].Visible, pages[i].Text);
                         }
+                        Assert.Empty(bot.Texts); // no page popped an error while opening
 
                         PosPage pos = Field<PosPage>(main, "_pos");
                         buttons[pages.IndexOf(pos)].PerformClick();
@@ -139,7 +140,121 @@ namespace TelvoroPos.Tests
             });
         }
 
+        [Fact]
+        public void NewMemberDialog_RegistersMemberFromTill()
+        {
+            RunUi(dir =>
+            {
+                AppHost host = StartHost(dir);
+                try
+                {
+                    var bot = new DialogBot();
+                    ApiClient api = LoginApi(host, "cashier");
+                    Form dlg = NewForm("MemberEditDialog", api, null, "13800138000", "前台");
+                    bot.Target = dlg;
+                    bot.OnTarget = f => Click(f, "保存");
+                    Assert.Equal(DialogResult.OK, ShowDialogBounded(dlg, () => false));
+                    Assert.Equal("13800138000", (string)dlg.GetType().GetProperty("SavedPhone").GetValue(dlg));
+                    ApiResult m = api.Get("/api/member/13800138000");
+                    Assert.True(m.Ok, m.Message);
+                }
+                finally { host.Dispose(); }
+            });
+        }
+
+        [Fact]
+        public void ForgotPassword_WrongResetCodeShowsRefusal()
+        {
+            RunUi(dir =>
+            {
+                AppHost host = StartHost(dir);
+                try
+                {
+                    var bot = new DialogBot();
+                    var api = new ApiClient(host.BaseUrl, host.MachineCode) { Token = host.ServiceToken };
+                    Form dlg = NewForm("ForgotPasswordDialog", new Telvoro.Pos.Core.License.HttpLicenseRepository(api));
+                    bot.Target = dlg;
+                    bot.OnTarget = f =>
+                    {
+                        Field<TextBox>(f, "_code").Text = "NOT-A-CODE";
+                        Field<TextBox>(f, "_pwd1").Text = "654321";
+                        Field<TextBox>(f, "_pwd2").Text = "654321";
+                        Click(f, "重置密码");
+                    };
+                    ShowDialogBounded(dlg, () => bot.Texts.Exists(t => t.Contains("重置失败")));
+                    Assert.Contains(bot.Texts, t => t.Contains("重置失败"));
+                    Assert.True(LoginApi(host, "admin") != null, "old password still works");
+                }
+                finally { host.Dispose(); }
+            });
+        }
+
+        [Fact]
+        public void UpgradeDialog_DownloadsInstallerFromServer()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) return; // would start the downloaded file
+            byte[] payload = Encoding.ASCII.GetBytes("stand-in setup bytes");
+            int port = FreePort();
+            var http = new HttpListener();
+            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            http.Start();
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    HttpListenerContext ctx = http.GetContext();
+                    ctx.Response.ContentLength64 = payload.Length;
+                    ctx.Response.OutputStream.Write(payload, 0, payload.Length);
+                    ctx.Response.Close();
+                }
+                catch (Exception) { }
+            });
+            string setup = Path.Combine(Path.GetTempPath(), "TelvoroPOS-Setup-9.9.9.exe");
+            try
+            {
+                RunUi(dir =>
+                {
+                    Form dlg = NewForm("UpgradeProgressDialog", "http://127.0.0.1:" + port + "/setup.exe", "9.9.9");
+                    dlg.Show();
+                    Label state = Field<Label>(dlg, "_state");
+                    Pump(() => state.Text.Contains(setup), 15000);
+                    // Off Windows the installer cannot be started, so the dialog reports where the file was saved.
+                    Assert.Contains(setup, state.Text);
+                    Assert.Equal(payload, File.ReadAllBytes(setup));
+                    dlg.Close();
+                });
+            }
+            finally { http.Close(); File.Delete(setup); }
+        }
+
         // ---------- plumbing ----------
+
+        private static ApiClient LoginApi(AppHost host, string user)
+        {
+            var api = new ApiClient(host.BaseUrl, host.MachineCode) { Token = host.ServiceToken };
+            ApiResult r = api.Post("/api/auth/login", new JObject { ["username"] = user, ["password"] = "123456" });
+            Assert.True(r.Ok, r.Message);
+            api.Token = (string)r.Data["token"];
+            return api;
+        }
+
+        /// <summary>Shows a dialog modally and closes it once done() holds, or after 20 s.</summary>
+        private static DialogResult ShowDialogBounded(Form dlg, Func<bool> done)
+        {
+            DateTime end = DateTime.Now.AddSeconds(20);
+            var closer = new System.Windows.Forms.Timer { Interval = 200 };
+            closer.Tick += (s, e) => { if (done() || DateTime.Now > end) { closer.Stop(); dlg.Close(); } };
+            closer.Start();
+            try { return dlg.ShowDialog(); }
+            finally { closer.Dispose(); }
+        }
+
+        /// <summary>Builds one of the app's internal dialogs by name.</summary>
+        private static Form NewForm(string name, params object[] args)
+        {
+            Type t = typeof(MainForm).Assembly.GetType("Telvoro.Pos.App.Forms." + name, true);
+            return (Form)Activator.CreateInstance(t, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
+        }
 
         /// <summary>As Program.Main starts the core; the licence/upgrade server is pointed at a closed loopback port.</summary>
         private static AppHost StartHost(string dir)
@@ -211,6 +326,8 @@ namespace TelvoroPos.Tests
             public readonly List<string> Texts = new List<string>();
             public readonly List<string> Errors = new List<string>();
             public Action<Form> OnLogin;
+            public Form Target;
+            public Action<Form> OnTarget;
             private readonly HashSet<Form> _seen = new HashSet<Form>();
             private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 150 };
 
@@ -231,6 +348,7 @@ namespace TelvoroPos.Tests
                     _seen.Add(f);
                     if (f is LoginForm) { OnLogin(f); continue; }
                     if (f is IndustryDialog) { Click(f, "零售"); continue; }
+                    if (f == Target) { OnTarget(f); continue; }
                     var sb = new StringBuilder(f.Text);
                     Collect(f, sb);
                     Texts.Add(sb.ToString());
@@ -244,12 +362,13 @@ namespace TelvoroPos.Tests
                 foreach (Control k in c.Controls) { sb.Append('|').Append(k.Text); Collect(k, sb); }
             }
 
-            private static void Click(Control root, string textStart)
+        }
+
+        private static void Click(Control root, string textStart)
+        {
+            foreach (Control c in root.Controls)
             {
-                foreach (Control c in root.Controls)
-                {
-                    if (c is Button b && b.Text.StartsWith(textStart)) { b.PerformClick(); return; }
-                }
+                if (c is Button b && b.Text.StartsWith(textStart)) { b.PerformClick(); return; }
             }
         }
 

@@ -241,7 +241,7 @@ namespace Telvoro.Pos.Core.Http
                     "INSERT INTO sale_items(order_no, barcode, name, price, orig_price, qty, is_weight, subtotal, cost_price) " +
                     "VALUES(?,?,?,?,?,?,?,?,?)",
                     orderNo, barcode, goods.GetString("name"), 0d, goods.GetDouble("sale_price"),
-                    1d, goods.GetBoolean("is_weight") ? 1 : 0, 0d, cost);
+                    1d, goods.GetBoolean("is_weight_goods") ? 1 : 0, 0d, cost);
 
                 // 扣次数
                 newUsed = used + 1;
