@@ -104,11 +104,13 @@ namespace TelvoroPos.Tests
             string header = csv.Split('\n')[0];
             JToken r = _h.Post("/api/goods/import", new JObject
             {
-                ["csv"] = header + "\n" + line.Replace("饼干", "苏打饼干") + "\n6900000100022,,,,,,,\n" + line + "\n"
+                ["csv"] = header + "\n" + line.Replace("饼干", "苏打饼干") + "\n6900000100022,,,,,,,\n" + line
+                          + "\n6900000100023,薯片,,,,1,x\n"
             });
-            Assert.Equal(3, (int)r["total"]);
+            Assert.Equal(4, (int)r["total"]);
             Assert.Equal(1, (int)r["success"]);
-            Assert.Equal(new[] { 3, 4 }, r["errors"].Select(e => (int)e["line"]));
+            // An unreadable number fails only its own row.
+            Assert.Equal(new[] { 3, 4, 5 }, r["errors"].Select(e => (int)e["line"]));
             Assert.Equal("苏打饼干", (string)_h.Get("/api/goods/6900000100021")["name"]);
         }
 

@@ -12,7 +12,7 @@ using Xunit;
 namespace TelvoroPos.Tests
 {
     /// <summary>
-    /// Checkout, hang, refund, reprint and members through the core started as Program starts it,
+    /// Checkout, hang, refund, reprint, members, reports, shift close and e-receipts through the core started as Program starts it,
     /// called with the bodies the forms send.
     /// </summary>
     public class SaleMemberApiTests : IClassFixture<CoreHost>
@@ -56,7 +56,7 @@ namespace TelvoroPos.Tests
             Assert.Equal(10, Balance("13800000202"));
             Assert.Equal(15, Stock("6900000000202"));
 
-            ApiResult_Fails(Body(new JObject { ["payMethod"] = "余额", ["memberPhone"] = "13800000202" }, "6900000000202", 10, 2), "余额不足");
+            Refused(Body(new JObject { ["payMethod"] = "余额", ["memberPhone"] = "13800000202" }, "6900000000202", 10, 2), "余额不足");
             Assert.Equal(15, Stock("6900000000202"));
         }
 
@@ -83,7 +83,7 @@ namespace TelvoroPos.Tests
             JObject detail = (JObject)_core.Get("/api/sale/detail?orderNo=" + no);
             Assert.Equal(1, (double)detail["items"][0]["refundableQty"]);
             Assert.Equal(10, (double)detail["refundedAmount"]);
-            ApiResult_Fails(body, "可退", "/api/sale/refund");
+            Refused(body, "可退", "/api/sale/refund");
         }
 
         [Fact]
@@ -122,7 +122,7 @@ namespace TelvoroPos.Tests
             JObject ex = (JObject)_core.Post("/api/member/exchange", new JObject { ["phone"] = "13800000606", ["barcode"] = "6900000000606" });
             Assert.Equal(5, (double)ex["memberPoints"]);
             Assert.Equal(2, Stock("6900000000606"));
-            ApiResult_Fails(new JObject { ["phone"] = "13800000606", ["barcode"] = "6900000000606" }, "积分不足", "/api/member/exchange");
+            Refused(new JObject { ["phone"] = "13800000606", ["barcode"] = "6900000000606" }, "积分不足", "/api/member/exchange");
         }
 
         [Fact]
@@ -204,7 +204,7 @@ namespace TelvoroPos.Tests
             return (JObject)_core.Post("/api/sale/checkout", Body(head, barcode, price, qty));
         }
 
-        private void ApiResult_Fails(JObject body, string message, string path = "/api/sale/checkout")
+        private void Refused(JObject body, string message, string path = "/api/sale/checkout")
         {
             var r = _core.Api.Post(path, body);
             Assert.False(r.Ok);

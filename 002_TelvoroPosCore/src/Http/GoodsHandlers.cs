@@ -849,71 +849,71 @@ namespace Telvoro.Pos.Core.Http
                 total++;
                 int line = r + 1;
 
-                GoodsFields f = new GoodsFields();
-                f.Barcode = Cell(row, head["条码"]);
-                f.Name = Cell(row, head["名称"]);
-                // ScalePlu starts as an empty string instead of null when the column is missing.
-                // ValidateGoods then falls back to using the barcode as the PLU for weighed items.
-                f.ScalePlu = "";
-                if (head.ContainsKey("简称"))
-                {
-                    f.ShortName = Cell(row, head["简称"]);
-                }
-                if (head.ContainsKey("分类"))
-                {
-                    f.Category = Cell(row, head["分类"]);
-                }
-                if (head.ContainsKey("单位"))
-                {
-                    f.Unit = Cell(row, head["单位"]);
-                }
-                if (head.ContainsKey("进价"))
-                {
-                    f.CostPrice = ParseNum(Cell(row, head["进价"]));
-                }
-                if (head.ContainsKey("售价"))
-                {
-                    f.SalePrice = ParseNum(Cell(row, head["售价"]));
-                }
-                if (head.ContainsKey("会员价"))
-                {
-                    string mp = Cell(row, head["会员价"]);
-                    // An empty 会员价, 是否管理库存 or 是否停用 cell gives null, so an existing item keeps its
-                    // stored value for those flags, and the member price is set from the sale
-                    // price.
-                    f.MemberPrice = mp.Trim().Length != 0 ? (double?)ParseNum(mp) : (double?)null;
-                }
-                if (head.ContainsKey("库存"))
-                {
-                    f.StockQty = ParseNum(Cell(row, head["库存"]));
-                }
-                if (head.ContainsKey("预警库存"))
-                {
-                    f.WarnQty = ParseNum(Cell(row, head["预警库存"]));
-                }
-                if (head.ContainsKey("是否称重"))
-                {
-                    f.IsWeight = IsTruthy(Cell(row, head["是否称重"]));
-                }
-                if (head.ContainsKey("秤PLU"))
-                {
-                    f.ScalePlu = Cell(row, head["秤PLU"]);
-                }
-                if (head.ContainsKey("是否管理库存"))
-                {
-                    string ms = Cell(row, head["是否管理库存"]);
-                    f.ManageStock = ms.Trim().Length != 0 ? (bool?)IsTruthy(ms) : (bool?)null;
-                }
-                if (head.ContainsKey("是否停用"))
-                {
-                    string dis = Cell(row, head["是否停用"]);
-                    f.Disabled = dis.Trim().Length != 0 ? (bool?)IsTruthy(dis) : (bool?)null;
-                }
-
                 // Each row is validated and written on its own. A failure records that line in
                 // errors and moves on, and rows already written stay.
                 try
                 {
+                    GoodsFields f = new GoodsFields();
+                    f.Barcode = Cell(row, head["条码"]);
+                    f.Name = Cell(row, head["名称"]);
+                    // ScalePlu starts as an empty string instead of null when the column is missing.
+                    // ValidateGoods then falls back to using the barcode as the PLU for weighed items.
+                    f.ScalePlu = "";
+                    if (head.ContainsKey("简称"))
+                    {
+                        f.ShortName = Cell(row, head["简称"]);
+                    }
+                    if (head.ContainsKey("分类"))
+                    {
+                        f.Category = Cell(row, head["分类"]);
+                    }
+                    if (head.ContainsKey("单位"))
+                    {
+                        f.Unit = Cell(row, head["单位"]);
+                    }
+                    if (head.ContainsKey("进价"))
+                    {
+                        f.CostPrice = ParseNum(Cell(row, head["进价"]));
+                    }
+                    if (head.ContainsKey("售价"))
+                    {
+                        f.SalePrice = ParseNum(Cell(row, head["售价"]));
+                    }
+                    if (head.ContainsKey("会员价"))
+                    {
+                        string mp = Cell(row, head["会员价"]);
+                        // An empty 会员价, 是否管理库存 or 是否停用 cell gives null, so an existing item keeps its
+                        // stored value for those flags, and the member price is set from the sale
+                        // price.
+                        f.MemberPrice = mp.Trim().Length != 0 ? (double?)ParseNum(mp) : (double?)null;
+                    }
+                    if (head.ContainsKey("库存"))
+                    {
+                        f.StockQty = ParseNum(Cell(row, head["库存"]));
+                    }
+                    if (head.ContainsKey("预警库存"))
+                    {
+                        f.WarnQty = ParseNum(Cell(row, head["预警库存"]));
+                    }
+                    if (head.ContainsKey("是否称重"))
+                    {
+                        f.IsWeight = IsTruthy(Cell(row, head["是否称重"]));
+                    }
+                    if (head.ContainsKey("秤PLU"))
+                    {
+                        f.ScalePlu = Cell(row, head["秤PLU"]);
+                    }
+                    if (head.ContainsKey("是否管理库存"))
+                    {
+                        string ms = Cell(row, head["是否管理库存"]);
+                        f.ManageStock = ms.Trim().Length != 0 ? (bool?)IsTruthy(ms) : (bool?)null;
+                    }
+                    if (head.ContainsKey("是否停用"))
+                    {
+                        string dis = Cell(row, head["是否停用"]);
+                        f.Disabled = dis.Trim().Length != 0 ? (bool?)IsTruthy(dis) : (bool?)null;
+                    }
+
                     ValidateGoods(ctx, f);
                     // Duplicate barcodes and PLUs within the file are checked against the rows
                     // that succeeded earlier, because both sets are updated only after a row
