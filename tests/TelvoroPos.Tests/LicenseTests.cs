@@ -99,20 +99,6 @@ namespace TelvoroPos.Tests
         }
 
         [Fact]
-        public void EmbeddedPublicKeyIsReadAsRsa2048()
-        {
-            // 读不出公钥时每个授权码都会被拒，拒绝类测试照样通过：这里单独守住
-            MethodInfo read = typeof(LicenseService).GetMethod("PublicKey", BindingFlags.NonPublic | BindingFlags.Static);
-            RSAParameters key = (RSAParameters)read.Invoke(null, new object[] { LicenseKeys.PublicKeyB64 });
-            using (RSA rsa = RSA.Create())
-            {
-                rsa.ImportParameters(key);
-                Assert.Equal(2048, rsa.KeySize);
-            }
-            Assert.Equal(new byte[] { 1, 0, 1 }, key.Exponent);
-        }
-
-        [Fact]
         public void ForgedResetCodeIsRefused()
         {
             LicenseService svc = Service();

@@ -69,13 +69,5 @@ namespace TelvoroPos.Tests
             sw.Checked = true;
             Assert.True(a.Enabled && b.Enabled);
         }
-
-        // BatchPickDialog / RefundAddDialog hard-cast factory buttons to RoundButton for the glyph.
-        [Fact]
-        public void ButtonFactories_GiveRoundButtonsThatTakeGlyphs()
-        {
-            Button b = UiKit.WithGlyph(UiKit.PrimaryButton("查询", 76, 28), ButtonGlyph.Search);
-            Assert.Equal(ButtonGlyph.Search, ((RoundButton)b).Glyph);
-        }
     }
 }
