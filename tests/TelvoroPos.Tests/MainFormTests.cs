@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 using Telvoro.Pos.App.Forms;
 using Telvoro.Pos.Core.App;
 using Xunit;
+using static TelvoroPos.Tests.UiDriver;
 
 namespace TelvoroPos.Tests
 {
@@ -194,7 +195,7 @@ namespace TelvoroPos.Tests
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT) return; // would start the downloaded file
             byte[] payload = Encoding.ASCII.GetBytes("stand-in setup bytes");
-            int port = FreePort();
+            int port = CoreHost.FreePort();
             var http = new HttpListener();
             http.Prefixes.Add("http://127.0.0.1:" + port + "/");
             http.Start();
@@ -260,17 +261,8 @@ namespace TelvoroPos.Tests
         private static AppHost StartHost(string dir)
         {
             AppHost host = AppHost.Start(new AppHostOptions { DataDir = dir, AutoBackupEnabled = true, CloudEnabled = false });
-            host.SaveLocalConfig("license_server", "http://127.0.0.1:" + FreePort());
+            host.SaveLocalConfig("license_server", "http://127.0.0.1:" + CoreHost.FreePort());
             return host;
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int p = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return p;
         }
 
         /// <summary>Runs the body on its own STA thread with a temp data dir, bounded in time.</summary>
@@ -300,16 +292,6 @@ namespace TelvoroPos.Tests
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
-        }
-
-        private static T Field<T>(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (f != null) return (T)f.GetValue(o);
-            }
-            throw new MissingFieldException(o.GetType().Name, name);
         }
 
         private static string Gbk(byte[] b)
