@@ -95,7 +95,6 @@ namespace TelvoroPos.Tests
             Assert.Null(ScaleBarcodeParser.NormalizePlu(""));
             Assert.Null(ScaleBarcodeParser.NormalizePlu(null));
             Assert.Throws<ArgumentException>(() => ScaleBarcodeParser.NormalizePlu("12a"));
-            Assert.Throws<ArgumentException>(() => ScaleBarcodeParser.NormalizePlu("6901234567892"));
         }
     }
 }

@@ -7,11 +7,8 @@ namespace Telvoro.Pos.Core.Common
     /// </summary>
     public static class ScaleBarcodeParser
     {
-        /// <summary>PLU 最多位数（去掉前导 0 后）。</summary>
-        public const int MaxPluDigits = 6;
-
         /// <summary>
-        /// 空白返回 null；否则须为纯数字且不超过 MaxPluDigits 位，去掉前导 0 后返回（"00123" → "123"）。
+        /// 空白返回 null；否则须为纯数字，去掉前导 0 后返回（"00123" → "123"）。
         /// 不合规抛 ArgumentException（消息给用户看）。
         /// </summary>
         public static string NormalizePlu(string raw)
@@ -24,7 +21,6 @@ namespace Telvoro.Pos.Core.Common
             }
             s = s.TrimStart('0');
             if (s.Length == 0) s = "0";
-            if (s.Length > MaxPluDigits) throw new ArgumentException("秤PLU最多 " + MaxPluDigits + " 位数字：" + raw.Trim());
             return s;
         }
     }

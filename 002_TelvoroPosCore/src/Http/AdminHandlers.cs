@@ -217,7 +217,6 @@ namespace Telvoro.Pos.Core.Http
                 if (Array.IndexOf(ConfigKeys, p.Name) < 0) throw ApiException.BadRequest("不允许修改的配置项: " + p.Name);
                 values[p.Name] = CheckConfig(p.Name, (req.BodyString(p.Name) ?? "").Trim());
             }
-            if (values.Count == 0) throw ApiException.BadRequest("没有要保存的配置项");
             ctx.Db.Db().InTransaction(() =>
             {
                 foreach (KeyValuePair<string, string> kv in values)

@@ -44,7 +44,7 @@ namespace Telvoro.Pos.Core.Http
             string rel = path.TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
             string root = Path.GetFullPath(Root);
             string file = Path.GetFullPath(Path.Combine(root, rel));
-            if (!file.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            if (file != root && !file.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
