@@ -163,9 +163,6 @@ namespace Telvoro.Pos.App.Forms
             string user = _user.Text.Trim();
             string code = _code.Text.Trim();
             string pwd = _pwd1.Text;
-            if (user.Length == 0) { UiKit.Error(this, "请输入账号", "错误"); return; }
-            if (code.Length == 0) { UiKit.Error(this, "请输入重置码（提交申请并等待服务商核准后自动填入）", "错误"); return; }
-            if (pwd.Length < 6) { UiKit.Error(this, "新密码至少 6 位", "错误"); return; }
             if (pwd != _pwd2.Text) { UiKit.Error(this, "两次输入的新密码不一致", "错误"); return; }
             var info = _info;
             SetBusy(true);

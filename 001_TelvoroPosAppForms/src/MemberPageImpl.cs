@@ -251,7 +251,7 @@ namespace Telvoro.Pos.App.Forms
             string csv;
             try
             {
-                csv = ReadCsv(path);
+                csv = File.ReadAllText(path, Encoding.UTF8);
             }
             catch (IOException e)
             {
@@ -285,24 +285,6 @@ namespace Telvoro.Pos.App.Forms
             catch (ApiClientException e)
             {
                 UiKit.Error(this, e.Message, "错误");
-            }
-        }
-
-        /// <summary>
-        /// UTF-8 (with or without BOM) first; a file that is not valid UTF-8 is read as GBK, the
-        /// encoding Excel uses for CSV on Chinese Windows.
-        /// </summary>
-        private static string ReadCsv(string path)
-        {
-            byte[] bytes = File.ReadAllBytes(path);
-            try
-            {
-                string text = new UTF8Encoding(false, true).GetString(bytes);
-                return text.Length > 0 && text[0] == '\uFEFF' ? text.Substring(1) : text;
-            }
-            catch (DecoderFallbackException)
-            {
-                return Encoding.GetEncoding(936).GetString(bytes);
             }
         }
 

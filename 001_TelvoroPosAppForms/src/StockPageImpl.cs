@@ -408,7 +408,7 @@ namespace Telvoro.Pos.App.Forms
             string csv;
             try
             {
-                csv = ReadCsv(path);
+                csv = File.ReadAllText(path, Encoding.UTF8);
             }
             catch (IOException e)
             {
@@ -428,21 +428,6 @@ namespace Telvoro.Pos.App.Forms
             StockChanged();
             LoadGoods();
             UiKit.Info(this, sb.ToString(), "导入结果");
-        }
-
-        /// <summary>UTF-8（有无 BOM 均可）；不是合法 UTF-8 时按 GBK 读（Excel 在中文 Windows 上存 CSV 的编码）。</summary>
-        private static string ReadCsv(string path)
-        {
-            byte[] bytes = File.ReadAllBytes(path);
-            try
-            {
-                string text = new UTF8Encoding(false, true).GetString(bytes);
-                return text.Length > 0 && text[0] == '\uFEFF' ? text.Substring(1) : text;
-            }
-            catch (DecoderFallbackException)
-            {
-                return Encoding.GetEncoding(936).GetString(bytes);
-            }
         }
 
         private void ExportGoods()
@@ -553,7 +538,6 @@ namespace Telvoro.Pos.App.Forms
             Btn(_stockIn, "移除", () => RemoveLine(_stockIn));
             Btn(_stockIn, "清空", () => _stockIn.Grid.Rows.Clear());
             Btn(_stockIn, "提交入库", SubmitStockIn, true);
-            Btn(_stockIn, "打价签", PrintLabels);
             _stockIn.Status.Text = "选好供货商后「批量选品」，可改数量、进价与生产日期（yyyy-MM-dd，可空）";
         }
 
@@ -588,14 +572,12 @@ namespace Telvoro.Pos.App.Forms
         {
             _stockIn.Grid.EndEdit();
             string supplier = _inSupplier.Text.Trim();
-            if (supplier.Length == 0) { UiKit.Info(this, "请先填写供货商。", "提示"); return; }
-            if (_stockIn.Grid.Rows.Count == 0) { UiKit.Info(this, "请先添加入库商品。", "提示"); return; }
             JArray items = new JArray();
             foreach (DataGridViewRow row in _stockIn.Grid.Rows)
             {
                 JObject line = (JObject)row.Tag;
                 double qty, price;
-                if (!TryNum(row.Cells[InQty].Value, out qty) || qty <= 0 || !TryNum(row.Cells[InPrice].Value, out price) || price < 0)
+                if (!TryNum(row.Cells[InQty].Value, out qty) || !TryNum(row.Cells[InPrice].Value, out price))
                 {
                     UiKit.Error(this, "「" + Str(line["name"]) + "」的数量或进价不正确", "错误");
                     return;
@@ -697,15 +679,13 @@ namespace Telvoro.Pos.App.Forms
                 string text = (row.Cells[CheckActual].Value ?? "").ToString().Trim();
                 if (text.Length == 0) continue;
                 double actual;
-                if (!TryNum(text, out actual) || actual < 0)
+                if (!TryNum(text, out actual))
                 {
                     UiKit.Error(this, "「" + Str(((JObject)row.Tag)["name"]) + "」的实盘数量不正确", "错误");
                     return;
                 }
                 items.Add(new JObject { ["barcode"] = Str(((JObject)row.Tag)["barcode"]), ["actualQty"] = actual });
             }
-            if (items.Count == 0) { UiKit.Info(this, "请至少填写一行实盘数量。", "提示"); return; }
-            if (!UiKit.Confirm(this, "提交 " + items.Count + " 项盘点？有差异的按实盘调整库存。", "确认盘点")) return;
             ApiResult r = Run(() => _api.Post("/api/stock/check", new JObject { ["items"] = items }));
             if (r == null) return;
             StockChanged();
@@ -852,11 +832,6 @@ namespace Telvoro.Pos.App.Forms
             using (RefundAddDialog dlg = new RefundAddDialog(_api, _refundSupplier.Text.Trim()))
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                if (LineBarcodes(_refund).Contains(Str(dlg.Result["barcode"])))
-                {
-                    UiKit.Info(this, "「" + Str(dlg.Result["name"]) + "」已在退货明细中。", "提示");
-                    return;
-                }
                 AddRefundRow(dlg.Result);
             }
             _refund.Status.Text = "明细 " + _refund.Grid.Rows.Count + " 项";
@@ -864,7 +839,6 @@ namespace Telvoro.Pos.App.Forms
 
         private void SubmitRefund()
         {
-            if (_refund.Grid.Rows.Count == 0) { UiKit.Info(this, "请先添加退货商品。", "提示"); return; }
             string supplier = _refundSupplier.Text.Trim();
             JArray items = new JArray();
             foreach (DataGridViewRow row in _refund.Grid.Rows)
@@ -872,7 +846,6 @@ namespace Telvoro.Pos.App.Forms
                 JObject line = (JObject)row.Tag;
                 items.Add(new JObject { ["barcode"] = Str(line["barcode"]), ["qty"] = Num(line["qty"]), ["inPrice"] = Num(line["inPrice"]) });
             }
-            if (!UiKit.Confirm(this, "提交 " + items.Count + " 项采购退货？退货商品将扣减库存。", "确认退货")) return;
             JObject body = new JObject
             {
                 ["orderNo"] = _refundOrderNo,

@@ -51,7 +51,6 @@ namespace Telvoro.Pos.App.Forms
                 StartPosition = hasOwner ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen;
                 TopMost = !hasOwner;
                 BackColor = UiKit.Bg;
-                KeyPreview = true;
 
                 int pad = UiKit.Dpi(22);
                 int iconSize = UiKit.Dpi(36);
@@ -86,14 +85,6 @@ namespace Telvoro.Pos.App.Forms
                 Controls.Add(ok);
                 AcceptButton = ok;
                 ClientSize = new Size(contentW, by + bh + pad);
-                // Ctrl+C 复制消息文字（同系统消息框）
-                KeyDown += (s, e) =>
-                {
-                    if (e.Control && e.KeyCode == Keys.C)
-                    {
-                        try { Clipboard.SetText(text); } catch (Exception) { /* 剪贴板被占用 */ }
-                    }
-                };
                 Shown += (s, e) => ok.Focus();
             }
 

@@ -9,7 +9,7 @@ using Telvoro.Pos.Core.App;
 
 namespace Telvoro.Pos.App.Forms
 {
-    /// <summary>下载并安装新版本：带进度下载安装包到临时目录，再静默安装（程序随即退出，装完自动重新打开）。</summary>
+    /// <summary>下载并安装新版本：带进度下载安装包到临时目录，再静默安装（程序随即退出）。</summary>
     internal class UpgradeProgressDialog : Form
     {
         private readonly string _url;
