@@ -79,9 +79,9 @@ namespace Telvoro.Pos.App.Forms
             // Unchecking the enable box disables the inputs and the test button, but not Save, so
             // a disabled setting can still be stored.
             UiKit.BindEnable(_enabled, l1, l2, l3, l4, l5, _vendor, _url, _path, _key, _timeout, test);
-            // Settings are reloaded from the server every time the tab is entered, replacing
-            // unsaved edits.
-            Enter += (s, e) => Load();
+            // Settings are reloaded from the server every time the tab is shown, replacing
+            // unsaved edits; a dialog closing over it does not reload.
+            VisibleChanged += (s, e) => { if (Visible) Load(); };
         }
 
         private void UpdateVendorTip()

@@ -83,9 +83,9 @@ namespace Telvoro.Pos.App.Forms
             Resize += (s, e) => relayout();
             relayout();
 
-            // The data is reloaded each time the tab is entered, which discards added, edited or
-            // deleted printers that were not saved.
-            Enter += (s, e) => Load();
+            // The data is reloaded each time the tab is shown, which discards added, edited or
+            // deleted printers that were not saved; a dialog closing over it does not reload.
+            VisibleChanged += (s, e) => { if (Visible) Load(); };
         }
 
         private void Load()

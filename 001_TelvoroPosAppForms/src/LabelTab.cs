@@ -148,10 +148,10 @@ namespace Telvoro.Pos.App.Forms
             // 零售模式下隐藏杯贴（零售没有杯贴功能）
             _cupControls.AddRange(new Control[] { _l4, _cupEnabled, _l5, _cupMode, _l6, _cupOut, _l7, _cupFormat, _testCup, _l8, _cupScopeBtn, _cupScope });
             ApplyIndustry();
-            // Every time the tab is entered, all fields and formats are reloaded from the service.
+            // Every time the tab is shown, all fields and formats are reloaded from the service.
             // Edits not yet saved with the save button are discarded when the user leaves the tab
-            // and comes back.
-            Enter += (s, e) => { Load(); Relayout(); };
+            // and comes back; a dialog closing over it does not reload.
+            VisibleChanged += (s, e) => { if (Visible) { Load(); Relayout(); } };
             Resize += (s, e) => Relayout();
         }
 
@@ -162,7 +162,7 @@ namespace Telvoro.Pos.App.Forms
             foreach (var c in _cupControls) c.Visible = !retail;
             _cupTip.Visible = retail;
             // When this is called from the constructor, the tab usually has no size yet, so
-            // Relayout returns early and the Enter/Resize handlers do the real layout.
+            // Relayout returns early and the VisibleChanged/Resize handlers do the real layout.
             Relayout();
         }
 

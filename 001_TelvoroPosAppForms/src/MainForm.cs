@@ -26,6 +26,9 @@ namespace Telvoro.Pos.App.Forms
         /// <summary>业态：food 快餐 / retail 零售；未选时为 null（收银台按快餐处理）。</summary>
         public string Industry { get; private set; }
 
+        /// <summary>窗口经「退出登录」关闭（Program 随后重新显示登录窗口）。</summary>
+        public bool LoggedOut { get; private set; }
+
         public MainForm(AppHost host, ApiClient api, Session session)
         {
             _host = host;
@@ -34,6 +37,8 @@ namespace Telvoro.Pos.App.Forms
             _prefs = new UiPrefs(host.DataDir);
             _prefs.Load();
             Industry = _prefs.Industry;
+            // Asked before the pages are built, since they read the business type once when built.
+            AskIndustryOnce();
 
             Text = "轻蝶POS - " + session.Username;
             Font = UiKit.FontNormal;
@@ -60,7 +65,7 @@ namespace Telvoro.Pos.App.Forms
             _pwdBtn = UiKit.Button("修改密码", 86, 32, UiKit.FontSmall);
             _pwdBtn.Click += (s, e) => { using (var dlg = new ChangePasswordDialog(_api, _session.Username)) dlg.ShowDialog(this); };
             _logoutBtn = UiKit.DangerOutlineButton("退出登录", 86, 32, UiKit.FontSmall);
-            _logoutBtn.Click += (s, e) => { if (UiKit.Confirm(this, "确定退出登录？", "退出登录")) Close(); };
+            _logoutBtn.Click += (s, e) => { if (UiKit.Confirm(this, "确定退出登录？", "退出登录")) { LoggedOut = true; Close(); } };
             _top.Controls.AddRange(new Control[] { brand, mode, user, _miniBtn, _pwdBtn, _logoutBtn });
             _top.SizeChanged += (s, e) => LayoutTop();
 
@@ -94,7 +99,6 @@ namespace Telvoro.Pos.App.Forms
 
             Shown += (s, e) =>
             {
-                AskIndustryOnce();
                 ShowPage(_pos != null ? (PageBase)_pos : _pages[0]);
                 BeginInvoke(new Action(Prewarm));
             };
@@ -132,7 +136,7 @@ namespace Telvoro.Pos.App.Forms
             string picked;
             using (var dlg = new IndustryDialog(null))
             {
-                dlg.ShowDialog(this);
+                dlg.ShowDialog();
                 picked = dlg.Selected;
             }
             // Selected stays null only when the application is exiting.

@@ -837,7 +837,7 @@ namespace Telvoro.Pos.App.Forms {
             using (var pick = new RefundPickDialog(_api)) {
                 if (pick.ShowDialog(this) != DialogResult.OK) return;
                 if (pick.OrderMode) {
-                    using (var dlg = new RefundDialog(_api, pick.OrderNo)) dlg.ShowDialog(this);
+                    using (var dlg = new RefundDialog(_api, pick.OrderNo)) if (!dlg.IsDisposed) dlg.ShowDialog(this);
                     return;
                 }
                 using (var orderless = new OrderlessRefundDialog(_api)) orderless.ShowDialog(this);

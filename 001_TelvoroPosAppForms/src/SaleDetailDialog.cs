@@ -188,8 +188,8 @@ namespace Telvoro.Pos.App.Forms
       try
       {
         var r = _api.Get("/api/sale/detail?orderNo=" + Uri.EscapeDataString(_orderNo));
-        // Closing from inside the constructor path means the caller's ShowDialog may return at
-        // once when loading fails.
+        // Closing from inside the constructor disposes the dialog when loading fails; callers
+        // check IsDisposed before showing it.
         if (!r.Ok) { UiKit.Error(this, r.Message.Length > 0 ? r.Message : "加载单据失败", "错误"); Close(); return; }
         if (!(r.Data is Newtonsoft.Json.Linq.JObject po)) { UiKit.Error(this, "单据数据无效", "错误"); Close(); return; }
         double total = SaleFlowPageImpl.Num(po["total"]), payable = SaleFlowPageImpl.Num(po["payable"]);
@@ -245,7 +245,9 @@ namespace Telvoro.Pos.App.Forms
     /// <summary>勾复选框会自动把退货数量拉满到可退数。</summary>
     private void OnCellChanged(object sender, DataGridViewCellEventArgs e)
     {
-      if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
+      // The estimate column is written by UpdateEstimate itself; some runtimes raise this event on
+      // every write, so reacting to it would recurse without end.
+      if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.ColumnIndex == 7) return;
       var row = _grid.Rows[e.RowIndex];
       if (!(row.Tag is Newtonsoft.Json.Linq.JObject it)) return;
       // Only ticking a row fills the quantity to the refundable maximum. Unticking leaves the

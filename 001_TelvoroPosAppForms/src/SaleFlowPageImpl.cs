@@ -30,6 +30,7 @@ namespace Telvoro.Pos.App.Forms
         private readonly Button _qWeek;
         private readonly Button _query;
         private readonly Button _detail;
+        private readonly Button _ereceipt;
         private readonly Button _reprint;
         private readonly Button _refund;
         private readonly Button _refundNoOrder;
@@ -85,6 +86,8 @@ namespace Telvoro.Pos.App.Forms
             _query.Click += (s, e) => LoadFlow();
             _detail = UiKit.Button("查看明细", 88, 32, null);
             _detail.Click += (s, e) => OpenDetail();
+            _ereceipt = UiKit.Button("电子结账单", 100, 32, null);
+            _ereceipt.Click += (s, e) => OpenEReceipt();
             _reprint = UiKit.Button("补打小票", 88, 32, null);
             _reprint.Click += (s, e) => Reprint();
             _refund = UiKit.DangerOutlineButton("退 货", 84, 32, null);
@@ -103,7 +106,7 @@ namespace Telvoro.Pos.App.Forms
                 _lFrom, _from, _lTo, _to,
                 _qToday, _qYesterday, _qWeek, _lKw, _kw, _query,
                 _sepActions,
-                _detail, _reprint, _refund, _refundNoOrder
+                _detail, _ereceipt, _reprint, _refund, _refundNoOrder
             });
             // 宽度变化重排；Paint 时宽度与上次布局不一致也重排
             _toolbar.SizeChanged += (s, e) => LayoutToolbar();
@@ -216,7 +219,7 @@ namespace Telvoro.Pos.App.Forms
                 _to.Width = dateW;
                 SetSize(_qToday, 52, 30); SetSize(_qYesterday, 52, 30); SetSize(_qWeek, 58, 30);
                 SetSize(_query, 84, 32);
-                SetSize(_detail, 88, 32); SetSize(_reprint, 88, 32); SetSize(_refund, 84, 32); SetSize(_refundNoOrder, 96, 32);
+                SetSize(_detail, 88, 32); SetSize(_ereceipt, 100, 32); SetSize(_reprint, 88, 32); SetSize(_refund, 84, 32); SetSize(_refundNoOrder, 96, 32);
 
                 // Pick the layout by width. Both thresholds include a 20px tolerance, so a width
                 // just over the exact need still drops to the next layout.
@@ -320,6 +323,7 @@ namespace Telvoro.Pos.App.Forms
                 _sepActions.Location = new Point(right, y + UiKit.Dpi(6));
             }
             right = PlaceRight(_reprint, right, y, rowH);
+            right = PlaceRight(_ereceipt, right, y, rowH);
             PlaceRight(_detail, right, y, rowH);
             // Return the left edge of the leftmost visible button, so single-line mode knows where
             // the keyword box must stop. With no buttons visible, the full width is returned.
@@ -381,6 +385,7 @@ namespace Telvoro.Pos.App.Forms
             int u = UiKit.Dpi(8);
             int w = 0;
             if (_detail.Visible) w += _detail.Width + u;
+            w += _ereceipt.Width + u;
             if (_reprint.Visible) w += _reprint.Width + u;
             // Divider width plus its gap, counted only when the divider is shown. This must stay
             // in step with PlaceActionGroup.
@@ -689,7 +694,7 @@ namespace Telvoro.Pos.App.Forms
             }
             using (RefundDialog dlg = new RefundDialog(_api, orderNo))
             {
-                if (dlg.ShowDialog(this) == DialogResult.OK)
+                if (!dlg.IsDisposed && dlg.ShowDialog(this) == DialogResult.OK)
                 {
                     // Reload only when the dialog returns OK, so the refunded status and the
                     // totals are refreshed.

@@ -596,7 +596,7 @@ namespace Telvoro.Pos.App.Forms
             int y = 24;
             var pn = UiKit.Label("小票打印机", UiKit.FontNormal); pn.Location = new Point(28, y + 4);
             _printerName = EditableCombo(150, y, 260);
-            var portTip = UiKit.Label("本机打印机队列或端口（COM/LPT/USB）；留空则不打印",
+            var portTip = UiKit.Label("本机打印机队列或端口（COM/LPT/USB）；留空则用系统默认打印机",
                 UiKit.FontSmall, UiKit.TextSub); portTip.Location = new Point(430, y + 6);
             y += 48;
             var cs = UiKit.Label("打印编码", UiKit.FontNormal); cs.Location = new Point(28, y + 4);
@@ -1686,7 +1686,9 @@ namespace Telvoro.Pos.App.Forms
                 // gets the parsed JSON inline, because it cannot see this machine's files.
                 if (ApiIsLocal)
                 {
-                    ApiResult r = _api.Post("/api/backup/restore-file", new JObject { ["path"] = latest });
+                    string pwd = PasswordBox.Ask(this, "恢复自动备份", "请输入当前登录密码以验证身份：");
+                    if (pwd == null) return;
+                    ApiResult r = _api.Post("/api/backup/restore-file", new JObject { ["path"] = latest, ["currentPassword"] = pwd });
                     if (!r.Ok) { UiKit.Error(this, r.Message, "错误"); return; }
                 }
                 else
@@ -1760,6 +1762,8 @@ namespace Telvoro.Pos.App.Forms
                     Cursor = Cursors.WaitCursor;
                     if (ApiIsLocal)
                     {
+                        string pwd = PasswordBox.Ask(this, "导入恢复", "请输入当前登录密码以验证身份：");
+                        if (pwd == null) return;
                         // 所选备份先拷进数据目录，再按文件路径恢复
                         string incomingDir = Path.Combine(Host.DataDir, "auto_backup");
                         Directory.CreateDirectory(incomingDir);
@@ -1767,7 +1771,7 @@ namespace Telvoro.Pos.App.Forms
                         File.Copy(dlg.FileName, incomingPath, true);
                         try
                         {
-                            ApiResult r1 = _api.Post("/api/backup/restore-file", new JObject { ["path"] = incomingPath });
+                            ApiResult r1 = _api.Post("/api/backup/restore-file", new JObject { ["path"] = incomingPath, ["currentPassword"] = pwd });
                             if (!r1.Ok) { UiKit.Error(this, r1.Message, "错误"); return; }
                         }
                         finally

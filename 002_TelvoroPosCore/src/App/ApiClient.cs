@@ -207,7 +207,8 @@ namespace Telvoro.Pos.Core.App
             JObject o;
             try
             {
-                o = JObject.Parse(text);
+                // The server's date strings are kept as they are, not turned into DateTime values.
+                o = JObject.Load(new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None });
             }
             catch (JsonException)
             {

@@ -256,7 +256,7 @@ namespace Telvoro.Pos.Core.Http
                 {
                     continue;
                 }
-                // 注意：printer_name 为空串是有效值（=不打印）——不做「空则 400」
+                // 注意：printer_name 为空串是有效值（=跟随系统默认）——不做「空则 400」
                 string value = (req.BodyString(key, "") ?? "").Trim();
                 if ("kitchen_printers".Equals(key) && value.Length > 0)
                 {

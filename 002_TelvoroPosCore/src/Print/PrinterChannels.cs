@@ -12,7 +12,7 @@ namespace Telvoro.Pos.Core.Print
     /// <summary>
     /// 缺省打印通道：按设置里的打印机名选择出口——
     /// ip[:端口] → 网口 RAW；COMn → 串口；LPTn/USBn、设备或文件路径 → 直接写入；其余按系统打印队列 RAW 出票
-    /// （Windows 走 winspool，其它系统走 CUPS 的 lp -o raw）。
+    /// （Windows 走 winspool，其它系统走 CUPS 的 lp -o raw）；名字留空 → 系统默认打印队列。
     /// </summary>
     internal static class PrinterChannels
     {
@@ -97,7 +97,7 @@ namespace Telvoro.Pos.Core.Print
 
             private void SendLp(byte[] data)
             {
-                ProcessStartInfo psi = new ProcessStartInfo("lp", "-d \"" + _queue.Replace("\"", "") + "\" -o raw")
+                ProcessStartInfo psi = new ProcessStartInfo("lp", (_queue.Length > 0 ? "-d \"" + _queue.Replace("\"", "") + "\" " : "") + "-o raw")
                 {
                     UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true
                 };
@@ -118,19 +118,21 @@ namespace Telvoro.Pos.Core.Print
             private void SendWinspool(byte[] data)
             {
                 IntPtr h;
-                if (!OpenPrinter(_queue, out h, IntPtr.Zero))
-                    throw new IOException("打开打印机失败：" + _queue + "（错误 " + Marshal.GetLastWin32Error() + "）");
+                // A blank name is the default printer, which PrinterSettings names.
+                string queue = _queue.Length > 0 ? _queue : new System.Drawing.Printing.PrinterSettings().PrinterName;
+                if (!OpenPrinter(queue, out h, IntPtr.Zero))
+                    throw new IOException("打开打印机失败：" + queue + "（错误 " + Marshal.GetLastWin32Error() + "）");
                 try
                 {
                     DOC_INFO_1 doc = new DOC_INFO_1 { pDocName = "TelvoroPos", pDataType = "RAW" };
-                    if (!StartDocPrinter(h, 1, doc)) throw new IOException("打印机拒绝任务：" + _queue + "（错误 " + Marshal.GetLastWin32Error() + "）");
+                    if (!StartDocPrinter(h, 1, doc)) throw new IOException("打印机拒绝任务：" + queue + "（错误 " + Marshal.GetLastWin32Error() + "）");
                     try
                     {
                         StartPagePrinter(h);
                         int written;
                         bool ok = WritePrinter(h, data, data.Length, out written);
                         EndPagePrinter(h);
-                        if (!ok || written != data.Length) throw new IOException("写入打印机失败：" + _queue + "（错误 " + Marshal.GetLastWin32Error() + "）");
+                        if (!ok || written != data.Length) throw new IOException("写入打印机失败：" + queue + "（错误 " + Marshal.GetLastWin32Error() + "）");
                     }
                     finally { EndDocPrinter(h); }
                 }

@@ -9,12 +9,11 @@ namespace Telvoro.Pos.Core.Print
     /// <summary>
     /// 打印服务：小票 / 交班单 / 充值单、钱箱、标签、杯贴与厨打的出票实现（由 PrintBootstrap 接到各出口）。
     /// 配置经查询函数实时读取（printer_name、printer_label、label_*、cup_sticker、kitchen_printers），
-    /// 打印机名经通道工厂变成通道；小票打印机名留空则不打印。
+    /// 打印机名经通道工厂变成通道；小票打印机名留空则跟随系统默认打印机。
     /// </summary>
     public sealed class PrinterService
     {
         private const string NoLabelPrinter = "未配置标签打印机（请在「系统设置→标签打印」选择打印机）";
-        private const string NoReceiptPrinter = "未设置小票打印机（请在「系统设置→打印设置」选择打印机）";
 
         private readonly Func<string, string> _config;
         private readonly Func<string, string> _categoryOf;
@@ -45,26 +44,22 @@ namespace Telvoro.Pos.Core.Print
 
         // ---- 小票机 ----
 
-        /// <summary>打印一张单据（按内容分交班单 / 充值单 / 销售小票），返回发出的字节数；打印机名留空则不打印返回 0。</summary>
+        /// <summary>打印一张单据（按内容分交班单 / 充值单 / 销售小票），返回发出的字节数；打印机名留空则出到系统默认打印机。</summary>
         internal int PrintReceipt(JObject r)
         {
-            string name = Cfg("printer_name");
-            if (name.Length == 0) return 0;
-            return Send(name, PrinterCodec.Encode(Render(r), _charset));
+            return Send(Cfg("printer_name"), PrinterCodec.Encode(Render(r), _charset));
         }
 
-        /// <summary>设置页"测试打印"：同步打印；未设打印机时报错给用户。</summary>
+        /// <summary>设置页"测试打印"：同步打印，出错时报给用户。</summary>
         internal int TestPrint(JObject r)
         {
-            if (Cfg("printer_name").Length == 0) throw new InvalidOperationException(NoReceiptPrinter);
             return PrintReceipt(r);
         }
 
         internal void OpenDrawer()
         {
-            string name = Cfg("printer_name");
             // The drawer pulse is binary and goes out as is, never through the codec.
-            if (name.Length > 0) Send(name, EscPos.Drawer());
+            Send(Cfg("printer_name"), EscPos.Drawer());
         }
 
         /// <summary>交班单带 saleCount/payRows/date；充值单带 balance 而无 orderNo；其余为销售小票。</summary>
@@ -166,7 +161,6 @@ namespace Telvoro.Pos.Core.Print
             if ("receipt".Equals(EscPos.Str(cfg, "out"), StringComparison.OrdinalIgnoreCase))
             {
                 string name = Cfg("printer_name");
-                if (name.Length == 0) return NoReceiptPrinter;
                 foreach (JObject s in stickers) Send(name, PrinterCodec.Encode(EscPos.CupSticker(s), _charset));
                 return null;
             }

@@ -71,15 +71,26 @@ namespace Telvoro.Pos.App
 
             try
             {
-                LoginForm login = new LoginForm(host);
-                if (login.ShowDialog() != DialogResult.OK) return;
-                Application.Run(new MainForm(host, login.Api, login.SessionRef));
+                LoginAndRun(host);
             }
             finally
             {
                 // The host is disposed even if login is cancelled or the main form throws.
                 host.Dispose();
             }
+        }
+
+        /// <summary>登录后打开主窗口；「退出登录」后回到登录窗口，取消登录或关闭主窗口即结束。</summary>
+        internal static void LoginAndRun(AppHost host)
+        {
+            MainForm main;
+            do
+            {
+                LoginForm login = new LoginForm(host);
+                if (login.ShowDialog() != DialogResult.OK) return;
+                main = new MainForm(host, login.Api, login.SessionRef);
+                Application.Run(main);
+            } while (main.LoggedOut);
         }
 
         /// <summary>核心能力变更后重启自身（系统设置的「保存并重启」操作）。</summary>
