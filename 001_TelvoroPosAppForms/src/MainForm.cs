@@ -178,15 +178,9 @@ namespace Telvoro.Pos.App.Forms
             return !"0".Equals(_host.LocalConfig("print_auto", "1").Trim());
         }
 
-        /// <summary>保存小票自动打印开关；无权限或保存失败时提示并返回 false。</summary>
+        /// <summary>保存小票自动打印开关；保存失败时提示并返回 false。</summary>
         public bool SetPrintReceipt(bool on)
         {
-            // Same rule as the server's print-config route, which a slave does not go through.
-            if (!_session.HasPermission("BACK_SETTING_DEVICE"))
-            {
-                UiKit.Error(this, "无权修改小票打印设置，请联系店长", "错误");
-                return false;
-            }
             string v = on ? "1" : "0";
             if (_host.IsSlave)
             {

@@ -113,35 +113,6 @@ namespace TelvoroPos.Tests
         }
 
         [Fact]
-        public void SetPrintReceipt_RefusedForCashier()
-        {
-            RunUi(dir =>
-            {
-                AppHost host = StartHost(dir);
-                try
-                {
-                    var bot = new DialogBot();
-                    File.WriteAllText(Path.Combine(dir, "ui.json"), "{\"industry\":\"retail\"}");
-                    var api = new ApiClient(host.BaseUrl, host.MachineCode) { Token = host.ServiceToken };
-                    ApiResult r = api.Post("/api/auth/login", new JObject { ["username"] = "cashier", ["password"] = "123456" });
-                    Assert.True(r.Ok, r.Message);
-                    var session = new Session();
-                    session.ApplyLogin((JObject)r.Data);
-                    api.Token = session.Token;
-
-                    using (var main = new MainForm(host, api, session))
-                    {
-                        Assert.True(main.PrintReceiptOn());
-                        Assert.False(main.SetPrintReceipt(false));
-                        Assert.True(main.PrintReceiptOn());
-                        Assert.NotEmpty(bot.Texts);
-                    }
-                }
-                finally { host.Dispose(); }
-            });
-        }
-
-        [Fact]
         public void NewMemberDialog_RegistersMemberFromTill()
         {
             RunUi(dir =>

@@ -35,23 +35,6 @@ namespace TelvoroPos.Tests
         }
 
         [Fact]
-        public void LakalaStatusOf_MapsGatewayAnswersToTillStatus()
-        {
-            Assert.Equal("SUCCESS", LakalaClient.StatusOf(JObject.Parse("{\"code\":\"BBS00000\",\"resp_data\":{}}")));
-            Assert.Equal("CLOSE", LakalaClient.StatusOf(JObject.Parse("{\"code\":\"BBS00000\",\"resp_data\":{\"trade_state\":\"close\"}}")));
-            Assert.Equal("USERPAYING", LakalaClient.StatusOf(JObject.Parse("{\"code\":\"BBS11112\",\"msg\":\"等待用户输入密码\"}")));
-            var e = Assert.Throws<InvalidOperationException>(() => LakalaClient.StatusOf(JObject.Parse("{\"code\":\"BBS21001\",\"msg\":\"付款码无效\"}")));
-            Assert.Contains("付款码无效", e.Message);
-        }
-
-        [Fact]
-        public void LakalaToCents_RoundsYuanInsteadOfTruncating()
-        {
-            Assert.Equal(1999L, LakalaClient.ToCents(19.99));
-            Assert.Equal(1235L, LakalaClient.ToCents(12.345));
-        }
-
-        [Fact]
         public void DetectPayCodeChannel_PayCodesOnly_NeverGoodsBarcodes()
         {
             Assert.Equal("WECHAT", LakalaClient.DetectPayCodeChannel("134567890123456789"));

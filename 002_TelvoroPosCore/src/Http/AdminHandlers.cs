@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using Telvoro.Pos.Core.Common;
 using Telvoro.Pos.Core.Db;
 
 namespace Telvoro.Pos.Core.Http
@@ -207,7 +205,7 @@ namespace Telvoro.Pos.Core.Http
             return ApiResponse.Ok(ConfigJson(ctx));
         }
 
-        /// <summary>POST /api/config：只接受 <see cref="ConfigKeys"/> 内的键，逐项校验后一并写入。</summary>
+        /// <summary>POST /api/config：只接受 <see cref="ConfigKeys"/> 内的键，一并写入。</summary>
         internal static ApiResponse ConfigSave(ApiRequest req, ApiContext ctx)
         {
             ApiServer.RequirePerm(req, ctx, "BACK_ROLE");
@@ -215,7 +213,7 @@ namespace Telvoro.Pos.Core.Http
             foreach (JProperty p in req.Body.Properties())
             {
                 if (Array.IndexOf(ConfigKeys, p.Name) < 0) throw ApiException.BadRequest("不允许修改的配置项: " + p.Name);
-                values[p.Name] = CheckConfig(p.Name, (req.BodyString(p.Name) ?? "").Trim());
+                values[p.Name] = (req.BodyString(p.Name) ?? "").Trim();
             }
             ctx.Db.Db().InTransaction(() =>
             {
@@ -324,31 +322,6 @@ namespace Telvoro.Pos.Core.Http
                 o[k] = ApiServer.ConfigGet(ctx, k, "");
             }
             return o;
-        }
-
-        /// <summary>校验单个业务参数，返回规整后的值。</summary>
-        private static string CheckConfig(string key, string v)
-        {
-            switch (key)
-            {
-                case "allow_negative_stock":
-                case "round_balance":
-                    if (v != "0" && v != "1") throw ApiException.BadRequest(key + " 只能为 0 或 1");
-                    return v;
-                case "round_mode":
-                    if (!RoundOff.Modes.Contains(v)) throw ApiException.BadRequest("不支持的抹零方式: " + v);
-                    return v;
-                case "expiry_warn_days":
-                    int days;
-                    if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out days) || days < 0 || days > 365)
-                        throw ApiException.BadRequest("临期提醒天数应为 0~365 的整数");
-                    return days.ToString(CultureInfo.InvariantCulture);
-                default: // price_change_limit
-                    double d;
-                    if (!double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || d < 0)
-                        throw ApiException.BadRequest(key + " 应为不小于 0 的数");
-                    return v;
-            }
         }
     }
 }

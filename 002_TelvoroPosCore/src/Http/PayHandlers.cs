@@ -48,7 +48,7 @@ namespace Telvoro.Pos.Core.Http
             if (amount < 0.005) throw ApiException.BadRequest("收款金额必须大于 0");
             if (authCode.Length == 0) throw ApiException.BadRequest("付款码不能为空");
             string orderId = NewOrderId("LK");
-            string status = Call(() => BuildLakala(ctx).AuthCodePay(orderId, LakalaClient.ToCents(amount), authCode,
+            string status = Call(() => BuildLakala(ctx).AuthCodePay(orderId, (long)Math.Round(amount * 100, MidpointRounding.AwayFromZero), authCode,
                 req.BodyString("goodsName", "POS收银")));
             JObject data = new JObject();
             data["orderId"] = orderId;

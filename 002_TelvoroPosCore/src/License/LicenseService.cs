@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Telvoro.Pos.Core.Pay;
 
 namespace Telvoro.Pos.Core.License
 {
@@ -312,41 +313,16 @@ namespace Telvoro.Pos.Core.License
         {
             byte[] der = Convert.FromBase64String(b64);
             int p = 0;
-            Header(der, ref p, 0x30);                 // SubjectPublicKeyInfo
-            int algorithm = Header(der, ref p, 0x30); // AlgorithmIdentifier（rsaEncryption），跳过
+            RsaPem.Read(der, ref p, 0x30);                 // SubjectPublicKeyInfo
+            int algorithm = RsaPem.Read(der, ref p, 0x30); // AlgorithmIdentifier（rsaEncryption），跳过
             p += algorithm;
-            Header(der, ref p, 0x03);                 // BIT STRING
-            p++;                                      // 未用位数
-            Header(der, ref p, 0x30);                 // RSAPublicKey
+            RsaPem.Read(der, ref p, 0x03);                 // BIT STRING
+            p++;                                           // 未用位数
+            RsaPem.Read(der, ref p, 0x30);                 // RSAPublicKey
             RSAParameters k = new RSAParameters();
-            k.Modulus = Integer(der, ref p);
-            k.Exponent = Integer(der, ref p);
+            k.Modulus = RsaPem.Int(der, ref p);
+            k.Exponent = RsaPem.Int(der, ref p);
             return k;
-        }
-
-        /// <summary>读一个 DER 头（标签须为 tag），返回内容长度。</summary>
-        private static int Header(byte[] der, ref int p, byte tag)
-        {
-            if (der[p++] != tag) throw new FormatException("公钥格式不正确");
-            int len = der[p++];
-            if (len > 0x80)
-            {
-                int n = len & 0x7F;
-                len = 0;
-                while (n-- > 0) len = (len << 8) | der[p++];
-            }
-            return len;
-        }
-
-        private static byte[] Integer(byte[] der, ref int p)
-        {
-            int len = Header(der, ref p, 0x02);
-            int start = p;
-            p += len;
-            while (len > 1 && der[start] == 0) { start++; len--; }   // 去掉符号位补的 0
-            byte[] v = new byte[len];
-            Array.Copy(der, start, v, 0, len);
-            return v;
         }
     }
 }

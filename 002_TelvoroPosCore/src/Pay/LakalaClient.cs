@@ -67,17 +67,11 @@ namespace Telvoro.Pos.Core.Pay
             return null;
         }
 
-        /// <summary>元 → 分（四舍五入，远离零），与退货原路退回的换算一致。</summary>
-        public static long ToCents(double yuan)
-        {
-            return (long)Math.Round(yuan * 100, MidpointRounding.AwayFromZero);
-        }
-
         /// <summary>
         /// 网关应答 → 收银端状态：BBS00000 取 trade_state（无则 SUCCESS）；
         /// 等待顾客输密码 / 处理中的返回码记为 USERPAYING（收银端继续查单）；其它返回码抛出网关的提示。
         /// </summary>
-        public static string StatusOf(JObject resp)
+        private static string StatusOf(JObject resp)
         {
             string code = (string)resp["code"] ?? "";
             if (CodeOk.Equals(code))

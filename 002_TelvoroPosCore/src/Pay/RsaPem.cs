@@ -6,7 +6,7 @@ namespace Telvoro.Pos.Core.Pay
 {
     /// <summary>
     /// PKCS#8 PEM 私钥（-----BEGIN PRIVATE KEY-----）读取与 SHA256withRSA 签名；
-    /// 拉卡拉、易宝与微信支付电子小票上传共用。
+    /// 拉卡拉、易宝与微信支付电子小票上传共用；DER 读取（<see cref="Read"/>、<see cref="Int"/>）也供授权公钥解析用。
     /// </summary>
     internal static class RsaPem
     {
@@ -64,7 +64,7 @@ namespace Telvoro.Pos.Core.Pay
         }
 
         /// <summary>读一个 TLV 头，返回内容长度，pos 停在内容起点。</summary>
-        private static int Read(byte[] der, ref int pos, byte tag)
+        internal static int Read(byte[] der, ref int pos, byte tag)
         {
             if (der[pos++] != tag) throw new FormatException("DER 标签不符");
             int len = der[pos++];
@@ -84,7 +84,7 @@ namespace Telvoro.Pos.Core.Pay
         }
 
         /// <summary>读 INTEGER，去掉符号位补的前导 0。</summary>
-        private static byte[] Int(byte[] der, ref int pos)
+        internal static byte[] Int(byte[] der, ref int pos)
         {
             int len = Read(der, ref pos, 0x02);
             int start = pos;
