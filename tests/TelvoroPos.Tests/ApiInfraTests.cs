@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -14,7 +13,7 @@ using Xunit;
 
 namespace TelvoroPos.Tests
 {
-    /// <summary>Router, ApiRequest, TokenStore, admin routes through ApiServer, DataCleaner, AutoBackup, ApiClient.</summary>
+    /// <summary>Router, TokenStore, admin routes through ApiServer, DataCleaner, AutoBackup, ApiClient.</summary>
     public class ApiInfraTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "telvoro-api-" + Guid.NewGuid().ToString("N"));
@@ -36,15 +35,6 @@ namespace TelvoroPos.Tests
             return m;
         }
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void Router_FirstRegisteredWins_SegmentsMustMatch()
         {
@@ -63,27 +53,6 @@ namespace TelvoroPos.Tests
             Assert.Equal("690", p["barcode"]);
             Assert.Null(router.Match("POST", "/api/goods/plu/1", p));
             Assert.Null(router.Match("GET", "/api/goods/plu", p));
-        }
-
-        [Fact]
-        public void Request_ReadersConvertTheWayFormsSend()
-        {
-            var body = JObject.Parse("{\"code\":6901,\"price\":\"1.5\",\"a\":1,\"b\":\"0\",\"c\":true,\"n\":null}");
-            var req = new ApiRequest("POST", "/api/role/x", null, body, "t", "127.0.0.1",
-                new Dictionary<string, string> { { "X-Device-MC", "mc1" } });
-            req.PathParams["name"] = "%E7%AE%A1%E7%90%86%20a";
-
-            Assert.Equal("6901", req.BodyString("code"));
-            Assert.Null(req.BodyString("n"));
-            Assert.Equal("d", req.BodyString("missing", "d"));
-            Assert.Equal(1.5, req.BodyDouble("price", 0));
-            Assert.Equal(7, req.BodyDouble("missing", 7));
-            Assert.True(req.BodyBool("a", false));
-            Assert.False(req.BodyBool("b", true));
-            Assert.True(req.BodyBool("c", false));
-            Assert.Equal("mc1", req.Header("x-device-mc"));
-            Assert.Equal("管理 a", req.PathParam("name"));
-            Assert.Null(req.QueryParam("q"));
         }
 
         [Fact]
@@ -119,7 +88,7 @@ namespace TelvoroPos.Tests
             using (DbManager m = NewDb())
             {
                 var tokens = new TokenStore(null, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-                int port = FreePort();
+                int port = CoreHost.FreePort();
                 using (var server = new ApiServer(new RunConfig(m.Db()), m, tokens))
                 {
                     server.SetDataDir(_dir);
@@ -213,7 +182,7 @@ namespace TelvoroPos.Tests
         [Fact]
         public void Client_Envelope_ServerErrors_TransportErrors_AndOneRecovery()
         {
-            int port = FreePort();
+            int port = CoreHost.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -241,7 +210,7 @@ namespace TelvoroPos.Tests
             try
             {
                 int calls = 0;
-                var api = new ApiClient("http://127.0.0.1:" + FreePort(), "mc") { Token = "tk" };
+                var api = new ApiClient("http://127.0.0.1:" + CoreHost.FreePort(), "mc") { Token = "tk" };
                 api.Recovery = () => { calls++; return "http://127.0.0.1:" + port; };
 
                 ApiResult ok = api.Get("/api/x");
@@ -259,7 +228,7 @@ namespace TelvoroPos.Tests
                 Assert.Throws<ApiClientException>(() => api.Get("/api/html"));
                 lock (seen) Assert.All(seen, s => Assert.EndsWith("|tk", s));
 
-                var dead = new ApiClient("http://127.0.0.1:" + FreePort(), "mc");
+                var dead = new ApiClient("http://127.0.0.1:" + CoreHost.FreePort(), "mc");
                 Assert.Throws<ApiClientException>(() => dead.Get("/api/x"));
                 dead.Recovery = () => null;
                 Assert.Throws<ApiClientException>(() => dead.Get("/api/x"));

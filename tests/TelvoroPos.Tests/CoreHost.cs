@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Telvoro.Pos.Core.App;
 using Telvoro.Pos.Core.Print;
@@ -73,6 +75,43 @@ namespace TelvoroPos.Tests
         {
             Host.Dispose();
             try { Directory.Delete(Dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+
+        /// <summary>A python stand-in from stubs/NAME/ (python3, 127.0.0.1, free port); its request log is kept; killed on Dispose.</summary>
+        public sealed class StandIn : IDisposable
+        {
+            private readonly Process _p;
+            private readonly StringBuilder _log = new StringBuilder();
+            public readonly string Url;
+
+            public StandIn(string name, string file, string args = "")
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory, script = null;
+                while (dir != null && script == null)
+                {
+                    string p = Path.Combine(dir, "stubs", name, file);
+                    if (File.Exists(p)) script = p;
+                    dir = Path.GetDirectoryName(dir);
+                }
+                Assert.NotNull(script);
+                _p = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port 0 " + args)
+                {
+                    UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+                });
+                _p.ErrorDataReceived += (s, e) => { lock (_log) _log.AppendLine(e.Data); };
+                _p.BeginErrorReadLine();
+                string line = _p.StandardOutput.ReadLine() ?? "";
+                Url = line.Substring(line.IndexOf("http://", StringComparison.Ordinal)).Trim();
+            }
+
+            public string Log { get { lock (_log) return _log.ToString(); } }
+
+            public void Dispose()
+            {
+                try { _p.Kill(); } catch (Exception) { }
+                _p.WaitForExit(5000);
+                _p.Dispose();
+            }
         }
 
         private sealed class Capture : IPrinterChannel

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -9,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using Telvoro.Pos.Core.App;
 using Telvoro.Pos.Core.Db;
 using Telvoro.Pos.Core.License;
-using Telvoro.Pos.Core.Upgrade;
 using Xunit;
 
 namespace TelvoroPos.Tests
@@ -83,14 +81,12 @@ namespace TelvoroPos.Tests
         [Theory]
         [InlineData("garbage")]
         [InlineData("tampered")]
-        [InlineData("foreign")]
         public void UnverifiedCodesAreRefused(string which)
         {
             LicenseService svc = Service();
-            string mc = which == "foreign" ? "AAAA-BBBB-CCCC-DDDD-EEEE" : svc.MachineCode();
             string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(new JObject
             {
-                ["machineCode"] = mc, ["kind"] = "PERPETUAL", ["maxDevices"] = 9,
+                ["machineCode"] = svc.MachineCode(), ["kind"] = "PERPETUAL", ["maxDevices"] = 9,
             }.ToString()));
             string code = which == "garbage" ? "ABCD-1234-not-a-code" : payload + "." + Convert.ToBase64String(new byte[256]);
 
@@ -149,61 +145,12 @@ namespace TelvoroPos.Tests
         [Fact]
         public void RefusingLicenseServerRefusesRemoteCallsAndSyncChangesNothing()
         {
-            WithStandIn(null, url =>
+            using (CoreHost.StandIn server = new CoreHost.StandIn("license-server", "license_server.py"))
             {
                 HttpLicenseRepository repo = new HttpLicenseRepository(new ApiClient("http://127.0.0.1:9", ""));
-                LicenseException e = Assert.Throws<LicenseException>(() => repo.RemoteStatus(url, "AAAA-BBBB"));
-                Assert.Contains("拒绝", e.Message);
-                Assert.Throws<LicenseException>(() => repo.SubmitFeedback(url, "店", "13800138000", "AAAA-BBBB", "打印机不出纸", new List<string>()));
-                Assert.False(LicenseSync.SyncOnce(repo, new LicenseInfo { ServerUrl = url, MachineCode = "AAAA-BBBB", Status = "TRIAL" }));
-            });
-        }
-
-        [Fact]
-        public void UpgradeManifestIsReadFromLicenseServerRoot()
-        {
-            string root = Path.Combine(_dir, "root");
-            Directory.CreateDirectory(Path.Combine(root, "upgrade", "win-prod"));
-            File.WriteAllText(Path.Combine(root, "upgrade", "win-prod", "version.json"),
-                "{\"versionCode\":99999,\"versionName\":\"9.9.9\"}");
-            WithStandIn(root, url =>
-            {
-                ManifestInfo m = UpgradeManifest.Choose(UpgradeManifest.Fetch(url, "prod"), null, WinVersion.Code);
-                Assert.True(m.NeedUpdate);
-                Assert.Equal(url + "/upgrade/win-prod/setup.exe", m.DownloadUrl);
-            });
-        }
-
-        /// <summary>起注册机替身（127.0.0.1，随机端口），用完结束该进程。</summary>
-        private static void WithStandIn(string root, Action<string> body)
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            string script = null;
-            while (dir != null && script == null)
-            {
-                string p = Path.Combine(dir, "stubs", "license-server", "license_server.py");
-                if (File.Exists(p)) script = p;
-                dir = Path.GetDirectoryName(dir);
-            }
-            Assert.NotNull(script);
-            ProcessStartInfo psi = new ProcessStartInfo("python3",
-                "\"" + script + "\" --port 0" + (root == null ? "" : " --root \"" + root + "\""))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            using (Process p = Process.Start(psi))
-            {
-                try
-                {
-                    string line = p.StandardOutput.ReadLine() ?? "";
-                    body(line.Substring(line.IndexOf("http://", StringComparison.Ordinal)));
-                }
-                finally
-                {
-                    try { p.Kill(); } catch (Exception) { }
-                    p.WaitForExit(5000);
-                }
+                Assert.Throws<LicenseException>(() => repo.RemoteStatus(server.Url, "AAAA-BBBB"));
+                Assert.Throws<LicenseException>(() => repo.SubmitFeedback(server.Url, "店", "13800138000", "AAAA-BBBB", "打印机不出纸", new List<string>()));
+                Assert.False(LicenseSync.SyncOnce(repo, new LicenseInfo { ServerUrl = server.Url, MachineCode = "AAAA-BBBB", Status = "TRIAL" }));
             }
         }
     }

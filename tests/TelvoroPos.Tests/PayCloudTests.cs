@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -25,7 +24,7 @@ namespace TelvoroPos.Tests
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "tvpos-paycloud-" + Guid.NewGuid().ToString("N"));
         private AppHost _host;
         private ApiClient _api;
-        private StandIn _stub;
+        private CoreHost.StandIn _stub;
 
         public void Dispose()
         {
@@ -59,7 +58,7 @@ namespace TelvoroPos.Tests
         [Fact]
         public void Relay_RegistersTill_AndForwardsCloudRequestToLocalApi()
         {
-            _stub = new StandIn("relay", "relay_server.py");
+            _stub = new CoreHost.StandIn("relay", "relay_server.py");
             StartHost(true);
             _host.SaveLocalConfig("cloud_relay_host", "127.0.0.1");
             _host.SaveLocalConfig("cloud_relay_port", new Uri(_stub.Url).Port.ToString());
@@ -78,7 +77,7 @@ namespace TelvoroPos.Tests
         public void EReceipt_DryRunSendsNothing_UploadReachesStandInWithMatchingSha()
         {
             string store = Path.Combine(_dir, "wx-store");
-            _stub = new StandIn("ereceipt-upload", "ereceipt_upload.py", "--dir \"" + store + "\"");
+            _stub = new CoreHost.StandIn("ereceipt-upload", "ereceipt_upload.py", "--dir \"" + store + "\"");
             StartHost(false);
             foreach (var kv in new[] { "ereceipt_mchid=1900000001", "ereceipt_serial_no=SERIAL1", "ereceipt_public_key_id=PUB_KEY_ID_1" })
                 _host.SaveLocalConfig(kv.Split('=')[0], kv.Split('=')[1]);
@@ -111,7 +110,6 @@ namespace TelvoroPos.Tests
             string orderId = (string)pay["orderId"];
             Assert.NotEqual("SUCCESS", (string)pay["status"]);
             Assert.Equal("DEAL", Query(orderId));
-            Assert.Equal("DEAL", Query(orderId));
 
             Assert.Equal(200, Http("POST", _stub.Url + "/_control/mark-paid", "{\"orderId\":\"" + orderId + "\"}").Item1);
             Assert.Equal("SUCCESS", Query(orderId));
@@ -142,7 +140,7 @@ namespace TelvoroPos.Tests
         {
             _host = AppHost.Start(new AppHostOptions
             {
-                DataDir = _dir, Port = FreePort(), CloudEnabled = cloud, DevicePartsProbe = () => "pay-cloud-test"
+                DataDir = _dir, Port = CoreHost.FreePort(), CloudEnabled = cloud, DevicePartsProbe = () => "pay-cloud-test"
             });
             _api = new ApiClient(_host.BaseUrl, _host.MachineCode) { Token = _host.ServiceToken };
             ApiResult r = _api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" });
@@ -152,7 +150,7 @@ namespace TelvoroPos.Tests
 
         private void StartPayHost()
         {
-            _stub = new StandIn("pay-gateway", "pay_gateway.py");
+            _stub = new CoreHost.StandIn("pay-gateway", "pay_gateway.py");
             StartHost(false);
             _host.SaveLocalConfig("lk_url", _stub.Url);
             _host.SaveLocalConfig("lk_mch_no", "822000000000001");
@@ -239,48 +237,6 @@ namespace TelvoroPos.Tests
                 Thread.Sleep(200);
             }
             return false;
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        /// <summary>A python stand-in from stubs/NAME/ on a free port; killed on Dispose.</summary>
-        private sealed class StandIn : IDisposable
-        {
-            private readonly Process _p;
-
-            public StandIn(string name, string file, string args = "")
-            {
-                string dir = AppDomain.CurrentDomain.BaseDirectory, script = null;
-                while (dir != null && script == null)
-                {
-                    string p = Path.Combine(dir, "stubs", name, file);
-                    if (File.Exists(p)) script = p;
-                    dir = Path.GetDirectoryName(dir);
-                }
-                Assert.NotNull(script);
-                _p = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port 0 " + args)
-                {
-                    UseShellExecute = false, RedirectStandardOutput = true
-                });
-                string line = _p.StandardOutput.ReadLine() ?? "";
-                Url = line.Substring(line.IndexOf("http://", StringComparison.Ordinal));
-            }
-
-            public string Url { get; private set; }
-
-            public void Dispose()
-            {
-                try { _p.Kill(); } catch (Exception) { }
-                _p.WaitForExit(5000);
-                _p.Dispose();
-            }
         }
     }
 }

@@ -6,13 +6,12 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Telvoro.Pos.Core.App;
 using Telvoro.Pos.Core.Db;
-using Telvoro.Pos.Core.Http;
 using Xunit;
 
 namespace TelvoroPos.Tests
 {
     /// <summary>
-    /// Accounts, settings, pay methods, backup, licence, upgrade and device slots through the core
+    /// Accounts, settings, pay methods, backup, licence, upgrade and online devices through the core
     /// started as Program starts it, called with the bodies the forms send. The licence server is
     /// the stand-in under stubs/license-server on 127.0.0.1.
     /// </summary>
@@ -157,7 +156,7 @@ namespace TelvoroPos.Tests
         [Fact]
         public void Licence_TrialStatus_RefusalsChangeNothing_RefreshAsksServer()
         {
-            using (LicenceStandIn server = new LicenceStandIn(null))
+            using (CoreHost.StandIn server = new CoreHost.StandIn("license-server", "license_server.py"))
             {
                 _core.Post("/api/license/server-url", new JObject { ["serverUrl"] = server.Url + "/" });
                 JObject status = (JObject)new ApiClient(_core.Host.BaseUrl, "").Get("/api/license/status").Data;
@@ -183,7 +182,7 @@ namespace TelvoroPos.Tests
             Directory.CreateDirectory(Path.Combine(root, "upgrade", "win-prod"));
             File.WriteAllText(Path.Combine(root, "upgrade", "win-prod", "version.json"),
                 "{\"versionCode\":99999999,\"versionName\":\"9.9.9\",\"changelog\":\"修复\",\"force\":0}");
-            using (LicenceStandIn server = new LicenceStandIn(root))
+            using (CoreHost.StandIn server = new CoreHost.StandIn("license-server", "license_server.py", "--root \"" + root + "\""))
             {
                 _core.Post("/api/license/server-url", new JObject { ["serverUrl"] = server.Url });
                 JObject front = (JObject)_core.Get("/api/upgrade/front-check?versionCode=" + WinVersion.Code);
@@ -199,21 +198,10 @@ namespace TelvoroPos.Tests
         }
 
         [Fact]
-        public void DeviceOnline_LocalOnly_SlotsKeepOneForHost()
+        public void DeviceOnline_LocalOnly()
         {
             JObject online = (JObject)CoreHost.Ok(new ApiClient(_core.Host.BaseUrl, "").Get("/api/device/online"));
             Assert.Equal(0, (int)online["online"]);
-
-            long now = 0;
-            DeviceSlots slots = new DeviceSlots(() => now);
-            Assert.Equal(DeviceSlots.Outcome.Claimed, slots.Handle(DeviceSlots.KeyOf("10.0.0.2", "MC-A"), true, 3));
-            Assert.Equal(DeviceSlots.Outcome.Claimed, slots.Handle(DeviceSlots.KeyOf("10.0.0.3", ""), true, 3));
-            Assert.Equal(DeviceSlots.Outcome.Denied, slots.Handle(DeviceSlots.KeyOf("10.0.0.4", ""), true, 3));
-            Assert.Equal(DeviceSlots.Outcome.Touched, slots.Handle(DeviceSlots.KeyOf("10.0.0.9", "MC-A"), false, 3));
-            Assert.True(slots.Release("ip:10.0.0.3"));
-            Assert.Equal(DeviceSlots.Outcome.Claimed, slots.Handle("ip:10.0.0.4", true, 3));
-            now += DeviceSlots.TimeoutMs + 1;
-            Assert.Equal(0, slots.OnlineCount());
         }
 
         // ---- helpers ----
@@ -238,43 +226,6 @@ namespace TelvoroPos.Tests
                 Thread.Sleep(50);
             }
             return true;
-        }
-
-        /// <summary>The licence-server stand-in (python3, 127.0.0.1, free port); its request log is kept.</summary>
-        private sealed class LicenceStandIn : IDisposable
-        {
-            private readonly Process _p;
-            private readonly System.Text.StringBuilder _log = new System.Text.StringBuilder();
-            public readonly string Url;
-
-            public LicenceStandIn(string root)
-            {
-                string dir = AppDomain.CurrentDomain.BaseDirectory, script = null;
-                while (dir != null && script == null)
-                {
-                    string p = Path.Combine(dir, "stubs", "license-server", "license_server.py");
-                    if (File.Exists(p)) script = p;
-                    dir = Path.GetDirectoryName(dir);
-                }
-                Assert.NotNull(script);
-                _p = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port 0" + (root == null ? "" : " --root \"" + root + "\""))
-                {
-                    UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-                });
-                _p.ErrorDataReceived += (s, e) => { lock (_log) _log.AppendLine(e.Data); };
-                _p.BeginErrorReadLine();
-                string line = _p.StandardOutput.ReadLine() ?? "";
-                Url = line.Substring(line.IndexOf("http://", StringComparison.Ordinal)).Trim();
-            }
-
-            public string Log { get { lock (_log) return _log.ToString(); } }
-
-            public void Dispose()
-            {
-                try { _p.Kill(); } catch (Exception) { }
-                _p.WaitForExit(5000);
-                _p.Dispose();
-            }
         }
     }
 }

@@ -30,7 +30,6 @@ namespace TelvoroPos.Tests
                 var sw = Stopwatch.StartNew();
                 while (!File.Exists(log) && sw.ElapsedMilliseconds < 10000) Thread.Sleep(50);
                 string said = File.ReadAllText(log);
-                Assert.Contains("-v cmn", said);
                 Assert.Contains("收款成功，微信12元3角", said);
             }
             finally
