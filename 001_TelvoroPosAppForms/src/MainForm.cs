@@ -136,6 +136,8 @@ namespace Telvoro.Pos.App.Forms
             string picked;
             using (var dlg = new IndustryDialog(null))
             {
+                // Asked before this window is shown, so it is centred on the screen.
+                dlg.StartPosition = FormStartPosition.CenterScreen;
                 dlg.ShowDialog();
                 picked = dlg.Selected;
             }

@@ -197,7 +197,7 @@ namespace TelvoroPos.Tests
                         lock (seen) seen.Add(c.Request.Url.AbsolutePath + "|" + c.Request.Headers["x-auth-token"]);
                         string path = c.Request.Url.AbsolutePath;
                         string json = path == "/api/bad" ? "{\"httpStatus\":409,\"code\":\"CONFLICT\",\"message\":\"已存在\"}"
-                            : path == "/api/html" ? "<html>" : "{\"httpStatus\":200,\"code\":\"OK\",\"data\":{\"a\":1},\"message\":\"success\"}";
+                            : path == "/api/html" ? "<html>" : "{\"httpStatus\":200,\"code\":\"OK\",\"data\":{\"a\":1,\"t\":\"2026-12-13T15:43:04.123\"},\"message\":\"success\"}";
                         c.Response.StatusCode = path == "/api/bad" ? 409 : 200;
                         byte[] b = Encoding.UTF8.GetBytes(json);
                         c.Response.OutputStream.Write(b, 0, b.Length);
@@ -216,6 +216,7 @@ namespace TelvoroPos.Tests
                 ApiResult ok = api.Get("/api/x");
                 Assert.True(ok.Ok);
                 Assert.Equal(1, (int)ok.Data["a"]);
+                Assert.Equal("2026-12-13T15:43:04.123", (string)ok.Data["t"]); // the server's time text (Seeder.Now), as sent
                 Assert.Equal(1, calls);
                 Assert.True(api.Get("/api/x").Ok);
                 Assert.Equal(1, calls);

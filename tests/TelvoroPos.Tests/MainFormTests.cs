@@ -113,6 +113,100 @@ namespace TelvoroPos.Tests
         }
 
         [Fact]
+        public void LogOut_ShowsLoginAgain_NextLoginOpensMainForThatUser()
+        {
+            RunUi(dir =>
+            {
+                AppHost host = StartHost(dir);
+                try
+                {
+                    var bot = new DialogBot();
+                    int logins = 0;
+                    bot.OnLogin = f =>
+                    {
+                        if (logins++ == 1) Field<TextBox>(f, "_user").Text = "cashier";
+                        Field<TextBox>(f, "_pwd").Text = "123456";
+                        Field<Button>(f, "_loginBtn").PerformClick();
+                    };
+                    var mains = new List<MainForm>();
+                    var watch = new System.Windows.Forms.Timer { Interval = 200 };
+                    watch.Tick += (s, e) =>
+                    {
+                        foreach (Form f in Application.OpenForms)
+                        {
+                            if (!(f is MainForm m) || !m.Visible || mains.Contains(m)) continue;
+                            mains.Add(m);
+                            // The first window logs out (its confirmation is answered OK); the second is closed.
+                            if (mains.Count == 1) m.BeginInvoke(new Action(() => Field<Button>(m, "_logoutBtn").PerformClick()));
+                            else m.BeginInvoke(new Action(m.Close));
+                            return;
+                        }
+                    };
+                    watch.Start();
+                    typeof(MainForm).Assembly.GetType("Telvoro.Pos.App.Program", true)
+                        .GetMethod("LoginAndRun", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { host });
+                    watch.Dispose();
+
+                    Assert.Equal(2, mains.Count);
+                    Assert.True(mains[0].LoggedOut);
+                    Assert.False(mains[1].LoggedOut);
+                    Assert.Equal("轻蝶POS - cashier", mains[1].Text);
+                    Assert.Empty(bot.Errors);
+                }
+                finally { host.Dispose(); }
+            });
+        }
+
+        [Fact]
+        public void RefundByOrder_TickedLineFillsQuantityAndEstimate_UnknownOrderLeavesTillOpen()
+        {
+            RunUi(dir =>
+            {
+                AppHost host = StartHost(dir);
+                try
+                {
+                    var bot = new DialogBot();
+                    var api = new ApiClient(host.BaseUrl, host.MachineCode) { Token = host.ServiceToken };
+                    var session = new Session();
+                    session.ApplyLogin((JObject)api.Post("/api/auth/login", new JObject { ["username"] = "admin", ["password"] = "123456" }).Data);
+                    api.Token = session.Token;
+                    var items = new JArray();
+                    foreach (var g in new[] { new { Barcode = "6900000000201", Price = 2.5 }, new { Barcode = "6900000000202", Price = 12.0 } })
+                    {
+                        Assert.True(api.Post("/api/goods", new JObject { ["barcode"] = g.Barcode, ["name"] = "商品" + g.Barcode, ["salePrice"] = g.Price, ["stockQty"] = 10 }).Ok);
+                        items.Add(new JObject { ["barcode"] = g.Barcode, ["price"] = g.Price, ["qty"] = 2 });
+                    }
+                    ApiResult sale = api.Post("/api/sale/checkout", new JObject { ["payMethod"] = "现金", ["items"] = items, ["discount"] = 0 });
+                    Assert.True(sale.Ok, sale.Message);
+
+                    Form refund = NewForm("RefundDialog", api, (string)sale.Data["orderNo"]);
+                    refund.Show();
+                    DataGridView grid = Field<DataGridView>(refund, "_grid");
+                    grid.Rows[1].Cells[0].Value = true;
+                    Pump(() => false, 300);
+                    Assert.Equal("2", Convert.ToString(grid.Rows[1].Cells[6].Value));
+                    Assert.Equal("预计退款 ¥24.00（1 行，以服务端结算为准）", Field<Label>(refund, "_est").Text);
+                    refund.Close();
+
+                    var main = new MainForm(host, api, session);
+                    main.Show();
+                    bot.Handle = f =>
+                    {
+                        if (f.GetType().Name != "RefundPickDialog") return false;
+                        Field<TextBox>(f, "_order").Text = "XS999999";
+                        Click(f, "退此单");
+                        return true;
+                    };
+                    typeof(PosPage).GetMethod("OpenRefund", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Field<PosPage>(main, "_pos"), null);
+                    Assert.Contains(bot.Texts, t => t.Contains("未找到该单据"));
+                    Assert.False(main.IsDisposed);
+                    main.Close();
+                }
+                finally { host.Dispose(); }
+            });
+        }
+
+        [Fact]
         public void NewMemberDialog_RegistersMemberFromTill()
         {
             RunUi(dir =>
@@ -281,6 +375,8 @@ namespace TelvoroPos.Tests
             public Action<Form> OnLogin;
             public Form Target;
             public Action<Form> OnTarget;
+            /// <summary>Takes a modal form before the rules below; true when it handled it.</summary>
+            public Func<Form, bool> Handle;
             private readonly HashSet<Form> _seen = new HashSet<Form>();
             private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 150 };
 
@@ -299,6 +395,7 @@ namespace TelvoroPos.Tests
                 {
                     if (!f.Visible || !f.Modal || _seen.Contains(f)) continue;
                     _seen.Add(f);
+                    if (Handle != null && Handle(f)) continue;
                     if (f is LoginForm) { OnLogin(f); continue; }
                     if (f is IndustryDialog) { Click(f, "零售"); continue; }
                     if (f == Target) { OnTarget(f); continue; }

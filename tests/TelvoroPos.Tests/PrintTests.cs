@@ -123,11 +123,15 @@ namespace TelvoroPos.Tests
         }
 
         [Fact]
-        public void BlankReceiptPrinterPrintsNothing()
+        public void BlankReceiptPrinterFollowsSystemDefault_BlankLabelPrinterPrintsNothing()
         {
             var sent = new BlockingCollection<KeyValuePair<string, byte[]>>();
             PrintBootstrap.Assemble(new List<string>(), k => null, b => null, name => new Capture(name, sent), null, () => "food");
-            Assert.Throws<InvalidOperationException>(() => DeviceBridge.TestPrintSink(Sale()));
+            // A blank receipt printer name goes to the channel for "" (the system's default queue).
+            int size = DeviceBridge.TestPrintSink(Sale());
+            Assert.True(sent.TryTake(out var slip, 0));
+            Assert.Equal("", slip.Key);
+            Assert.Equal(size, slip.Value.Length);
             JObject batch = DeviceBridge.PrintLabelBatchSink(new JArray(new JObject { ["name"] = "苹果", ["barcode"] = "1", ["copies"] = 2 }), null, "TSPL");
             Assert.Equal(0, (int)batch["size"]);
             Assert.Equal(2, (int)batch["failed"]);
