@@ -126,10 +126,11 @@ namespace Telvoro.Pos.App.Forms
                     foreach (JObject t in arr)
                     {
                         _types.Add(t);
-                        // Rows are added in step with _types, so Sell can look a type up by the
-                        // grid row index. A null barcode means the card is valid for any single
-                        // item.
-                        _grid.Rows.Add((string)t["name"], "¥" + FastfoodOptionDialog.Money((double)t["price"]), ((long)t["times"]) + " 次", t["barcode"] == null || t["barcode"].Type == JTokenType.Null ? "任意单品" : (string)t["barcode"], (int)t["enabled"] == 1 ? "启用" : "停用");
+                        // Each row carries its type in Tag, so Sell can look a type up from the
+                        // selected row in any sort order. A null barcode means the card is valid
+                        // for any single item.
+                        int rowIndex = _grid.Rows.Add((string)t["name"], "¥" + FastfoodOptionDialog.Money((double)t["price"]), ((long)t["times"]) + " 次", t["barcode"] == null || t["barcode"].Type == JTokenType.Null ? "任意单品" : (string)t["barcode"], (int)t["enabled"] == 1 ? "启用" : "停用");
+                        _grid.Rows[rowIndex].Tag = t;
                     }
                 }
                 _status.Text = "共 " + _types.Count + " 种卡类型";
@@ -147,7 +148,7 @@ namespace Telvoro.Pos.App.Forms
                 UiKit.Info(this, "请先选择卡类型", "提示");
                 return;
             }
-            JObject t = _types[_grid.CurrentRow.Index];
+            JObject t = (JObject)_grid.CurrentRow.Tag;
             // Disabled types are still listed but refused here; the server reports its own result
             // as well.
             if ((int)t["enabled"] != 1)

@@ -107,6 +107,7 @@ namespace Telvoro.Pos.App.Forms
             _addonGrid.Columns["price"].FillWeight = 60;
             _addonGrid.Columns["scope"].FillWeight = 160;
             _addonGrid.Columns["state"].FillWeight = 60;
+            foreach (DataGridViewColumn c in _addonGrid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _addonGrid.CellClick += delegate(object s, DataGridViewCellEventArgs e)
             {
                 // The bound check against _addonRows also rejects a click on a row that has no
@@ -304,6 +305,7 @@ namespace Telvoro.Pos.App.Forms
             _comboGrid.Columns["price"].FillWeight = 80;
             _comboGrid.Columns["items"].FillWeight = 200;
             _comboGrid.Columns["state"].FillWeight = 70;
+            foreach (DataGridViewColumn c in _comboGrid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _comboGrid.CellClick += delegate(object s, DataGridViewCellEventArgs e)
             {
                 if (e.RowIndex < 0 || e.RowIndex >= _comboRows.Count) { return; }
@@ -326,6 +328,7 @@ namespace Telvoro.Pos.App.Forms
             _comboItemGrid.Columns["qty"].FillWeight = 24;
             _comboItemGrid.Columns["name"].ReadOnly = true;
             _comboItemGrid.Columns["salePrice"].ReadOnly = true;
+            foreach (DataGridViewColumn c in _comboItemGrid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _comboItemGrid.CellDoubleClick += delegate(object s, DataGridViewCellEventArgs e)
             {
                 // Editing is started by hand on double-click, and only on the qty column, to match
@@ -549,6 +552,7 @@ namespace Telvoro.Pos.App.Forms
             _cardGrid.Columns["times"].FillWeight = 80;
             _cardGrid.Columns["bind"].FillWeight = 130;
             _cardGrid.Columns["state"].FillWeight = 70;
+            foreach (DataGridViewColumn c in _cardGrid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _cardGrid.CellClick += delegate(object s, DataGridViewCellEventArgs e)
             {
                 if (e.RowIndex < 0 || e.RowIndex >= _cardRows.Count) { return; }

@@ -48,6 +48,7 @@ namespace Telvoro.Pos.App.Forms
             _grid.Columns["cats"].FillWeight = 19f;
             _grid.Columns["items"].FillWeight = 12f;
             _grid.Columns["excl"].FillWeight = 12f;
+            foreach (DataGridViewColumn c in _grid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.Columns["fmt"].FillWeight = 13f;
             _grid.Columns["state"].FillWeight = 11f;
             _grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) EditSelected(); };

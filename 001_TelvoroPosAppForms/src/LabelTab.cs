@@ -91,6 +91,7 @@ namespace Telvoro.Pos.App.Forms
             _grid.Columns["priceSize"].FillWeight = 10;
             _grid.Columns["barcode"].FillWeight = 17;
             _grid.Columns["fields"].FillWeight = 20;
+            foreach (DataGridViewColumn c in _grid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) EditFormat(); };
 
             _addFmt = UiKit.PrimaryButton("新增格式", 100, 32);

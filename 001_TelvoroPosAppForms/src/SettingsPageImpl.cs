@@ -1077,6 +1077,7 @@ namespace Telvoro.Pos.App.Forms
             _pmGrid.Columns["name"].FillWeight = 50;
             _pmGrid.Columns["sort"].FillWeight = 20;
             _pmGrid.Columns["enabled"].FillWeight = 30;
+            foreach (DataGridViewColumn c in _pmGrid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _pmGrid.Location = new Point(12, 56);
             _pmGrid.Size = new Size(800, 300);
             _pmGrid.CellDoubleClick += (s, e) =>

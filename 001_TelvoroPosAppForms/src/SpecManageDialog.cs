@@ -38,6 +38,7 @@ namespace Telvoro.Pos.App.Forms
             _grid.Columns.Add("diff", "加价（相对售价）");
             _grid.Columns["name"].FillWeight = 60;
             _grid.Columns["diff"].FillWeight = 40;
+            foreach (DataGridViewColumn c in _grid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.CellClick += (s, e) =>
             {
                 // Header clicks give a row index of -1, and an index past _rows has no backing
