@@ -26,7 +26,7 @@ namespace Telvoro.Pos.App.Forms
             var cur = ParseDate(current);
             // A date later than today is clamped to today, because assigning past MaxDate would
             // throw.
-            if (cur != null) _date.Value = cur.Value.Date > DateTime.Today ? DateTime.Today : cur.Value;
+            if (cur != null) _date.Value = cur.Value.Date > DateTime.Today ? DateTime.Today : cur.Value.Date;
 
             var ok = UiKit.PrimaryButton("确定", 84, 34);
             ok.Location = new System.Drawing.Point(20, 82);
