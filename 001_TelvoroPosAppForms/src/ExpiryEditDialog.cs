@@ -45,7 +45,7 @@ namespace Telvoro.Pos.App.Forms
                 MaxDate = DateTime.Today, Value = DateTime.Today,
             };
             var pd = ParseDate(productionDate);
-            _prod.Checked = pd.HasValue; if (pd.HasValue) _prod.Value = pd.Value;
+            _prod.Checked = pd.HasValue; if (pd.HasValue) { if (pd.Value > _prod.MaxDate) _prod.MaxDate = pd.Value; _prod.Value = pd.Value; }
 
             var lsh = UiKit.Label("保质期(天)");
             lsh.Location = new System.Drawing.Point(20, 98);
