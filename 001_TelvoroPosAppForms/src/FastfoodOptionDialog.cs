@@ -305,15 +305,16 @@ namespace Telvoro.Pos.App.Forms
                         parts.Add((string)it["name"] + "×" + Fmt((double)it["qty"]));
                     }
                 }
-                grid.Rows.Add((string)combo["name"], "¥" + FastfoodOptionDialog.Money((double)combo["price"]), string.Join(" + ", parts.ToArray()));
+                int rowIndex = grid.Rows.Add((string)combo["name"], "¥" + FastfoodOptionDialog.Money((double)combo["price"]), string.Join(" + ", parts.ToArray()));
+                grid.Rows[rowIndex].Tag = combo;
             }
             grid.CellDoubleClick += (s, e) =>
             {
                 if (e.RowIndex >= 0)
                 {
-                    // Grid rows are added in the same order as combos and never sorted here, so
-                    // the row index maps straight to the list.
-                    Picked = combos[e.RowIndex];
+                    // Each row carries its combo in Tag, so the pick stays right after the grid
+                    // is sorted.
+                    Picked = (JObject)grid.Rows[e.RowIndex].Tag;
                     DialogResult = DialogResult.OK;
                 }
             };
@@ -329,7 +330,7 @@ namespace Telvoro.Pos.App.Forms
                     UiKit.Info(this, "请先选择套餐", "提示");
                     return;
                 }
-                Picked = combos[grid.CurrentRow.Index];
+                Picked = (JObject)grid.CurrentRow.Tag;
                 DialogResult = DialogResult.OK;
             };
             Controls.Add(grid);
