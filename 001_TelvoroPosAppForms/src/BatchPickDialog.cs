@@ -127,7 +127,7 @@ namespace Telvoro.Pos.App.Forms
 
         private void RenderCats()
         {
-            _cats.Controls.Clear();
+            while (_cats.Controls.Count > 0) _cats.Controls[0].Dispose();
             var names = new List<string>();
             names.Add("全部");
             foreach (JObject g in _source)

@@ -210,7 +210,7 @@ namespace Telvoro.Pos.App.Forms
         private void RenderList()
         {
             _list.SuspendLayout();
-            _list.Controls.Clear();
+            while (_list.Controls.Count > 0) _list.Controls[0].Dispose();
             // The width leaves room for the list padding plus a small margin for the vertical
             // scrollbar, with a floor of 240 DPI-scaled pixels so items never get too narrow.
             int w = _list.ClientSize.Width - _list.Padding.Horizontal - UiKit.Dpi(6);

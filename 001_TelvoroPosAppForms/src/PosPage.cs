@@ -931,7 +931,7 @@ namespace Telvoro.Pos.App.Forms {
             int cardW, cardH;
             GoodsCardMetrics(out cardW, out cardH);
             _goodsGrid.SuspendLayout();
-            _goodsGrid.Controls.Clear();
+            while (_goodsGrid.Controls.Count > 0) _goodsGrid.Controls[0].Dispose();
             int shown = 0;
             foreach (JObject g in list) {
                 // At most 240 cards are added, even when the list is longer.
@@ -962,7 +962,7 @@ namespace Telvoro.Pos.App.Forms {
             _catBusy = true;
             _categoryBar.SuspendLayout();
             try {
-            _categoryBar.Controls.Clear();
+            while (_categoryBar.Controls.Count > 0) _categoryBar.Controls[0].Dispose();
             _categoryBar.AutoScroll = false;
             var items = new List<string>(_categories);
             items.Remove("");

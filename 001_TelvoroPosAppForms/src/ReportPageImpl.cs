@@ -767,7 +767,7 @@ namespace Telvoro.Pos.App.Forms
         private void SetCards(List<KeyValuePair<string, string>> items)
         {
             _cards.SuspendLayout();
-            _cards.Controls.Clear();
+            while (_cards.Controls.Count > 0) _cards.Controls[0].Dispose();
             if (items == null || items.Count == 0)
             {
                 _cardsPanel.Visible = false;
