@@ -585,7 +585,7 @@ namespace Telvoro.Pos.App.Forms
                     : Convert.ToDouble(u["memberPrice"]).ToString("0.##", CultureInfo.InvariantCulture);
                 // A missing factor is shown as 1 with up to four decimals. For example, 0.5
                 // appears as "0.5".
-                AddUnitRowValues(unitName, Convert.ToDouble(u["factor"] ?? 1).ToString("0.####", CultureInfo.InvariantCulture),
+                AddUnitRowValues(unitName, (u["factor"] == null || u["factor"].Type == JTokenType.Null ? 1d : Convert.ToDouble(u["factor"])).ToString("0.####", CultureInfo.InvariantCulture),
                     Str(u, "unitBarcode"), price, member);
             }
         }
