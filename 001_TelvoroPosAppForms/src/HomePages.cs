@@ -350,7 +350,9 @@ namespace Telvoro.Pos.App.Forms
                 return 0;
             }
             double v;
-            return double.TryParse(t.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
+            JValue jv = t as JValue;
+            string s = jv != null ? jv.ToString(CultureInfo.InvariantCulture) : t.ToString();
+            return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
         }
 
         /// <summary>
