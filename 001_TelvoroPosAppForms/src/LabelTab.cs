@@ -374,9 +374,10 @@ namespace Telvoro.Pos.App.Forms
         {
             var i = SelectedFormatIndex();
             if (i < 0 || i >= _formats.Count) { UiKit.Info(this, "请先选中一个格式", "提示"); return; }
-            // The id is taken before the dialog opens so the cup format combo can select the same
-            // format again after rebuilding, even if the edit changed its position or contents.
-            var id = _formats[i].Id;
+            // The current cup format id is taken before the dialog opens so the cup format combo
+            // can select the same format again after rebuilding.
+            var curCup = _cupFormat.SelectedItem as LabelFormat;
+            var id = curCup != null ? curCup.Id : null;
             var d = new LabelFormatDialog(_formats[i], Protocol());
             // RebuildGrid clears the rows, so the edited row is selected again by index.
             if (d.ShowDialog(this) == DialogResult.OK) { _formats[i] = d.Result; RebuildGrid(); if (i < _grid.Rows.Count) _grid.Rows[i].Selected = true; RefreshCupFormats(id); _status.Text = "已修改格式（记得点「保存标签设置」）"; }
@@ -392,9 +393,10 @@ namespace Telvoro.Pos.App.Forms
             // Deleting the default price format clears the default rather than leaving it pointing
             // at a missing id.
             if (removed.Id.Equals(_defaultPriceId, StringComparison.OrdinalIgnoreCase)) _defaultPriceId = "";
-            // Passing null matches no id, so the cup format selection falls back to the first
-            // remaining cup format, or to none.
-            RebuildGrid(); RefreshCupFormats(null); _status.Text = "已删除（记得点「保存标签设置」）";
+            // The current cup format is kept; if it was the one deleted, the selection falls back
+            // to the first remaining cup format, or to none.
+            var curCup = _cupFormat.SelectedItem as LabelFormat;
+            RebuildGrid(); RefreshCupFormats(curCup != null ? curCup.Id : null); _status.Text = "已删除（记得点「保存标签设置」）";
         }
 
         private void ResetFormats()
