@@ -223,7 +223,7 @@ namespace Telvoro.Pos.App.Forms
             double total = 0;
             // The total is recomputed from _lines rather than read from _sum, so the cap follows
             // the current lines even if the label text is stale.
-            foreach (var o in _lines) total += SaleFlowPageImpl.Num(o["price"]) * SaleFlowPageImpl.Num(o["qty"]);
+            foreach (var o in _lines) total += Math.Round(SaleFlowPageImpl.Num(o["price"]) * SaleFlowPageImpl.Num(o["qty"]), 2);
             total = Math.Round(total, 2);
             // The tiny tolerance keeps floating-point noise from rejecting an amount typed exactly
             // equal to the total.
