@@ -1745,6 +1745,7 @@ namespace Telvoro.Pos.App.Forms {
             string catInfo = MemberBenefitText();
             _memberText = BuildMemberText(phone, m);
             _memberCard.Invalidate();
+            RevertMemberPricing();
             ApplyMemberPricing();
             RenderCart();
             _status.Text = "已绑定会员，购物车按「" + catInfo + "」重算";
@@ -1992,6 +1993,7 @@ namespace Telvoro.Pos.App.Forms {
                 }
                 if (l.IsCombo) ll["isCombo"] = true;
                 if (l.IsGift) ll["isGift"] = true;
+                if (l.MemberPrice > 0) ll["memberPrice"] = l.MemberPrice;
                 if (l.IsExchange) {
                     ll["isExchange"] = true;
                     ll["exchangePoints"] = l.ExchangePoints;
@@ -2044,6 +2046,7 @@ namespace Telvoro.Pos.App.Forms {
                             SpecName = (string)t["specName"],
                             IsCombo = t["isCombo"] != null && (bool)t["isCombo"],
                             IsGift = t["isGift"] != null && (bool)t["isGift"],
+                            MemberPrice = t["memberPrice"] != null && t["memberPrice"].Type != JTokenType.Null ? (double)t["memberPrice"] : 0,
                             IsExchange = t["isExchange"] != null && (bool)t["isExchange"],
                             ExchangePoints = t["exchangePoints"] != null && t["exchangePoints"].Type != JTokenType.Null ? (double)t["exchangePoints"] : 0,
                             ExchangeSplit = t["exchangeSplit"] != null && (bool)t["exchangeSplit"],
@@ -2084,6 +2087,7 @@ namespace Telvoro.Pos.App.Forms {
                 }
                 _memberCard.Invalidate();
                 // Member prices are applied again to the restored lines.
+                RevertMemberPricing();
                 ApplyMemberPricing();
                 RenderCart();
                 // The hang is deleted only after a successful restore; a failed delete is ignored.
