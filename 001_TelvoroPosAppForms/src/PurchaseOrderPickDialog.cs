@@ -116,13 +116,13 @@ namespace Telvoro.Pos.App.Forms
         }
 
         /// <summary>
-        /// Grid rows and _list are filled in the same order, so the row index is used directly as
-        /// the list index.
+        /// The order number is read from the row's own cell, so it matches the row shown even
+        /// after the grid has been sorted.
         /// </summary>
         private void Pick(int rowIndex)
         {
-            if (rowIndex < 0 || rowIndex >= _list.Count) return;
-            PickedOrderNo = MemberPageImpl.Str(_list[rowIndex]["orderNo"]);
+            if (rowIndex < 0 || rowIndex >= _grid.Rows.Count) return;
+            PickedOrderNo = Convert.ToString(_grid.Rows[rowIndex].Cells["orderNo"].Value);
             // A blank order number leaves the dialog open rather than returning OK with nothing to
             // load.
             if (PickedOrderNo.Length == 0) return;
