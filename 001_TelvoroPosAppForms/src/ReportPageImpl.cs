@@ -623,6 +623,10 @@ namespace Telvoro.Pos.App.Forms
                 if (sig == _lastSig && _data != null
                     && (DateTime.Now - _lastLoadAt).TotalSeconds < 30)
                 {
+                    ++_loadSeq;                                        // 在飞的旧请求一并作废
+                    _pendingSig = null;
+                    _query.Enabled = true;
+                    _overlay.Visible = false;
                     Render(def, _data);                                // 直接复用上次数据
                     return;
                 }
