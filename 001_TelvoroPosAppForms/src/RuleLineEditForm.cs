@@ -15,6 +15,7 @@ namespace Telvoro.Pos.App.Forms {
         public string ResultGoodsName { get; private set; }
 
         private string _foundGoodsName = "";
+        private string _foundBarcode = "";
         private readonly TextBox _p1, _p2;
         private readonly Label _goodsInfo;
         private readonly string _origBarcode, _origGoodsName;
@@ -104,6 +105,7 @@ namespace Telvoro.Pos.App.Forms {
                 }
                 JObject g = (JObject)r.Data;
                 _foundGoodsName = MemberPageImpl.Str(g["name"]);
+                _foundBarcode = code;
                 _goodsInfo.Text = _foundGoodsName + "　售价 ¥" + MemberPageImpl.F2(MemberPageImpl.Num(g["salePrice"]))
                         + "　库存 " + MemberPageImpl.Fmt(MemberPageImpl.Num(g["stockQty"]));
             } catch (ApiClientException ex) {
@@ -134,7 +136,7 @@ namespace Telvoro.Pos.App.Forms {
                 ResultP1 = p1;
                 ResultP2 = MemberPageImpl.Fmt(pts);
                 // 品名联动：查到的商品名优先；否则条码未改沿用原品名；否则清空待服务端反查
-                if (_foundGoodsName.Length > 0) {
+                if (_foundGoodsName.Length > 0 && p1.Equals(_foundBarcode)) {
                     ResultGoodsName = _foundGoodsName;
                 } else if (p1.Equals(_origBarcode)) {
                     ResultGoodsName = _origGoodsName;
