@@ -184,9 +184,9 @@ namespace Telvoro.Pos.App.Forms
             double v;
             if (!double.TryParse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return;
             string lower = s.ToLowerInvariant();
-            // Any 'g' without "kg" counts as grams: 1250 g → 1.25. Other letters containing g,
-            // such as in "GS", trigger it too.
-            if (lower.Contains("g") && !lower.Contains("kg")) v /= 1000d;
+            // A 'g' unit right after the number counts as grams: 1250 g → 1.25. Markers such as
+            // "GS" elsewhere in the text do not.
+            if (Regex.IsMatch(lower.Substring(m.Index + m.Length), @"^\s*g\b")) v /= 1000d;
             // Readings outside -0.5..300 kg are dropped, and LastWeight keeps the previous value.
             if (v < -0.5 || v > 300) return;
             // Small negative drift snaps to zero, e.g. -0.02 → 0; -0.05 itself is kept.
