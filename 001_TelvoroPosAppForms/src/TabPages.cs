@@ -324,8 +324,9 @@ namespace Telvoro.Pos.App.Forms
                         _users.Add(it);
                         // Any status greater than 0 reads as enabled. Zero, negative and missing
                         // values read as disabled.
-                        _userGrid.Rows.Add(MemberPageImpl.Str(it["username"]), MemberPageImpl.Str(it["role"]),
+                        int rowIdx = _userGrid.Rows.Add(MemberPageImpl.Str(it["username"]), MemberPageImpl.Str(it["role"]),
                             MemberPageImpl.Num(it["status"]) > 0 ? "启用" : "停用", MemberPageImpl.Str(it["createTime"]));
+                        _userGrid.Rows[rowIdx].Tag = it;
                     }
                 }
                 var r = _api.Get("/api/role/list");
@@ -347,7 +348,8 @@ namespace Telvoro.Pos.App.Forms
                             // A missing or non-array perms field shows a count of 0 instead of
                             // throwing.
                             int cnt = it["perms"] is JArray arr ? arr.Count : 0;
-                            _roleGrid.Rows.Add(MemberPageImpl.Str(it["name"]), cnt, IsBuiltIn(it) ? "是" : "");
+                            int rowIdx = _roleGrid.Rows.Add(MemberPageImpl.Str(it["name"]), cnt, IsBuiltIn(it) ? "是" : "");
+                            _roleGrid.Rows[rowIdx].Tag = it;
                         }
                     }
                 }
@@ -366,17 +368,15 @@ namespace Telvoro.Pos.App.Forms
 
         private JObject CurrentUser()
         {
-            // Maps the grid row straight to _users by index. This works only while both lists hold
-            // the same rows in the same order, which Load guarantees by adding to both in one
-            // loop. Reordering the grid rows without reordering _users would act on the wrong
-            // account.
-            return _userGrid.CurrentRow == null ? null : _users[_userGrid.CurrentRow.Index];
+            // Reads the user object that Load stored in the row's Tag, so sorting the grid rows
+            // still acts on the account shown in the selected row.
+            return _userGrid.CurrentRow == null ? null : _userGrid.CurrentRow.Tag as JObject;
         }
 
         private JObject CurrentRole()
         {
-            // Same index pairing as CurrentUser, between _roleGrid rows and _roles.
-            return _roleGrid.CurrentRow == null ? null : _roles[_roleGrid.CurrentRow.Index];
+            // Same as CurrentUser, with the role object stored in the _roleGrid row's Tag.
+            return _roleGrid.CurrentRow == null ? null : _roleGrid.CurrentRow.Tag as JObject;
         }
 
         private void AddUser()
