@@ -105,7 +105,7 @@ namespace Telvoro.Pos.Core.Db
             string today = DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
             string seen = System.Threading.Volatile.Read(ref _lastCleanDate);
             if (today.Equals(seen)) return;
-            if (!today.Equals(System.Threading.Interlocked.CompareExchange(ref _lastCleanDate, today, seen))) return;
+            if (!ReferenceEquals(seen, System.Threading.Interlocked.CompareExchange(ref _lastCleanDate, today, seen))) return;
             try { Cleanup(db, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), KeepDays); }
             catch (Exception) { /* 清理失败不影响业务;下次重试 */ }
         }
