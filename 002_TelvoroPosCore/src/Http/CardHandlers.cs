@@ -244,8 +244,8 @@ namespace Telvoro.Pos.Core.Http
                     1d, goods.GetBoolean("is_weight_goods") ? 1 : 0, 0d, cost);
 
                 // 扣次数
-                newUsed = used + 1;
-                newStatus = newUsed >= total ? "已用完" : "正常";
+                newUsed = c.GetLong("used_times") + 1;
+                newStatus = newUsed >= c.GetLong("total_times") ? "已用完" : "正常";
                 ctx.Db.Db().Exec("UPDATE count_cards SET used_times = ?, status = ? WHERE card_no = ?",
                     newUsed, newStatus, cardNo);
                 ctx.Db.Db().Exec(
