@@ -275,6 +275,9 @@ namespace TelvoroPos.Tests
             b = _h.Post("/api/expiry/update", new JObject { ["id"] = b["id"], ["productionDate"] = pd, ["shelfLifeDays"] = 30L, ["qty"] = 6.0 });
             Assert.Equal(DateTime.Now.AddDays(-11).ToString("yyyy-MM-dd"), (string)b["expireDate"]);
             Assert.Contains("6900000100101", _h.Get("/api/expiry/hints").ToString());
+            // A batch with only a typed expiry keeps it when just the remark is edited.
+            JToken m = _h.Post("/api/expiry/add", new JObject { ["barcode"] = "6900000100101", ["productionDate"] = null, ["shelfLifeDays"] = 0L, ["expireDate"] = "2099-01-31", ["qty"] = 1.0 });
+            Assert.Equal("2099-01-31", (string)_h.Post("/api/expiry/update", new JObject { ["id"] = m["id"], ["remark"] = "冷藏" })["expireDate"]);
 
             JToken s = _h.Post("/api/expiry/scrap", new JObject { ["id"] = b["id"], ["qty"] = 2.0 });
             Assert.Equal(8, Num(s["stockQty"]));

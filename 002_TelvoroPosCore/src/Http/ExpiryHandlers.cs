@@ -206,6 +206,10 @@ namespace Telvoro.Pos.Core.Http
                 // shelf life, the batch expires on day 7, which is AddDays(6).
                 expire = pd.AddDays(lifeDays - 1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
+            else if (!expireGiven)
+            {
+                expire = b.IsNull("expire_date") ? null : b.GetString("expire_date");
+            }
 
             String remark = BodyHas(req, "remark")
                 ? (req.BodyString("remark") ?? "").Trim()
