@@ -96,7 +96,7 @@ namespace TelvoroPos.Tests
         [Fact]
         public void Goods_ExportThenImport_UpdatesAndReportsBadLines()
         {
-            AddGoods("6900000100021", "饼干", 5, 0, new JObject { ["extraBarcodes"] = new JArray(new JObject { ["code"] = "A100021" }) });
+            AddGoods("6900000100021", "饼干", 5, 0, new JObject { ["extraBarcodes"] = new JArray(new JObject { ["code"] = "A100021" }), ["shelfLifeDays"] = 30L });
             string csv = (string)_h.Get("/api/goods/export")["csv"];
             string line = csv.Split('\n').First(l => l.StartsWith("6900000100021"));
             Assert.Contains("A100021", line);
@@ -112,6 +112,8 @@ namespace TelvoroPos.Tests
             // An unreadable number fails only its own row.
             Assert.Equal(new[] { 3, 4, 5 }, r["errors"].Select(e => (int)e["line"]));
             Assert.Equal("苏打饼干", (string)_h.Get("/api/goods/6900000100021")["name"]);
+            // The file has no shelf-life column, so the item keeps its own.
+            Assert.Equal(30L, (long)_h.Get("/api/goods/6900000100021")["shelfLifeDays"]);
         }
 
         [Fact]

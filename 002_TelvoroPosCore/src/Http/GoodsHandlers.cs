@@ -380,7 +380,7 @@ namespace Telvoro.Pos.Core.Http
             if (!autoNew
                 && barcodeIn != null
                 && barcodeIn.Length > 0
-                && !ctx.Db.Db().Query("SELECT barcode FROM goods WHERE barcode = ?", barcodeIn).IsEmpty())
+                && !ctx.Db.Db().Query("SELECT barcode FROM goods WHERE barcode = ?", barcodeIn.Trim()).IsEmpty())
             {
                 // 编辑已有商品：须有后台商品权限
                 session = ApiServer.RequirePerm(req, ctx, "BACK_GOODS");
@@ -937,6 +937,12 @@ namespace Telvoro.Pos.Core.Http
 
                     // Imported items are always recorded as created from 后台. The return value is
                     // ignored, so the result does not separate creates from updates.
+                    Row existingShelf = ctx.Db.Db().Query(
+                        "SELECT shelf_life_days FROM goods WHERE barcode = ?", f.Barcode).First();
+                    if (existingShelf != null)
+                    {
+                        f.ShelfLifeDays = existingShelf.GetLong("shelf_life_days");
+                    }
                     UpsertGoods(ctx, f, session.Username, false);
                     if (importAliases != null)
                     {
