@@ -114,7 +114,11 @@ namespace Telvoro.Pos.Core.Http
                 var t = new System.Threading.Thread(() =>
                 {
                     try { result[0] = FindAll(budgetMs, boundMc); }
-                    finally { done.Set(); }
+                    finally
+                    {
+                        try { done.Set(); }
+                        catch (ObjectDisposedException) { /* 调用方已超时返回 */ }
+                    }
                 }) { IsBackground = true, Name = "qd-master-find" };
                 t.Start();
                 // 留一点线程/创建余量，同时确保绝不永久阻塞调用方
