@@ -637,6 +637,7 @@ namespace Telvoro.Pos.Core.Http
                 // 第一遍（校验）：先把所有商品 + 兑换规则校齐，再扣积分，"全有或全无"，避免半兑换
                 List<object[]> prepared = new List<object[]>();
                 double totalNeedV = 0;
+                Dictionary<string, double> usedQty = new Dictionary<string, double>();
                 foreach (string bc in order)
                 {
                     double qty = merged[bc];
@@ -650,13 +651,15 @@ namespace Telvoro.Pos.Core.Http
                     if (need == null || need.Value <= 0) throw ApiException.BadRequest("积分兑换规则配置错误: " + bc);
                     bool gDisabled = g.GetBoolean("disabled");
                     if (gDisabled) throw ApiException.Conflict("商品已停用: " + g.GetString("name"));
-                    double stock = g.GetDouble("stock_qty");
+                    double used = usedQty.ContainsKey(mainBc) ? usedQty[mainBc] : 0;
+                    double stock = g.GetDouble("stock_qty") - used;
                     bool manageStock = g.GetBoolean("manage_stock");
                     // Stock is checked against the merged quantity per barcode. Two different
-                    // codes mapping to the same main goods are checked one by one against the same
-                    // starting stock.
+                    // codes mapping to the same main goods are checked against the stock left
+                    // after the earlier lines for that goods.
                     if (manageStock && stock < qty - 1e-9 && !allowNegative)
                         throw ApiException.Conflict("库存不足: " + g.GetString("name"));
+                    usedQty[mainBc] = used + qty;
                     totalNeedV += need.Value * qty;
                     // The slot order here is fixed: main barcode, qty, points per unit, name,
                     // stock, manage_stock, cost_price. The second pass and the output loop cast by
@@ -678,8 +681,8 @@ namespace Telvoro.Pos.Core.Http
                     if (manageStock)
                     {
                         // Stock is set from the value read in the first pass minus qty, not
-                        // decremented in SQL. A repeated barcode resolving to the same goods would
-                        // therefore write twice from the same starting stock.
+                        // decremented in SQL. A repeated barcode resolving to the same goods starts
+                        // from the stock left by the earlier lines for that goods.
                         ctx.Db.Db().Exec("UPDATE goods SET stock_qty = ? WHERE barcode = ?", stock - qty, mainBc);
                         ctx.Db.Db().Exec("INSERT INTO stock_flow(barcode, biz_type, biz_no, qty, in_price, cost_price, amount, balance_qty, operator, create_time) VALUES(?,?,?,?,?,?,?,?,?,?)",
                             mainBc, "积分兑换", bizNo, -qty, null, costPrice, Round2(-costPrice * qty), stock - qty, s.Username, now);
