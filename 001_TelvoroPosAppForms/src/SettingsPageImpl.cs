@@ -1685,10 +1685,10 @@ namespace Telvoro.Pos.App.Forms
             {
                 // A local service reads the backup straight from disk by path. A remote master
                 // gets the parsed JSON inline, because it cannot see this machine's files.
+                string pwd = PasswordBox.Ask(this, "恢复自动备份", "请输入当前登录密码以验证身份：");
+                if (pwd == null) return;
                 if (ApiIsLocal)
                 {
-                    string pwd = PasswordBox.Ask(this, "恢复自动备份", "请输入当前登录密码以验证身份：");
-                    if (pwd == null) return;
                     ApiResult r = _api.Post("/api/backup/restore-file", new JObject { ["path"] = latest, ["currentPassword"] = pwd });
                     if (!r.Ok) { UiKit.Error(this, r.Message, "错误"); return; }
                 }
@@ -1697,7 +1697,7 @@ namespace Telvoro.Pos.App.Forms
                     JObject data;
                     try { data = JObject.Parse(File.ReadAllText(latest, System.Text.Encoding.UTF8)); }
                     catch (Exception pEx) { UiKit.Error(this, "备份文件解析失败：" + pEx.Message, "错误"); return; }
-                    ApiResult r = _api.Post("/api/backup/import", new JObject { ["data"] = data });
+                    ApiResult r = _api.Post("/api/backup/import", new JObject { ["data"] = data, ["currentPassword"] = pwd });
                     if (!r.Ok) { UiKit.Error(this, r.Message, "错误"); return; }
                 }
                 UiKit.Info(this, "恢复完成", "提示");
@@ -1761,10 +1761,10 @@ namespace Telvoro.Pos.App.Forms
                 try
                 {
                     Cursor = Cursors.WaitCursor;
+                    string pwd = PasswordBox.Ask(this, "导入恢复", "请输入当前登录密码以验证身份：");
+                    if (pwd == null) return;
                     if (ApiIsLocal)
                     {
-                        string pwd = PasswordBox.Ask(this, "导入恢复", "请输入当前登录密码以验证身份：");
-                        if (pwd == null) return;
                         // 所选备份先拷进数据目录，再按文件路径恢复
                         string incomingDir = Path.Combine(Host.DataDir, "auto_backup");
                         Directory.CreateDirectory(incomingDir);
@@ -1787,7 +1787,7 @@ namespace Telvoro.Pos.App.Forms
                         JObject d;
                         try { d = JObject.Parse(File.ReadAllText(dlg.FileName, System.Text.Encoding.UTF8)); }
                         catch (Exception pEx) { UiKit.Error(this, "备份文件解析失败：" + pEx.Message, "错误"); return; }
-                        ApiResult r2 = _api.Post("/api/backup/import", new JObject { ["data"] = d });
+                        ApiResult r2 = _api.Post("/api/backup/import", new JObject { ["data"] = d, ["currentPassword"] = pwd });
                         if (!r2.Ok) { UiKit.Error(this, r2.Message, "错误"); return; }
                     }
                     UiKit.Info(this, "恢复完成", "提示");

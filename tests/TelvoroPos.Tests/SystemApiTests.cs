@@ -148,7 +148,8 @@ namespace TelvoroPos.Tests
 
                 core.Post("/api/data/load-demo", new JObject { ["currentPassword"] = "123456" });
                 Assert.Equal(36L, (long)core.Get("/api/goods/count")["count"]);
-                core.Post("/api/backup/import", new JObject { ["data"] = inline });
+                Assert.False(core.Api.Post("/api/backup/import", new JObject { ["data"] = inline }).Ok);
+                core.Post("/api/backup/import", new JObject { ["data"] = inline, ["currentPassword"] = "123456" });
                 Assert.Equal(1L, (long)core.Get("/api/goods/count")["count"]);
             }
         }

@@ -27,6 +27,7 @@ namespace Telvoro.Pos.Core.Http
         internal static ApiResponse BackupImport(ApiRequest req, ApiContext ctx)
         {
             ApiServer.RequirePerm(req, ctx, "BACK_SETTING_BACKUP");
+            ApiServer.RequireSensitive(req, ctx);
                                     JToken dataToken = req.Body["data"];
             JObject data = (dataToken == null || dataToken.Type == JTokenType.Null) ? null : dataToken as JObject;
             if (data == null)
