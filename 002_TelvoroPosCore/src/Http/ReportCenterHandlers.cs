@@ -1572,8 +1572,8 @@ namespace Telvoro.Pos.Core.Http {
             }
             // The label is followed by blanks so the value lands under the points column, with two
             // trailing blanks making up the 8 columns.
-            sb.Append("合计消耗积分,,,,").Append(CsvUtil.Fmt(totalP)).Append(",,\n");
-            sb.Append("兑换笔数,,,,").Append(cnt.ToString(CultureInfo.InvariantCulture)).Append(",,\n");
+            sb.Append("合计消耗积分,,,,,").Append(CsvUtil.Fmt(totalP)).Append(",,\n");
+            sb.Append("兑换笔数,,,,,").Append(cnt.ToString(CultureInfo.InvariantCulture)).Append(",,\n");
             return sb.ToString();
         }
         // ------------------------------------------------------------------
