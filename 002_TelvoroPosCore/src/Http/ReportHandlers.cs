@@ -1076,6 +1076,7 @@ namespace Telvoro.Pos.Core.Http
                 .Append("JOIN goods g ON g.barcode = t.barcode ")
                 .Append("WHERE 1 = 1");
             InvGoodsWhere(req, moveSql, moveArgs);
+            AppendDateRange(moveSql, moveArgs, "t.create_time", from, to);
             moveSql.Append(" ORDER BY t.create_time ASC, t.id ASC");
 
             var records = new JArray();
