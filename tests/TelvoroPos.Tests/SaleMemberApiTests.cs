@@ -84,6 +84,9 @@ namespace TelvoroPos.Tests
             Assert.Equal(1, (double)detail["items"][0]["refundableQty"]);
             Assert.Equal(10, (double)detail["refundedAmount"]);
             Refused(body, "可退", "/api/sale/refund");
+            // The last one left, named once by row id and once by barcode, is one refund, not two.
+            Refused(new JObject { ["orderNo"] = no, ["items"] = new JArray(new JObject { ["barcode"] = "6900000000404", ["qty"] = 1, ["itemId"] = line["itemId"] },
+                new JObject { ["barcode"] = "6900000000404", ["qty"] = 1 }) }, "可退", "/api/sale/refund");
         }
 
         [Fact]

@@ -1086,6 +1086,7 @@ namespace Telvoro.Pos.Core.Http
                 throw ApiException.BadRequest("请选择退货商品");
             List<RefundLine> lines = new List<RefundLine>();
             HashSet<string> seen = new HashSet<string>();
+            Dictionary<string, double> pendingQty = new Dictionary<string, double>();   // 本次请求内 条码+单位 -> 已申请退货量（基础单位）
             // This map is read once before the loop. Several lines in one request never add to it,
             // which is why duplicate keys are rejected.
             Dictionary<long, double> refundedMap = RowRefundedMap(ctx.Db.Db(), orderNo);   // 订单行 id -> 已退量
@@ -1107,7 +1108,7 @@ namespace Telvoro.Pos.Core.Http
                 if (qty <= 0) throw ApiException.BadRequest("退货数量必须大于0: " + (barcode.Length == 0 ? itemId.ToString(CultureInfo.InvariantCulture) : barcode));
                 // Duplicates are keyed by row id when one is given, otherwise by barcode+unit. A
                 // row id and a barcode pointing to the same row are therefore not caught here; the
-                // qty limits still apply.
+                // barcode+unit limit, which counts earlier lines of this request, still applies.
                 if (!seen.Add(itemId > 0 ? "#" + itemId.ToString() : barcode + "|" + uName))
                     throw ApiException.BadRequest("退货商品重复: " + barcode);
                 // 有订单行 id 时按行定位，否则按条码+单位取第一行
@@ -1144,9 +1145,12 @@ namespace Telvoro.Pos.Core.Http
                 object tot = ctx.Db.Db().Scalar(
                     "SELECT COALESCE(SUM(qty),0) FROM sale_items WHERE order_no = ? AND barcode = ? AND COALESCE(unit_name,'') = ?",
                     orderNo, barcode, uName);
-                double remain = Round4((tot == null ? 0 : Convert.ToDouble(tot, CultureInfo.InvariantCulture)) - RefundedQtyOf(ctx.Db.Db(), orderNo, barcode, uName));
+                double pendingBase;
+                pendingQty.TryGetValue(barcode + "|" + uName, out pendingBase);
+                double remain = Round4((tot == null ? 0 : Convert.ToDouble(tot, CultureInfo.InvariantCulture)) - RefundedQtyOf(ctx.Db.Db(), orderNo, barcode, uName) - pendingBase);
                 if (refundBase > remain + 1e-9)
                     throw ApiException.Conflict("退货数量超过可退数量: " + si.GetString("name") + "（可退 " + CsvUtil.Fmt(Round4(remain / factor)) + "）");
+                pendingQty[barcode + "|" + uName] = Round4(pendingBase + refundBase);
                 RefundLine l = new RefundLine();
                 l.ItemId = itemId;
                 l.IsExchange = si.GetBoolean("is_exchange");
@@ -1193,7 +1197,7 @@ namespace Telvoro.Pos.Core.Http
             foreach (RefundLine rl in lines)
             {
                 if (!rl.IsExchange || rl.ExchangePoints <= 0) continue;
-                rl.PointsBack = Round2(rl.ExchangePoints * rl.Qty);
+                rl.PointsBack = Round2(rl.ExchangePoints * rl.Qty / rl.UnitFactor);
                 if (rl.PointsBack <= 0) continue;
                 pointsRestore += rl.PointsBack;
                 pointsRestores.Add(rl);
