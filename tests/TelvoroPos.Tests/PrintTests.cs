@@ -47,6 +47,8 @@ namespace TelvoroPos.Tests
             byte[] input = EscPos.Concat(EscPos.Drawer(), EscPos.Text("单号"), EscPos.Barcode128("A1"), EscPos.Cut());
             byte[] expected = EscPos.Concat(EscPos.Drawer(), Gbk.GetBytes("单号\n"), EscPos.Barcode128("A1"), EscPos.Cut());
             Assert.Equal(expected, PrinterCodec.Encode(input, "GBK"));
+            // Code128 data opens with its code set, {B, counted in the length byte.
+            Assert.Equal(new byte[] { 0x1D, 0x6B, 0x49, 4, 0x7B, 0x42, 0x41, 0x31 }, EscPos.Barcode128("A1"));
         }
 
         [Fact]

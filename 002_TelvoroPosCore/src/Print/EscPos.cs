@@ -49,12 +49,12 @@ namespace Telvoro.Pos.Core.Print
             // replacement bytes rather than failing.
             var bytes = Encoding.ASCII.GetBytes(data ?? "");
             if (bytes.Length == 0) return new byte[0];
-            // The GS k length field is one byte, so data longer than 255 bytes is cut to the first
-            // 255 to keep the length byte matching the payload.
-            if (bytes.Length > 255) { var t = new byte[255]; Array.Copy(bytes, t, 255); bytes = t; }
-            // Format B of GS k: 29 is GS, 0x49 selects Code128, and the length byte comes before
-            // the data.
-            return Concat(new byte[] { 29, 0x6B, 0x49, (byte)bytes.Length }, bytes);
+            // The GS k length field is one byte and also counts the two code-set bytes, so data
+            // longer than 253 bytes is cut to the first 253 to keep the length byte matching the payload.
+            if (bytes.Length > 253) { var t = new byte[253]; Array.Copy(bytes, t, 253); bytes = t; }
+            // Format B of GS k: 29 is GS, 0x49 selects Code128, the length byte comes before
+            // the data, and "{B" selects code set B.
+            return Concat(new byte[] { 29, 0x6B, 0x49, (byte)(bytes.Length + 2), 0x7B, 0x42 }, bytes);
         }
 
         /// <summary>杯贴 → ESC/POS。</summary>
