@@ -101,12 +101,11 @@ namespace Telvoro.Pos.Core.Http {
 
         // ------------------------------------------------------------------
         //  报表中心 -- 商品分类(供销售/进销存报表按分类筛选)
-        //  § 2.8/#1353
         // ------------------------------------------------------------------
 
         /// <summary>
-        /// 报表中心 -- 商品分类(供"销售报表/进销存报表"按分类筛选)§ 2.8
-        /// 迁移自 Node 版 GET /api/report-categories#1353;
+        /// 报表中心 -- 商品分类(供"销售报表/进销存报表"按分类筛选)
+        /// 迁移自 Node 版 GET /api/report-categories;
         /// 权限同销售报表(BACK_REPORT)。
         /// DISTINCT + 非空 + 非空白 TRIM,按分类名排序。
         /// </summary>
@@ -123,7 +122,6 @@ namespace Telvoro.Pos.Core.Http {
 
         // ------------------------------------------------------------------
         //  报表中心 -- 销售报表 + 销售明细
-        //  § 2.8/#1357、#1396
         // ------------------------------------------------------------------
 
         /// <summary>
@@ -348,7 +346,7 @@ namespace Telvoro.Pos.Core.Http {
             result["refundAmount"] = Round2(ref1.GetDouble("a"));
             result["refundCost"] = Round2(ref2.GetDouble("a"));
 
-            // § 2.5:当天收款方式分布 -- 逐条读 sales.pay_method(+pay_breakdown),
+            // 当天收款方式分布 -- 逐条读 sales.pay_method(+pay_breakdown),
             // 拆分多方式收款的金额。顺序按首次出现。
             Dictionary<string, double> payMap = new Dictionary<string, double>();
             List<string> payOrd = new List<string>();
@@ -522,7 +520,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 商品流水(单表)。
-        /// 迁移自 Node 版 GET /api/report/sales/goods-flow#1425;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/sales/goods-flow;权限同销售报表(BACK_REPORT)。
         /// 只返回明细行,合计由前端用 rows 自己 reduce 出来。
         /// </summary>
         internal static ApiResponse SalesGoodsFlow(ApiRequest req, ApiContext ctx) {
@@ -562,7 +560,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 价格变动报表(来自表 price_change_flow 的单表记录)。
-        /// 迁移自 Node 版 GET /api/report/price-change#1438;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/price-change;权限同销售报表(BACK_REPORT)。
         /// </summary>
         internal static ApiResponse PriceChange(ApiRequest req, ApiContext ctx) {
             ApiServer.RequirePerm(req, ctx, "BACK_REPORT");
@@ -600,7 +598,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 储值充值报表。
-        /// 迁移自 Node 版 GET /api/report/recharge#1459;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/recharge;权限同销售报表(BACK_REPORT)。
         /// 会员关键词走 mkw(手机号/姓名),不混进销售查询参数里。明细 LIMIT 500。
         /// </summary>
         internal static ApiResponse Recharge(ApiRequest req, ApiContext ctx) {
@@ -670,7 +668,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 积分变动报表(积分赚取/消耗流水)。
-        /// 迁移自 Node 版 GET /api/report/points#1491;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/points;权限同销售报表(BACK_REPORT)。
         /// 返回区间内"合计收入/合计支出"和明细;明细的 balance 为会员当前积分减去该行之后的全部变动。
         /// </summary>
         internal static ApiResponse Points(ApiRequest req, ApiContext ctx) {
@@ -736,7 +734,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 会员消费报表 -- 按会员汇总(单数/金额/积分抵扣/积分获得),明细 LIMIT 500。
-        /// 迁移自 Node 版 GET /api/report/member-consume#1527;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/member-consume;权限同销售报表(BACK_REPORT)。
         /// memberCount 用 COUNT(DISTINCT member_phone) -- 按手机号算人数。
         /// </summary>
         internal static ApiResponse MemberConsume(ApiRequest req, ApiContext ctx) {
@@ -792,7 +790,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 会员消费报表 -- 明细(每一单一行,带本单自身积分的获赠/抵扣)。
-        /// 迁移自 Node 版 GET /api/report/member-consume/detail#1561;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/member-consume/detail;权限同销售报表(BACK_REPORT)。
         /// </summary>
         internal static ApiResponse MemberConsumeDetail(ApiRequest req, ApiContext ctx) {
             ApiServer.RequirePerm(req, ctx, "BACK_REPORT");
@@ -850,7 +848,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 积分兑换报表 -- 积分流水里 reason = '积分兑换' 的记录:合计兑换笔数、兑换人数、消耗积分(chg &lt; 0 部分)+ 明细。
-        /// 迁移自 Node 版 GET /api/report/points-exchange#1586;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/points-exchange;权限同销售报表(BACK_REPORT)。
         ///
         /// 只看积分流水,和 sales.points_paid(消费抵扣的积分)无关。
         /// </summary>
@@ -994,7 +992,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 报表中心 -- 成本账(每个商品的"期初/入库/出库/期末"统计)。
-        /// 迁移自 Node 版 GET /api/report/cost-detail#1615;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/cost-detail;权限同销售报表(BACK_REPORT)。
         /// </summary>
         internal static ApiResponse CostDetail(ApiRequest req, ApiContext ctx) {
             ApiServer.RequirePerm(req, ctx, "BACK_REPORT");
@@ -1005,7 +1003,7 @@ namespace Telvoro.Pos.Core.Http {
         /// <summary>
         /// 成本账单商品明细 -- 某一个商品在区间内的全部 stock_flow;
         /// 一次 SELECT join goods 取出单位和当前成本价。
-        /// 迁移自 Node 版 GET /api/report/cost-flow#1651;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/cost-flow;权限同销售报表(BACK_REPORT)。
         /// </summary>
         internal static ApiResponse CostFlow(ApiRequest req, ApiContext ctx) {
             ApiServer.RequirePerm(req, ctx, "BACK_REPORT");
@@ -1074,7 +1072,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 报表中心 -- 库存明细(按商品汇总"期初/入库/出库/期末"统计)。
-        /// 迁移自 Node 版 GET /api/report/stock-detail#1677;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/stock-detail;权限同销售报表(BACK_REPORT)。
         /// 数据源同成本账 -- stock_flow 区间分段,期末=期初+入库−出库,不取 goods.stock_qty。
         /// </summary>
         internal static ApiResponse StockDetail(ApiRequest req, ApiContext ctx) {
@@ -1085,7 +1083,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 进销存流水 -- 所有 stock_flow 的区间明细 + 四个"入库/出库+数量/金额"总计。
-        /// 迁移自 Node 版 GET /api/report/stock-flow#1710;权限同销售报表(BACK_REPORT)。
+        /// 迁移自 Node 版 GET /api/report/stock-flow;权限同销售报表(BACK_REPORT)。
         /// balanceQty(变动后的余额)是 stock_flow 落库时就算好的,这里直接取出而不重算。
         /// </summary>
         internal static ApiResponse StockFlow(ApiRequest req, ApiContext ctx) {
@@ -1189,7 +1187,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 统一导出 CSV。
-        /// 迁移自 Node 版 GET /api/report/export#1760;权限 BACK_REPORT_EXPORT。
+        /// 迁移自 Node 版 GET /api/report/export;权限 BACK_REPORT_EXPORT。
         /// 返回 JSON 包装 { csv },前端取出 csv 字符串自行保存。
         /// </summary>
         internal static ApiResponse Export(ApiRequest req, ApiContext ctx) {
@@ -1577,12 +1575,12 @@ namespace Telvoro.Pos.Core.Http {
             return sb.ToString();
         }
         // ------------------------------------------------------------------
-        //  交接班报表系列(#1772 shift-list + #1779 shift-report + #1816 shift-close)
+        //  交接班报表系列(shift-list + shift-report + shift-close)
         // ------------------------------------------------------------------
 
         /// <summary>
         /// 交接班报表列表(自定义时间范围)。
-        /// 迁移自 Node 版 GET /api/report/shift-list#1772;权限 = 已登录(无具体权限码)。
+        /// 迁移自 Node 版 GET /api/report/shift-list;权限 = 已登录(无具体权限码)。
         /// from/to 必须是合法日期,否则 400。
         /// 以区间内每条 action = 'shift.close' 的 operation_log 为一行,统计该员工自上次交班
         /// (没有则从区间起点)到本次交班之间的销售/收款方式/退货/充值。
@@ -1667,7 +1665,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 交接班报表(按日查询,可指定 sinceLast 用于"自上次交班后"窗口)。
-        /// 迁移自 Node 版 GET /api/report/shift#1779;权限 = 已登录(无具体权限码)。
+        /// 迁移自 Node 版 GET /api/report/shift;权限 = 已登录(无具体权限码)。
         /// 统计对象是当前登录员工;date 未传时取今天。sinceLast=true/"1" 时从该员工最近一次交班之后算起。
         /// </summary>
         internal static ApiResponse ShiftReport(ApiRequest req, ApiContext ctx) {
@@ -1683,7 +1681,7 @@ namespace Telvoro.Pos.Core.Http {
         }
 
         /// <summary>
-        /// 交接班核心统计(对齐 Node 原版 shiftReportJson#592):
+        /// 交接班核心统计(对齐 Node 原版 shiftReportJson):
         ///   date 必须合法(否则 400);区间为当天全天,sinceLast 时起点改为该员工最近一次交班(不含那一刻);
         ///   销售:笔数 + total + payable;
         ///   收款拆分:逐条 pay_method(+pay_breakdown)走 AddPayToMap;按首次出现排序;
@@ -1776,7 +1774,7 @@ namespace Telvoro.Pos.Core.Http {
         }
 
         /// <summary>
-        /// 判断"该员工当天最后一笔交易之后,有没有登记过交班";等价 Node 端的 SQL(#600):
+        /// 判断"该员工当天最后一笔交易之后,有没有登记过交班";等价 Node 端的 SQL:
         ///   SELECT MAX(create_time) t FROM (...UNION ALL...)  -- sales/refunds/recharges 三表的最后交易
         ///   SELECT MAX(create_time) t FROM operation_log WHERE action='shift.close' AND operator=? AND target=?;
         /// 当天没有任何交易时返回 false。
@@ -1800,7 +1798,7 @@ namespace Telvoro.Pos.Core.Http {
         }
 
         /// <summary>
-        /// 收款方式记账器 -- 对齐 Node 版 addPayToMap#745。
+        /// 收款方式记账器 -- 对齐 Node 版 addPayToMap。
         ///
         /// 一笔 sales 记录的收款方式有两种存法:
         ///   ① pay_breakdown 为 JSON 数组 [{method, amount}, ...],优先按它逐项累加;
@@ -1853,7 +1851,7 @@ namespace Telvoro.Pos.Core.Http {
 
         /// <summary>
         /// 按方式名累加收款金额 -- 顺序按首次写入 map 的先后记在 order 里,报表/小票显示时第一次出现的方式排在前面。
-        /// 对齐 Node 版 mergePay#743。
+        /// 对齐 Node 版 mergePay。
         /// </summary>
         private static void MergePay(Dictionary<string, double> map, List<string> order,
                 string name, double amount) {
@@ -1876,7 +1874,7 @@ namespace Telvoro.Pos.Core.Http {
         }
 
         /// <summary>
-        /// 交接班结班 -- 对齐 Node 版 shift-close#1816(doShiftClose):
+        /// 交接班结班 -- 对齐 Node 版 shift-close(doShiftClose):
         ///   ① 把 config 里的 pickup_seq 清零(交班后取餐号重新开始);
         ///   ② 生成"自上次交班后"的交班报表 slip,套用小票配置;
         ///      selfPrint=true 时把 slip 标记 clientPrint 并返回给客户端自行打印,否则交给本机打印队列;
