@@ -387,7 +387,7 @@ namespace Telvoro.Pos.Core.Http
             }
             else
             {
-                // 新建（主题 4：autoNewBarcode 分配内部条码）：POS 收银员可现场建档
+                // 新建（autoNewBarcode 分配内部条码）：POS 收银员可现场建档
                 session = ApiServer.RequirePerm(req, ctx, "BACK_GOODS", "POS_OPEN");
             }
 
@@ -458,7 +458,7 @@ namespace Telvoro.Pos.Core.Http
 
             ValidateGoods(ctx, f);
 
-            // 主题 2（一码多品）：请求里显式带了 extraBarcodes 才处理附加条码；不带则保留原绑定不动
+            // 一码多品：请求里显式带了 extraBarcodes 才处理附加条码；不带则保留原绑定不动
             JToken extraToken = req.Body["extraBarcodes"];
             bool setAliases = extraToken != null && extraToken.Type != JTokenType.Null;
             List<string> aliases = new List<string>();
@@ -527,7 +527,7 @@ namespace Telvoro.Pos.Core.Http
                 throw ApiException.BadRequest("共享新建必须提供共享条码");
             }
 
-            // 主题 3（多单位）：请求里显式带了 units 才处理；不带则保留原多单位不动
+            // 多单位：请求里显式带了 units 才处理；不带则保留原多单位不动
             JToken unitsToken = req.Body["units"];
             bool setUnits = unitsToken != null && unitsToken.Type != JTokenType.Null;
             List<UnitFields> units = new List<UnitFields>();
@@ -927,7 +927,7 @@ namespace Telvoro.Pos.Core.Http
                         throw ApiException.Conflict("秤PLU在 CSV 中重复");
                     }
 
-                    // 「其他条码」（主题 2）与「多单位」（主题 3）列；按行独立校验、失败记 errors
+                    // 「其他条码」与「多单位」列；按行独立校验、失败记 errors
                     List<string> importAliases = head.ContainsKey("其他条码")
                         ? ParseImportAliases(ctx, Cell(row, head["其他条码"]), f.Barcode)
                         : null;
@@ -1120,7 +1120,7 @@ namespace Telvoro.Pos.Core.Http
         /// </summary>
         private static readonly char[] ImportAliasSep = {';', '；', '|', '、', ' '};
 
-        /// <summary>「其他条码」列解析（主题 2：一码多品共享）；空串 = 不修改，「-」= 清空。</summary>
+        /// <summary>「其他条码」列解析（一码多品共享）；空串 = 不修改，「-」= 清空。</summary>
         private static List<string> ParseImportAliases(ApiContext ctx, string cell, string mainBarcode)
         {
             string raw = (cell ?? "").Trim();
@@ -1169,7 +1169,7 @@ namespace Telvoro.Pos.Core.Http
             return aliases;
         }
 
-        /// <summary>「多单位」列解析（主题 3：格式 箱=24[:单位条码][@售价][#会员价]）；空串 = 不修改，「-」= 清空。</summary>
+        /// <summary>「多单位」列解析（格式 箱=24[:单位条码][@售价][#会员价]）；空串 = 不修改，「-」= 清空。</summary>
         private static List<UnitFields> ParseImportUnits(ApiContext ctx, string cell, GoodsFields f)
         {
             string raw = (cell ?? "").Trim();
@@ -1763,7 +1763,7 @@ namespace Telvoro.Pos.Core.Http
             public bool? Disabled;     // null=保留原值（同上）
         }
 
-        /// <summary>多单位解析载体（主题 3）。</summary>
+        /// <summary>多单位解析载体。</summary>
         private sealed class UnitFields
         {
             public string UnitName;
