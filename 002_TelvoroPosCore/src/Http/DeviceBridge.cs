@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 namespace Telvoro.Pos.Core.Http
 {
     /// <summary>
-    /// 设备出口总闸（契约 §17；对齐 DeviceBridge）：打印层在外壳侧注入构件，
+    /// 设备出口总闸（对齐 DeviceBridge）：打印层在外壳侧注入构件，
     /// 未注入构件（单元测试等场景）即静默——绝不能让库层回归时打印机真出票/真弹钱箱。
     /// </summary>
     public static class DeviceBridge
@@ -30,8 +30,8 @@ namespace Telvoro.Pos.Core.Http
         /// <summary>弹钱箱。</summary>
         public static System.Action OpenDrawerSink;
 
-        /// <summary>系统设置打印开关的权威读取（契约 §17.1）；外壳 Run 时接上。
-        /// 返回 false 时库层真下单完成也不出票——契约 §17.3 凡例记录方给默认值。</summary>
+        /// <summary>系统设置打印开关的权威读取；外壳 Run 时接上。
+        /// 返回 false 时库层真下单完成也不出票——凡例记录方给默认值。</summary>
         public static System.Func<bool> AutoPrintProvider = () => true;
 
         /// <summary>库层真下单后的自动出票判定：默认开（直连协议/迁移一致），provider 接上后上架。</summary>
