@@ -279,7 +279,7 @@ namespace Telvoro.Pos.App.Forms
                     // An unset barcode height shows as 10 mm, then is clamped into the 1–40 range
                     // of the box.
                     int v = el.SizeMm <= 0 ? 10 : el.SizeMm;
-                    _sizeBar.Value = v < _sizeBar.Minimum ? _sizeBar.Minimum : (v > _sizeBar.Maximum ? _sizeBar.Maximum : (decimal)v);
+                    _sizeBar.Value = v < _sizeBar.Minimum ? _sizeBar.Minimum : (v > _sizeBar.Maximum ? _sizeBar.Maximum : v);
                 }
                 else
                 {

@@ -99,7 +99,7 @@ namespace Telvoro.Pos.App.Forms
 
             Shown += (s, e) =>
             {
-                ShowPage(_pos != null ? (PageBase)_pos : _pages[0]);
+                ShowPage(_pos != null ? _pos : _pages[0]);
                 BeginInvoke(new Action(Prewarm));
             };
             // Closing the window, including through 退出登录, ends the session on the server.

@@ -344,7 +344,7 @@ namespace Telvoro.Pos.App.Forms
                 int added = 0, missing = 0;
                 foreach (var t in items)
                 {
-                    var barcode = MemberPageImpl.Str(t[(object)"barcode"]);
+                    var barcode = MemberPageImpl.Str(t["barcode"]);
                     // Barcodes already selected are skipped, so they are neither fetched again nor
                     // counted as added.
                     if (barcode.Length == 0 || _checked.ContainsKey(barcode)) continue;
