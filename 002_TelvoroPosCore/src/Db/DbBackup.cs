@@ -56,7 +56,7 @@ namespace Telvoro.Pos.Core.Db
                         foreach (var col in row.Columns())
                         {
                             var v = row.GetString(col);
-                            obj[col] = (JToken)(v == null ? JValue.CreateNull() : new JValue(v));
+                            obj[col] = v == null ? JValue.CreateNull() : new JValue(v);
                         }
                         arr.Add(obj);
                     }
