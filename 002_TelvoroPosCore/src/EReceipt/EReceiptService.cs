@@ -160,8 +160,7 @@ namespace Telvoro.Pos.Core.EReceipt
         static JObject MetaOf(ISqlDatabase db, Row row, bool withImage)
         {
             var o = new JObject();
-            string orderNo = row.GetString("order_no");
-            o["orderNo"] = orderNo;
+            o["orderNo"] = row.GetString("order_no");
             string path = row.GetString("file_path") ?? "";
             bool has = path.Length > 0 && File.Exists(path);
             o["hasImage"] = has;

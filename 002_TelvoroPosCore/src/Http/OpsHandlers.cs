@@ -1075,10 +1075,8 @@ namespace Telvoro.Pos.Core.Http
                     latest = HostedInt(hosted, "versionCode", latest);
                     force = HostedInt(hosted, "force", force);
                     url = HostedUrl(hosted, channel);
-                    string hostedName = HostedString(hosted, "versionName", name);
-                    name = hostedName;
-                    string hostedChangelog = HostedString(hosted, "changelog", changelog);
-                    changelog = hostedChangelog;
+                    name = HostedString(hosted, "versionName", name);
+                    changelog = HostedString(hosted, "changelog", changelog);
                     checkedOk = true;
                 }
             }
