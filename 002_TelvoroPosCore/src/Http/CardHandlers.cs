@@ -227,7 +227,7 @@ namespace Telvoro.Pos.Core.Http
                         "INSERT INTO stock_flow(barcode, biz_type, biz_no, qty, in_price, cost_price, amount, " +
                                         "balance_qty, operator, create_time) VALUES(?,?,?,?,?,?,?,?,?,?)",
                         barcode, "销售出库", orderNo, -qty, null, cost,
-                        SaleHandlers.Round2(-1 * cost), bal, session.Username, now);
+                        SaleHandlers.Round2(-qty * cost), bal, session.Username, now);
                 }
 
                 // 落销售单：金额全 0，付款方式 "次卡"（免扣会员余额）
