@@ -167,7 +167,7 @@ namespace Telvoro.Pos.Core.Print
             parts.Add(Text(Repeat('-', w)));
 
             var left = new List<string>();
-            double total2 = Num(r, "payable");
+            double payable = Num(r, "payable");
             double origT = Num(r, "origTotal");
             // If origTotal is missing or not positive, the plain total is used as the headline
             // amount.
@@ -177,13 +177,13 @@ namespace Telvoro.Pos.Core.Print
             string memBen = Str(r, "memberBenefit");
             // The rounding adjustment is whatever remains after discount, e.g. total 20.37 -
             // discount 0 - payable 20.30 = 0.07 rounded off.
-            double zero = R2(Num(r, "total") - Num(r, "discount") - total2);
+            double zero = R2(Num(r, "total") - Num(r, "discount") - payable);
             if (Show(r, "showDiscount"))
             {
                 if (memCut > 0 && memBen.Length > 0) left.Add(memBen + ": -" + Telvoro.Pos.Core.Common.CsvUtil.Fmt(memCut));
                 // The generic discount is what is left once the member cut and rounding are taken
                 // out, e.g. 30 - 5 - 24.93 - 0.07 = 0.
-                double therest = R2(origT - memCut - total2 - zero);
+                double therest = R2(origT - memCut - payable - zero);
                 // 0.004 absorbs floating-point residue, so a remainder below half a cent prints as
                 // 0 rather than as -0.00.
                 left.Add("优惠: " + (therest > 0.004 ? "-" + Telvoro.Pos.Core.Common.CsvUtil.Fmt(therest) : Telvoro.Pos.Core.Common.CsvUtil.Fmt(0)));
@@ -191,7 +191,7 @@ namespace Telvoro.Pos.Core.Print
             if (Math.Abs(zero) > 0.004) left.Add("抹零: " + (zero > 0 ? "-" : "+") + Telvoro.Pos.Core.Common.CsvUtil.Fmt(Math.Abs(zero)));
             double pointsPaid = Num(r, "pointsPaid");
             if (pointsPaid > 0.004) left.Add("积分兑换: " + Telvoro.Pos.Core.Common.CsvUtil.Fmt(pointsPaid) + " 分");
-            left.Add("实收: " + Telvoro.Pos.Core.Common.CsvUtil.Fmt(total2));
+            left.Add("实收: " + Telvoro.Pos.Core.Common.CsvUtil.Fmt(payable));
             if (Show(r, "showPayMethod")) left.Add("支付方式: " + Str(r, "payMethod"));
             // Summary items are laid out two per line, the first padded to half the width; an odd
             // last item takes a line of its own.
