@@ -1081,11 +1081,11 @@ namespace Telvoro.Pos.Core.Http
                 }
             }
             bool need = versionCode < latest;
-            bool force2 = need && force > 0 && versionCode <= force;
+            bool forceUpdate = need && force > 0 && versionCode <= force;
             JObject result = new JObject();
             result["needUpdate"] = need;
             result["checked"] = checkedOk;
-            result["force"] = force2;
+            result["force"] = forceUpdate;
             result["latest"] = latest;
             result["latestName"] = name;
             result["changelog"] = changelog == null ? "" : changelog;
