@@ -623,14 +623,14 @@ namespace Telvoro.Pos.App.Forms
             int legendY = pie.Bottom + UiKit.Dpi(6);
             foreach (List<int> line in lines)
             {
-                int total2 = 0;
+                int lineWidth = 0;
                 foreach (int i in line)
                 {
-                    total2 += widths[i] + UiKit.Dpi(12);
+                    lineWidth += widths[i] + UiKit.Dpi(12);
                 }
                 // Each legend line is centred on its own width. The sum here must use the same
                 // spacing as the wrapping loop above.
-                int x = (rect.Width - total2) / 2;
+                int x = (rect.Width - lineWidth) / 2;
                 foreach (int i in line)
                 {
                     using (SolidBrush colorBrush = new SolidBrush(PieColors[i % PieColors.Length]))
