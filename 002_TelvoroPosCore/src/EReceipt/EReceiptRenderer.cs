@@ -38,23 +38,23 @@ namespace Telvoro.Pos.Core.EReceipt
             // Only the exact string "80" selects the 576-pixel canvas; any other value, a missing
             // key or null gives 384 pixels.
             int width = "80".Equals(Str(r["width"])) ? 576 : 384;
-            ImageResult out1 = Draw(r, width);
+            ImageResult image = Draw(r, width);
             // 超 200KB 时按比例缩小画布重绘（最多 3 次，始终保持小票风格）
-            for (int shrink = 0; shrink < 3 && out1.Data.Length > MaxBytes && out1.Width > 260; shrink++)
+            for (int shrink = 0; shrink < 3 && image.Data.Length > MaxBytes && image.Width > 260; shrink++)
             {
                 // Each pass keeps 85% of the width, truncated: 576 becomes 489, 415, 352, and 384
                 // becomes 326, 277. The loop stops early once the width is 260 or less.
                 width = (int)(width * 0.85);
-                out1 = Draw(r, width);
+                image = Draw(r, width);
             }
             // 仍超限时改用 JPEG 重编码
-            if (out1.Data.Length > MaxBytes)
+            if (image.Data.Length > MaxBytes)
             {
                 // JPEG at quality 82 is the last step; the result is not checked here, so a caller
                 // must compare it against MaxBytes itself.
-                out1 = ReencodeJpeg(out1);
+                image = ReencodeJpeg(image);
             }
-            return out1;
+            return image;
         }
 
         /// <summary>按估算高度绘制，画布不够时按实际内容高度重绘，最后裁剪并编码为 PNG</summary>
