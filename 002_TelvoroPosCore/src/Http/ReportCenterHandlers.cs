@@ -494,7 +494,7 @@ namespace Telvoro.Pos.Core.Http {
                 double saleDisc = sTotal > 0 ? r.GetDouble("sa_disc") * sub / sTotal : 0.0;
                 double rawD = r.GetDouble("orig_price") * r.GetDouble("qty") - sub;
                 double origAmt = Round2(r.GetDouble("orig_price") * r.GetDouble("qty"));
-                double disc2 = Round2(rawD + saleDisc);
+                double lineDiscount = Round2(rawD + saleDisc);
                 JObject item = new JObject();
                 item["createTime"] = r.GetString("create_time");
                 item["orderNo"] = r.GetString("order_no");
@@ -505,8 +505,8 @@ namespace Telvoro.Pos.Core.Http {
                 // "subtotal" in the output is the original-price amount orig_price × qty, not the
                 // stored sale_items.subtotal.
                 item["subtotal"] = origAmt;
-                item["discount"] = disc2;
-                item["paid"] = Round2(origAmt - disc2);
+                item["discount"] = lineDiscount;
+                item["paid"] = Round2(origAmt - lineDiscount);
                 item["operator"] = r.GetString("operator");
                 rows.Add(item);
             }
@@ -607,13 +607,13 @@ namespace Telvoro.Pos.Core.Http {
             string mkw = MkwOf(req);
             Db.ISqlDatabase db = ctx.Db.Db();
 
-            Row head, head2;
+            Row head, refundHead;
             if (mkw == null) {
                 head = db.Query(
                     "SELECT COUNT(*) c, IFNULL(SUM(amount),0) a, IFNULL(SUM(bonus),0) b FROM recharges " +
                     "WHERE type = 'recharge' AND create_time >= ? AND create_time <= ?",
                     range[0], range[1]).First();
-                head2 = db.Query(
+                refundHead = db.Query(
                     "SELECT COUNT(*) c, IFNULL(SUM(amount),0) a FROM recharges " +
                     "WHERE type = 'refund' AND create_time >= ? AND create_time <= ?",
                     range[0], range[1]).First();
@@ -625,7 +625,7 @@ namespace Telvoro.Pos.Core.Http {
                     "WHERE rc.type = 'recharge' AND rc.create_time >= ? AND rc.create_time <= ? " +
                     "AND (rc.phone LIKE ? OR IFNULL(m.name,'') LIKE ?)",
                     range[0], range[1], like, like).First();
-                head2 = db.Query(
+                refundHead = db.Query(
                     "SELECT COUNT(*) c, IFNULL(SUM(rc.amount),0) a FROM recharges rc " +
                     "LEFT JOIN members m ON m.phone = rc.phone " +
                     "WHERE rc.type = 'refund' AND rc.create_time >= ? AND rc.create_time <= ? " +
@@ -638,8 +638,8 @@ namespace Telvoro.Pos.Core.Http {
             // neither total. The detail rows list every type.
             result["amount"] = head.GetDouble("a");
             result["bonus"] = head.GetDouble("b");
-            result["refundCount"] = head2.GetLong("c");
-            result["refundAmount"] = head2.GetDouble("a");
+            result["refundCount"] = refundHead.GetLong("c");
+            result["refundAmount"] = refundHead.GetDouble("a");
 
             string dSql = "SELECT rc.*, m.name nm FROM recharges rc LEFT JOIN members m ON m.phone = rc.phone " +
                 "WHERE rc.create_time >= ? AND rc.create_time <= ?";
