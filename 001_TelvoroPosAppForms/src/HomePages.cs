@@ -345,14 +345,7 @@ namespace Telvoro.Pos.App.Forms
         /// </summary>
         private static double Num(JToken t)
         {
-            if (t == null || t.Type == JTokenType.Null)
-            {
-                return 0;
-            }
-            double v;
-            JValue jv = t as JValue;
-            string s = jv != null ? jv.ToString(CultureInfo.InvariantCulture) : t.ToString();
-            return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
+            return MemberPageImpl.Num(t);
         }
 
         /// <summary>

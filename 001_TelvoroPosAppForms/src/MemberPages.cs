@@ -132,9 +132,7 @@ namespace Telvoro.Pos.App.Forms
 
         private static double TokNum(JObject o, string key)
         {
-            var t = o == null ? null : o[key];
-            double v;
-            return t == null || t.Type == JTokenType.Null || !double.TryParse(t is JValue ? ((JValue)t).ToString(CultureInfo.InvariantCulture) : t.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? 0 : v;
+            return MemberPageImpl.Num(o == null ? null : o[key]);
         }
     }
 
