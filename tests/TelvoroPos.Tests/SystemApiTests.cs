@@ -49,6 +49,25 @@ namespace TelvoroPos.Tests
         }
 
         [Fact]
+        public void Passwords_StoredSalted_OldUnsaltedHashLogsInAndIsRehashed()
+        {
+            _core.Post("/api/user", new JObject { ["username"] = "salt1", ["password"] = "123456", ["role"] = "收银员" });
+            _core.Post("/api/user", new JObject { ["username"] = "salt2", ["password"] = "123456", ["role"] = "收银员" });
+            using (ISqlDatabase db = SqliteDatabase.Open(Path.Combine(_core.Dir, "pos.db")))
+            {
+                string oldHash = Seeder.Sha256("123456");
+                Assert.NotEqual((string)db.Scalar("SELECT password FROM users WHERE username = 'salt1'"), (string)db.Scalar("SELECT password FROM users WHERE username = 'salt2'"));
+                Assert.NotEqual(oldHash, (string)db.Scalar("SELECT password FROM users WHERE username = 'salt1'"));
+
+                db.Exec("UPDATE users SET password = ? WHERE username = 'salt1'", oldHash);
+                CoreHost.Ok(Login("salt1", "123456"));
+                Assert.NotEqual(oldHash, (string)db.Scalar("SELECT password FROM users WHERE username = 'salt1'"));
+                CoreHost.Ok(Login("salt1", "123456"));
+                Assert.Equal("UNAUTHORIZED", Login("salt1", "654321").Code);
+            }
+        }
+
+        [Fact]
         public void CustomRole_GrantsItsPerms_DisabledUserRefused_ResetPasswordLetsIn()
         {
             _core.Post("/api/role", new JObject { ["name"] = "店长", ["perms"] = new JArray("POS_OPEN", "BACK_REPORT") });

@@ -8,7 +8,7 @@ namespace Telvoro.Pos.Core.Db
     /// <summary>
     /// 首配种子。复刻 Java:
     /// - 内置角色「管理员」(全权限)「收银员」(PERM_CASHIER_DEFAULT)
-    /// - 初始账号 admin / cashier,密码 123456
+    /// - 初始账号 admin / cashier,密码 123456(加盐 PBKDF2 存储)
     /// - 默认配置 mode=SINGLE / port=18080
     /// - 内置支付方式「现金」10「余额」30「拉卡拉」40(built_in=1)
     /// </summary>
@@ -33,10 +33,13 @@ namespace Telvoro.Pos.Core.Db
             {
                 db.Exec("INSERT OR IGNORE INTO role_permissions(role, perm) VALUES(?,?)", "收银员", p);
             }
-            db.Exec("INSERT OR IGNORE INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
-                DefaultAdmin, Sha256(DefaultPassword), "管理员", now);
-            db.Exec("INSERT OR IGNORE INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
-                DefaultCashier, Sha256(DefaultPassword), "收银员", now);
+            // 加盐哈希较慢：账号已在就不再算
+            if (db.Query("SELECT username FROM users WHERE username = ?", DefaultAdmin).IsEmpty())
+                db.Exec("INSERT OR IGNORE INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
+                    DefaultAdmin, HashPassword(DefaultPassword), "管理员", now);
+            if (db.Query("SELECT username FROM users WHERE username = ?", DefaultCashier).IsEmpty())
+                db.Exec("INSERT OR IGNORE INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
+                    DefaultCashier, HashPassword(DefaultPassword), "收银员", now);
             object[][] cfg = {
                 new object[]{ "app_mode", "SINGLE" },
                 new object[]{ "api_port", "18080" },
@@ -77,6 +80,37 @@ namespace Telvoro.Pos.Core.Db
                 StringBuilder sb = new StringBuilder(d.Length * 2);
                 foreach (byte b in d) sb.Append(b.ToString("x2", CultureInfo.InvariantCulture));
                 return sb.ToString();
+            }
+        }
+
+        private const int PasswordIterations = 100000;
+
+        /// <summary>口令存储串：pbkdf2$迭代次数$盐$摘要（PBKDF2-HMAC-SHA256，16 字节随机盐，Base64）。</summary>
+        public static string HashPassword(string password)
+        {
+            byte[] salt = new byte[16];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            return "pbkdf2$" + PasswordIterations.ToString(CultureInfo.InvariantCulture) + "$" + Convert.ToBase64String(salt)
+                + "$" + Convert.ToBase64String(Pbkdf2(password, salt, PasswordIterations));
+        }
+
+        /// <summary>校验口令；老库里的无盐 SHA-256 十六进制串也照旧能认。</summary>
+        public static bool VerifyPassword(string password, string stored)
+        {
+            string[] p = (stored ?? "").Split('$');
+            if (p.Length != 4 || p[0] != "pbkdf2") return Sha256(password).Equals(stored);
+            byte[] expected = Convert.FromBase64String(p[3]);
+            byte[] actual = Pbkdf2(password, Convert.FromBase64String(p[2]), int.Parse(p[1], CultureInfo.InvariantCulture));
+            int diff = expected.Length ^ actual.Length;
+            for (int i = 0; i < expected.Length && i < actual.Length; i++) diff |= expected[i] ^ actual[i];
+            return diff == 0;
+        }
+
+        private static byte[] Pbkdf2(string password, byte[] salt, int iterations)
+        {
+            using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password ?? ""), salt, iterations, HashAlgorithmName.SHA256))
+            {
+                return kdf.GetBytes(32);
             }
         }
 

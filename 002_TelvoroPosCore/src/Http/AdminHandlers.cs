@@ -137,7 +137,7 @@ namespace Telvoro.Pos.Core.Http
             if (!RoleExists(ctx, role)) throw ApiException.BadRequest("角色不存在: " + role);
             if (UserOf(ctx, username) != null) throw ApiException.Conflict("用户名已存在: " + username);
             ctx.Db.Db().Exec("INSERT INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
-                username, Seeder.Sha256(password), role, Seeder.Now());
+                username, Seeder.HashPassword(password), role, Seeder.Now());
             ApiServer.Audit(ctx, ApiServer.OperatorOf(req, ctx), "user.create", username, "角色 " + role);
             return ApiResponse.Ok(new JObject { ["username"] = username });
         }
@@ -184,7 +184,7 @@ namespace Telvoro.Pos.Core.Http
             string pwd = req.BodyString("newPassword");
             if (pwd == null || pwd.Length < 6) throw ApiException.BadRequest("密码至少 6 位");
             ctx.Db.Db().Exec("UPDATE users SET password = ?, fail_count = 0, lock_until = NULL WHERE username = ?",
-                Seeder.Sha256(pwd), username);
+                Seeder.HashPassword(pwd), username);
             ApiServer.Audit(ctx, ApiServer.OperatorOf(req, ctx), "user.resetPassword", username, null);
             return ApiResponse.Ok(new JObject { ["username"] = username });
         }

@@ -742,7 +742,7 @@ namespace Telvoro.Pos.Core.Http
                 throw ApiException.BadRequest("敏感操作需要重新验证登录密码");
             }
             Row user = ctx.Db.Db().Query("SELECT password FROM users WHERE username = ?", username.Trim()).First();
-            if (user == null || !Seeder.Sha256(password).Equals(user.GetString("password")))
+            if (user == null || !Seeder.VerifyPassword(password, user.GetString("password")))
             {
                 throw ApiException.BadRequest("敏感操作需要重新验证登录密码");
             }

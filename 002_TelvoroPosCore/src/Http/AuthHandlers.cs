@@ -39,7 +39,7 @@ namespace Telvoro.Pos.Core.Http
                     throw ApiException.Locked("密码错误次数过多，账号已锁定至 " + lockUntil);
             }
 
-            if (!Seeder.Sha256(password).Equals(row.GetString("password")))
+            if (!Seeder.VerifyPassword(password, row.GetString("password")))
             {
                 ctx.Tokens.RecordFail(ipKey);
                 var count = row.GetInt("fail_count") + 1;
@@ -52,6 +52,9 @@ namespace Telvoro.Pos.Core.Http
             }
 
             ctx.Db.Db().Exec("UPDATE users SET fail_count = 0, lock_until = NULL WHERE username = ?", u);
+            // 老库里的无盐 SHA-256 口令在登录成功时换成加盐存储
+            if (!row.GetString("password").StartsWith("pbkdf2$", StringComparison.Ordinal))
+                ctx.Db.Db().Exec("UPDATE users SET password = ? WHERE username = ?", Seeder.HashPassword(password), u);
             ctx.Tokens.RecordSuccess(ipKey);
 
             // 站点数上限：仅本机（loopback）豁免。
@@ -119,10 +122,10 @@ namespace Telvoro.Pos.Core.Http
             if (newPwd == null || newPwd.Length < 6) throw ApiException.BadRequest("新密码至少 6 位");
 
             var res = ctx.Db.Db().Query("SELECT password FROM users WHERE username = ?", session.Username);
-            if (res.IsEmpty() || !Seeder.Sha256(oldPwd).Equals(res.First().GetString("password")))
+            if (res.IsEmpty() || !Seeder.VerifyPassword(oldPwd, res.First().GetString("password")))
                 throw ApiException.BadRequest("原密码不正确");
             ctx.Db.Db().Exec("UPDATE users SET password = ?, fail_count = 0, lock_until = NULL WHERE username = ?",
-                Seeder.Sha256(newPwd), session.Username);
+                Seeder.HashPassword(newPwd), session.Username);
             ApiServer.Audit(ctx, session.Username, "auth.changePassword", session.Username, null);
             return ApiResponse.Ok(new JObject());
         }

@@ -1029,7 +1029,7 @@ namespace Telvoro.Pos.Core.Http
             // 重置密码并清除账号失败计数/锁定（admin 被登录锁住也要能靠重置码救回）
             ctx.Db.Db().Exec(
                 "UPDATE users SET password = ?, fail_count = 0, lock_until = NULL WHERE username = ?",
-                Seeder.Sha256(newPassword), username);
+                Seeder.HashPassword(newPassword), username);
             ApiServer.Audit(ctx, ApiServer.OperatorOf(req, ctx), "user.forceResetPassword", username, null);
             return ApiResponse.Ok(new JObject());
         }
