@@ -33,13 +33,10 @@ namespace Telvoro.Pos.Core.Db
             {
                 db.Exec("INSERT OR IGNORE INTO role_permissions(role, perm) VALUES(?,?)", "收银员", p);
             }
-            // 加盐哈希较慢：账号已在就不再算
-            if (db.Query("SELECT username FROM users WHERE username = ?", DefaultAdmin).IsEmpty())
-                db.Exec("INSERT OR IGNORE INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
-                    DefaultAdmin, HashPassword(DefaultPassword), "管理员", now);
-            if (db.Query("SELECT username FROM users WHERE username = ?", DefaultCashier).IsEmpty())
-                db.Exec("INSERT OR IGNORE INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
-                    DefaultCashier, HashPassword(DefaultPassword), "收银员", now);
+            db.Exec("INSERT OR IGNORE INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
+                DefaultAdmin, HashPassword(DefaultPassword), "管理员", now);
+            db.Exec("INSERT OR IGNORE INTO users(username, password, role, status, create_time) VALUES(?,?,?,1,?)",
+                DefaultCashier, HashPassword(DefaultPassword), "收银员", now);
             object[][] cfg = {
                 new object[]{ "app_mode", "SINGLE" },
                 new object[]{ "api_port", "18080" },
